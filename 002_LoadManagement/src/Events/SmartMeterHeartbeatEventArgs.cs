@@ -1,0 +1,9 @@
+using System;
+
+namespace LoadManagement.Events
+{
+    /// <inheritdoc />
+    public class SmartMeterHeartbeatEventArgs : EventArgs
+    {
+    }
+}

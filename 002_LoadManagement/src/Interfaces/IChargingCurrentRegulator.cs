@@ -1,0 +1,24 @@
+using System;
+using LoadManagement.Events;
+using HardwareComponents;
+using HardwareComponents.ChargePoints;
+using HardwareComponents.Events;
+using UnitValues;
+
+namespace LoadManagement.Interfaces
+{
+    public interface IChargingCurrentRegulator : IDisposable
+    {
+        /// <summary>
+        /// Moves the charging current toward the target.
+        /// </summary>
+        void Regulate(CurrentValue targetCurrentSetpoint);
+
+        void ErrorStateChanged(ComponentSpecificErrorState value);
+
+        /// <summary>
+        /// Raised with each regulated value.
+        /// </summary>
+        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+    }
+}

@@ -1,0 +1,20 @@
+using System.Net;
+
+namespace ModbusCommunicationManager.Settings
+{
+    public class ModbusIpSettings
+    {
+        /// <summary>
+        /// The flag is handed to the Modbus transport as SlaveBusyUsesRetryCount by the
+        /// communication manager.
+        /// </summary>
+        public ModbusIpSettings(IPEndPoint ipEndPoint, bool slaveBusyRetryCount)
+        {
+            ModbusEndPoint = ipEndPoint;
+            SlaveBusyRetryCount = slaveBusyRetryCount;
+        }
+
+        public IPEndPoint ModbusEndPoint { get; }
+        public bool SlaveBusyRetryCount { get; }
+    }
+}

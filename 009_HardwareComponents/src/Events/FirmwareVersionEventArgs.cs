@@ -1,0 +1,18 @@
+using System;
+using HardwareComponents.ChargePoints;
+
+namespace HardwareComponents.Events
+{
+    /// <summary>
+    /// Immutable event payload; Value is fixed at construction.
+    /// </summary>
+    public class FirmwareVersionEventArgs : EventArgs
+    {
+        public FirmwareVersionEventArgs(FirmwareVersion value)
+        {
+            Value = value;
+        }
+
+        public FirmwareVersion Value { get; }
+    }
+}

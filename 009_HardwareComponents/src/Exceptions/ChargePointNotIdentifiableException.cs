@@ -1,0 +1,33 @@
+using System;
+using System.Runtime.Serialization;
+using System.Security.Permissions;
+namespace HardwareComponents.Exceptions
+{
+    /// <summary>
+    /// ModbusConnector treats this as a reachable device that is not the configured one. It sets
+    /// the wrong-component error and retries every 30 seconds.
+    /// </summary>
+    [Serializable]
+    public class ChargePointNotIdentifiableException : Exception
+    {
+        public ChargePointNotIdentifiableException()
+        {
+        }
+
+        public ChargePointNotIdentifiableException(string message) : base(message)
+        {
+        }
+
+        public ChargePointNotIdentifiableException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        /// <summary>
+        /// Deserialisation constructor required by the Serializable exception pattern.
+        /// </summary>
+        [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
+        protected ChargePointNotIdentifiableException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace HardwareComponents
+{
+    /// <summary>
+    /// default(FirmwareVersion) carries a null Value.
+    /// </summary>
+    public struct FirmwareVersion
+    {
+        public readonly string Value;
+
+        public FirmwareVersion(string value)
+        {
+            Value = value;
+        }
+    }
+}

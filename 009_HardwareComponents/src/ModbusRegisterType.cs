@@ -1,0 +1,11 @@
+namespace HardwareComponents
+{
+    /// <summary>
+    /// The values are the Modbus read function codes for each register type.
+    /// </summary>
+    public enum ModbusRegisterType
+    {
+        Input = 4, //     : Input Registers (16-bit, read-only)
+        Holding = 3,//     : Holding Registers (16-bit, read-write)
+    }
+}
