@@ -59,11 +59,15 @@ namespace ModbusCommunicationManagerTests
         }
 
         [Fact]
-        public void RefusedConnectionIsATimeout()
+        public void RefusedConnectionOrSilentDeviceIsATimeout()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using (var silent = Connect(port))
+            using (silent.WithRetries(0))
+                Assert.Throws<TimeoutException>(() => silent.ReadHoldingRegisters(1, 100, 1));
+
             listener.Stop();
             var ex = Assert.Throws<TimeoutException>(() => Connect(port));
             Assert.Equal(ModbusError.Timeout, ModbusErrorHelper.GetModbusErrorFromException(ex));
