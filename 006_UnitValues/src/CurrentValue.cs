@@ -293,9 +293,9 @@ namespace UnitValues
          **/
         public override bool Equals(Object obj)
         {
-            // The GetType comparison excludes derived types and guarantees obj is non-null when
-            // IsEquals runs.
-            if (obj == null || this.GetType() != obj.GetType()) return false;
+            // The type test admits the unit subclasses (Ampere, MilliAmpere) and guarantees obj is
+            // non-null when IsEquals runs.
+            if (!(obj is CurrentValue)) return false;
             return this.IsEquals((CurrentValue)obj);
         }
 

@@ -143,8 +143,8 @@ namespace UnitValues
          **/
         public override bool Equals(Object obj)
         {
-            if (obj == null || this.GetType() != obj.GetType()) return false;
-            // The GetType check guarantees a non-null EnergyValue, which IsEquals relies on
+            if (!(obj is EnergyValue)) return false;
+            // The type test guarantees a non-null EnergyValue, which IsEquals relies on
             // because it has no null test.
             return this.IsEquals((EnergyValue)obj);
         }

@@ -166,8 +166,8 @@ namespace UnitValues
          **/
         public override bool Equals(Object obj)
         {
-            if (obj == null || this.GetType() != obj.GetType()) return false;
-            // The GetType check guarantees a non-null PowerValue, which IsEquals relies on because
+            if (!(obj is PowerValue)) return false;
+            // The type test guarantees a non-null PowerValue, which IsEquals relies on because
             // it has no null test.
             return this.IsEquals((PowerValue)obj);
         }

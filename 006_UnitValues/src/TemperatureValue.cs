@@ -118,8 +118,8 @@ namespace UnitValues
          **/
         public override bool Equals(Object obj)
         {
-            if (obj == null || this.GetType() != obj.GetType()) return false;
-            // The GetType check guarantees a non-null TemperatureValue, which IsEquals relies on.
+            if (!(obj is TemperatureValue)) return false;
+            // The type test guarantees a non-null TemperatureValue, which IsEquals relies on.
             return this.IsEquals((TemperatureValue)obj);
         }
 

@@ -1,4 +1,4 @@
-namespace HardwareComponents
+namespace HardwareComponentsShared.DataTypes
 {
     /// <summary>
     /// default(FirmwareVersion) carries a null Value.

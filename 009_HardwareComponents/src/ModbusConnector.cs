@@ -1,8 +1,8 @@
 using System;
-using HardwareComponents.Events.ChargePoints;
-using HardwareComponents.Exceptions;
+using HardwareComponentsShared.Events;
+using HardwareComponentsShared.Exceptions;
 using log4net;
-using HardwareComponents.Interfaces;
+using HardwareComponentsShared.Interfaces;
 using Timers;
 
 namespace HardwareComponents
@@ -11,7 +11,7 @@ namespace HardwareComponents
     /// Keeps a charge point connection alive. On failure it stops polling, reports the error state
     /// and retries on each timer tick until ReStartConnecting succeeds.
     /// </summary>
-    public class ModbusConnector : IDisposable
+    public class ModbusConnector : IModbusConnector
     {
         private bool _disposed;
         private ILog _logger;
@@ -79,7 +79,7 @@ namespace HardwareComponents
                 _logger.Error("Connection to charge point lost. Try reconnection every 30s.");
 
                 _client.SetConnected(false);
-                _client.CallStopPolling();
+                _client.StopPolling();
 
                 _reconnecting = true;
                 _connectingTimer?.Start();
@@ -169,16 +169,16 @@ namespace HardwareComponents
                 {
                     // Re-initialise first so the availability check runs on a fresh Modbus
                     // connection.
-                    _client.CallReInitModbusConnection();
-                    _client.CallCheckAvailability();
+                    _client.ReInitIpConnections();
+                    _client.CheckComponentAvailability();
                 }
-                catch (ChargePointNotReachableException ex)
+                catch (ComponentNotReachableException ex)
                 {
                     // can't connect to the charge point try again in x seconds
                     _logger?.Debug($"Failed to connect to charge point: {ex}");
 
                     _client.SetNotReachableError();
-                    _client.CallStopPolling();
+                    _client.StopPolling();
 
                     _reconnecting = true;
                     _connectingTimer?.Start();
@@ -186,7 +186,7 @@ namespace HardwareComponents
                     // stop process here
                     return false;
                 }
-                catch (ChargePointNotIdentifiableException exIdentify)
+                catch (ComponentNotIdentifiableException exIdentify)
                 {
                     // The device answered, so it is reachable; the problem is reported as a wrong
                     // component instead.
@@ -196,7 +196,7 @@ namespace HardwareComponents
                     _logger?.Error("Could not identify configured charge point. Try every 30s.");
 
                     _client.SetConnected(false);
-                    _client.CallStopPolling();
+                    _client.StopPolling();
 
                     _reconnecting = true;
                     _connectingTimer?.Start();
@@ -218,7 +218,7 @@ namespace HardwareComponents
             }
 
             // Polling starts and Connected is raised only after the lock is released.
-            _client.CallStartPolling();
+            _client.StartPolling();
             _client.CallOnConnectedChanged(ConnectedEventArgs.ConnectedState.Connected);
             return true;
         }

@@ -5,7 +5,7 @@ namespace HardwareComponents
     /// </summary>
     public enum ModbusRegisterType
     {
-        Input = 4, //     : Input Registers (16-bit, read-only)
-        Holding = 3,//     : Holding Registers (16-bit, read-write)
+        InputRegister = 4, //     : Input Registers (16-bit, read-only)
+        HoldingRegister = 3,//     : Holding Registers (16-bit, read-write)
     }
 }

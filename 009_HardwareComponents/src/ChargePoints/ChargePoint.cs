@@ -11,6 +11,7 @@ using ErrorHandler.Errors.ExternalElectricMeter;
 using ErrorHandler;
 using HardwareComponentsShared;
 using HardwareComponentsShared.DataTypes;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 using UnitValues;
 
@@ -40,11 +41,11 @@ namespace HardwareComponents.ChargePoints
         private IChargingCompletedMonitoring _chargingCompletedMonitoring;
 
         public ChargePoint(IChargePointCore chargePointCore, IChargingCompletedMonitoring chargingCompletedMonitoring)
-            : this(chargePointCore, null, PhaseRotation.L3L2L1, chargingCompletedMonitoring, (ILog logger) => new HighestPhaseEqualsSetpointSimulation(logger), null)
+            : this(chargePointCore, null, PhaseRotation.L123, chargingCompletedMonitoring, (ILog logger) => new HighestPhaseEqualsSetpointSimulation(logger), null)
         {
         }
 
-        public ChargePoint(IChargePointCore chargePointCore, IElectricMeter externalElectricMeter = null, PhaseRotation phaseRotation = PhaseRotation.L3L2L1, IChargingCompletedMonitoring chargingCompletedMonitoring = null, IExternalElectricMeterErrorDelegate externalElectricMeterErrorDelegate = null)
+        public ChargePoint(IChargePointCore chargePointCore, IElectricMeter externalElectricMeter = null, PhaseRotation phaseRotation = PhaseRotation.L123, IChargingCompletedMonitoring chargingCompletedMonitoring = null, IExternalElectricMeterErrorDelegate externalElectricMeterErrorDelegate = null)
             : this(chargePointCore, externalElectricMeter, phaseRotation, chargingCompletedMonitoring, (ILog logger) => new HighestPhaseEqualsSetpointSimulation(logger), externalElectricMeterErrorDelegate)
         {
         }
@@ -149,7 +150,7 @@ namespace HardwareComponents.ChargePoints
             // Completion is monitored only while charging is not interrupted. Every other
             // interruption state pauses monitoring.
             MonitoringOperatingState monitoringState =
-                args.Value == InterruptionState.NotInterrupted ? MonitoringOperatingState.Active : MonitoringOperatingState.Inactive;
+                args.Value == InterruptionState.Continued ? MonitoringOperatingState.Active : MonitoringOperatingState.Inactive;
             _chargingCompletedMonitoring.SetMonitoringState(monitoringState);
         }
 
@@ -747,11 +748,11 @@ namespace HardwareComponents.ChargePoints
             }
             if (args.IsActive)
             {
-                _externalElectricMeterErrorDelegate?.SetError(FunctionUnspecificErrors.DeviceNotReachableAnymore);
+                _externalElectricMeterErrorDelegate?.SetError(FunctionUnspecificErrors.NotReachable);
             }
             else
             {
-                _externalElectricMeterErrorDelegate?.UnsetError(FunctionUnspecificErrors.DeviceNotReachableAnymore);
+                _externalElectricMeterErrorDelegate?.UnsetError(FunctionUnspecificErrors.NotReachable);
             }
         }
 
@@ -761,11 +762,11 @@ namespace HardwareComponents.ChargePoints
             {
                 _electricMeterErrorState.SetCommErrorByIdentifier(args.Identifier, args.IsActive);
             }
-            // A communication error is keyed by its identifier. Clearing it reports NotSet for the
+            // A communication error is keyed by its identifier. Clearing it reports NoError for the
             // same identifier instead of unsetting a separate error.
             _externalElectricMeterErrorDelegate?.SetError(
-                ErrorToOperationRelationship.NotForOperation,
-                args.IsActive ? ErrorHandler.Errors.FunctionSpecificErrors.CommunicationTimedOut : ErrorHandler.Errors.FunctionSpecificErrors.NotSet,
+                ErrorToOperationRelationship.Read,
+                args.IsActive ? ErrorHandler.Errors.FunctionSpecificErrors.Communication : ErrorHandler.Errors.FunctionSpecificErrors.NoError,
                 args.Identifier);
         }
 
@@ -788,11 +789,11 @@ namespace HardwareComponents.ChargePoints
                     FilteredChargingCurrentHighestPhaseChanged?.Invoke(_highestPhaseSimulation, new HardwareComponentsShared.Events.CurrentEventArgs(_lastSimulationHighestPhaseCurrent));
                     ChargingCompletedStateChanged?.Invoke(_highestPhaseSimulation, new ChargingCompletedStateEventArgs(ChargingCompletedState.ChargingActive));
                 }
-                _externalElectricMeterErrorDelegate?.SetError(FunctionUnspecificErrors.InternalErrorDetected);
+                _externalElectricMeterErrorDelegate?.SetError(FunctionUnspecificErrors.ComponentSpecificError);
             }
             else
             {
-                _externalElectricMeterErrorDelegate?.UnsetError(FunctionUnspecificErrors.InternalErrorDetected);
+                _externalElectricMeterErrorDelegate?.UnsetError(FunctionUnspecificErrors.ComponentSpecificError);
             }
         }
     }

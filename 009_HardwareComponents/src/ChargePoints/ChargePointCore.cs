@@ -269,23 +269,23 @@ public abstract class ChargePointCore : IChargePointCore, IDisposable, IModbusCo
     /// </summary>
     public void SetNotReachableError()
     {
-        ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.ComponentNotReachable);
+        ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.NotReachable);
     }
 
     public void UnsetNotReachableError()
     {
-        ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.ComponentNotReachable);
+        ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.NotReachable);
     }
 
     public void SetWrongComponentError()
     {
-        ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.WrongComponent);
+        ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.WrongComponentFound);
 
     }
 
     public void UnsetWrongComponentError()
     {
-        ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.WrongComponent);
+        ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.WrongComponentFound);
     }
 
     /// <summary>

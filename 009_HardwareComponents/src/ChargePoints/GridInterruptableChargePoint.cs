@@ -7,6 +7,7 @@ using HardwareComponentsShared;
 using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Events;
 using log4net;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 using UnitValues;
 
@@ -611,7 +612,7 @@ public class GridInterruptableChargePoint
     /// </summary>
     private void BaseHasNewConnectedState(object caller, ConnectedEventArgs e)
     {
-        if (e.Value == ConnectedEventArgs.ConnectedState.Yes)
+        if (e.Value == ConnectedEventArgs.ConnectedState.Connected)
         {
             Task switchTask;
             lock (_interruptionLock)
@@ -634,7 +635,7 @@ public class GridInterruptableChargePoint
         }
 
         if (GridInterruptionType == GridInterruptionType.Interrupt6A &&
-            e.Value == ConnectedEventArgs.ConnectedState.Yes)
+            e.Value == ConnectedEventArgs.ConnectedState.Connected)
         {
             var tasks = new List<Task>();
             lock (_interruptionLock)

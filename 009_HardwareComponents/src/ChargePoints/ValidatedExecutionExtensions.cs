@@ -96,9 +96,9 @@ namespace HardwareComponents.ChargePoints
         {
             try
             {
-                // setErrorAction is called in both cases with Success or specificError, so the
+                // setErrorAction is called in both cases with NoError or specificError, so the
                 // same call both sets and clears the error.
-                setErrorAction(operation, handler.Valid ? FunctionSpecificErrors.Success : specificError,
+                setErrorAction(operation, handler.Valid ? FunctionSpecificErrors.NoError : specificError,
                     specificIdentifier);
             }
             catch (Exception ex)

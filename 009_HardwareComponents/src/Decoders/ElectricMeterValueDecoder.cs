@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using HardwareComponents.Interfaces.Decoders;
+using HardwareComponentsShared.Interfaces.Decoders;
 using log4net;
 
 namespace HardwareComponents.Decoders
@@ -13,8 +14,8 @@ namespace HardwareComponents.Decoders
         /// </summary>
         public enum Endianness
         {
-            Little,
-            Big
+            LittleEndian,
+            BigEndian
         }
 
         private readonly ILog _logger;
@@ -63,12 +64,12 @@ namespace HardwareComponents.Decoders
             // significant.
             switch (endianness)
             {
-                case Endianness.Little:
+                case Endianness.LittleEndian:
                     _logger.Info($"Input is set to little-endian");
                     _correctEndianness = PassThrough;
                     break;
 
-                case Endianness.Big:
+                case Endianness.BigEndian:
                     _logger.Info($"Input is set to big-endian");
                     _correctEndianness = InvertOrder;
                     break;

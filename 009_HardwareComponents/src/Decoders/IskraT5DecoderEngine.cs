@@ -26,7 +26,7 @@ namespace HardwareComponents.Decoders
     public sealed class IskraDecoder : ElectricMeterValueDecoder
     {
         public IskraDecoder(uint slot, string description, double scalingFactor)
-            : base(slot, description, new IskraT5DecoderEngine(), Endianness.Little, scalingFactor, 2)
+            : base(slot, description, new IskraT5DecoderEngine(), Endianness.LittleEndian, scalingFactor, 2)
         {
         }
     }

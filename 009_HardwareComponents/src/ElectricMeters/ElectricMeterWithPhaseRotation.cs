@@ -4,6 +4,7 @@ using HardwareComponents.Events.ElectricMeters;
 using HardwareComponents.Interfaces.ElectricMeters;
 using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Events;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 #nullable enable
 using UnitValues;

@@ -1,7 +1,7 @@
 using System;
-using HardwareComponents.ChargePoints;
+using HardwareComponentsShared.DataTypes;
 
-namespace HardwareComponents.Events
+namespace HardwareComponentsShared.Events
 {
     /// <summary>
     /// Immutable event payload; Value is fixed at construction.

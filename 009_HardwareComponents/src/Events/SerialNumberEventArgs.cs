@@ -1,6 +1,6 @@
 using System;
 
-namespace HardwareComponents.Events
+namespace HardwareComponentsShared.Events
 {
     /// <summary>
     /// Immutable event payload; Value is fixed and may be null.

@@ -1,6 +1,6 @@
-using HardwareComponents.Events.ChargePoints;
+using HardwareComponentsShared.Events;
 
-namespace HardwareComponents.Interfaces
+namespace HardwareComponentsShared.Interfaces
 {
     /// <summary>
     /// Callbacks a Modbus connector uses to drive a component's connection, polling and
@@ -8,13 +8,13 @@ namespace HardwareComponents.Interfaces
     /// </summary>
     public interface IModbusConnectorClient
     {
-        void CallReInitModbusConnection();
+        void ReInitIpConnections();
 
-        void CallCheckAvailability();
+        void CheckComponentAvailability();
 
-        void CallStartPolling();
+        void StartPolling();
 
-        void CallStopPolling();
+        void StopPolling();
 
         void CallOnConnectedChanged(ConnectedEventArgs.ConnectedState connectionState);
 

@@ -1,6 +1,6 @@
 using System;
 
-namespace HardwareComponents.Events.ChargePoints
+namespace HardwareComponentsShared.Events
 {
     public class ConnectedEventArgs : EventArgs
     {

@@ -1,8 +1,11 @@
+using System;
+using System.Threading.Tasks;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Events.ElectricMeters;
 using HardwareComponentsShared;
 using HardwareComponentsShared.Events;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 
 namespace HardwareComponents.Interfaces.ChargePoints

@@ -4,6 +4,7 @@ using HardwareComponents.Extensions;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Events;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 using Schedulers;
 using System.Threading.Tasks;

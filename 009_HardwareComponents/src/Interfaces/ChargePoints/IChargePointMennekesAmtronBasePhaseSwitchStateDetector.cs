@@ -1,3 +1,4 @@
+using System;
 using HardwareComponents.ChargePoints.Implementations;
 using HardwareComponents.Events.ChargePoints;
 

@@ -1,3 +1,4 @@
+using System;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 

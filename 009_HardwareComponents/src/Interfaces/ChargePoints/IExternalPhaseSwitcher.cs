@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 

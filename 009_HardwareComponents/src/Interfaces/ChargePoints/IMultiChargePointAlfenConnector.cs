@@ -1,3 +1,4 @@
+using System;
 using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 using HardwareComponentsShared;

@@ -1,4 +1,4 @@
-namespace HardwareComponents.Interfaces.Decoders
+namespace HardwareComponentsShared.Interfaces.Decoders
 {
     /// <summary>
     /// Interface for decoding Measurements from raw register values 

@@ -1,5 +1,7 @@
+using System;
 using HardwareComponents.Events.ElectricMeters;
 using HardwareComponentsShared.Events;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 
 namespace HardwareComponents.Interfaces.ElectricMeters

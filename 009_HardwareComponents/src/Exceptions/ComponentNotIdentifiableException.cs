@@ -1,24 +1,24 @@
 using System;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
-namespace HardwareComponents.Exceptions
+namespace HardwareComponentsShared.Exceptions
 {
     /// <summary>
     /// ModbusConnector treats this as a reachable device that is not the configured one. It sets
     /// the wrong-component error and retries every 30 seconds.
     /// </summary>
     [Serializable]
-    public class ChargePointNotIdentifiableException : Exception
+    public class ComponentNotIdentifiableException : Exception
     {
-        public ChargePointNotIdentifiableException()
+        public ComponentNotIdentifiableException()
         {
         }
 
-        public ChargePointNotIdentifiableException(string message) : base(message)
+        public ComponentNotIdentifiableException(string message) : base(message)
         {
         }
 
-        public ChargePointNotIdentifiableException(string message, Exception innerException) : base(message, innerException)
+        public ComponentNotIdentifiableException(string message, Exception innerException) : base(message, innerException)
         {
         }
 
@@ -26,7 +26,7 @@ namespace HardwareComponents.Exceptions
         /// Deserialisation constructor required by the Serializable exception pattern.
         /// </summary>
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
-        protected ChargePointNotIdentifiableException(SerializationInfo info, StreamingContext context) : base(info, context)
+        protected ComponentNotIdentifiableException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

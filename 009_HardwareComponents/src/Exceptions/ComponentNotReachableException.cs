@@ -1,24 +1,24 @@
 using System;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
-namespace HardwareComponents.Exceptions
+namespace HardwareComponentsShared.Exceptions
 {
     /// <summary>
     /// ModbusConnector treats this as an unreachable device. It sets the not-reachable error, stops
     /// polling and retries after 30 seconds.
     /// </summary>
     [Serializable]
-    public class ChargePointNotReachableException : Exception
+    public class ComponentNotReachableException : Exception
     {
-        public ChargePointNotReachableException()
+        public ComponentNotReachableException()
         {
         }
 
-        public ChargePointNotReachableException(string message) : base(message)
+        public ComponentNotReachableException(string message) : base(message)
         {
         }
 
-        public ChargePointNotReachableException(string message, Exception innerException) : base(message, innerException)
+        public ComponentNotReachableException(string message, Exception innerException) : base(message, innerException)
         {
         }
 
@@ -26,7 +26,7 @@ namespace HardwareComponents.Exceptions
         /// Deserialisation constructor required by the Serializable exception pattern.
         /// </summary>
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
-        protected ChargePointNotReachableException(SerializationInfo info, StreamingContext context) : base(info, context)
+        protected ComponentNotReachableException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

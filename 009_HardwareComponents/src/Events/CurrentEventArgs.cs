@@ -1,18 +1,18 @@
 using System;
 using UnitValues;
 
-namespace HardwareComponents.Events
+namespace HardwareComponentsShared.Events
 {
     /// <summary>
     /// Immutable event payload; Value is fixed at construction.
     /// </summary>
-    public class ChargingPowerEventArgs : EventArgs
+    public class CurrentEventArgs : EventArgs
     {
-        public ChargingPowerEventArgs(PowerValue value)
+        public CurrentEventArgs(CurrentValue value)
         {
             Value = value;
         }
 
-        public PowerValue Value { get; }
+        public CurrentValue Value { get; }
     }
 }

@@ -1,18 +1,18 @@
 using System;
 using UnitValues;
 
-namespace HardwareComponents.Events
+namespace HardwareComponentsShared.Events
 {
     /// <summary>
     /// Immutable event payload; Value is fixed at construction.
     /// </summary>
-    public class ChargingCurrentEventArgs : EventArgs
+    public class EnergyEventArgs : EventArgs
     {
-        public ChargingCurrentEventArgs(CurrentValue value)
+        public EnergyEventArgs(EnergyValue value)
         {
             Value = value;
         }
 
-        public CurrentValue Value { get; }
+        public EnergyValue Value { get; }
     }
 }

@@ -1,18 +1,18 @@
 using System;
 using UnitValues;
 
-namespace HardwareComponents.Events
+namespace HardwareComponentsShared.Events
 {
     /// <summary>
     /// Immutable event payload; Value is fixed at construction.
     /// </summary>
-    public class ChargingEnergyEventArgs : EventArgs
+    public class PowerEventArgs : EventArgs
     {
-        public ChargingEnergyEventArgs(EnergyValue value)
+        public PowerEventArgs(PowerValue value)
         {
             Value = value;
         }
 
-        public EnergyValue Value { get; }
+        public PowerValue Value { get; }
     }
 }
