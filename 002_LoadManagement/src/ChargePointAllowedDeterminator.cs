@@ -37,7 +37,7 @@ namespace LoadManagement
             _evuInterruptionState = false;
             _hasChargePointError = false;
             _isInterrupted = false;
-            _cpStatus = ChargePointStatus.Unknown;
+            _cpStatus = ChargePointStatus.Illegal;
             _isReadingValid = true;
         }
 
@@ -56,7 +56,7 @@ namespace LoadManagement
             _logger = LogManager.GetLogger(GetType().FullName + "[" + slot + "]: ");
             _slot = slot;
             _evuInterruptionState = evuInterruptionState;
-            _hasChargePointError = chargePointErrorState == ComponentSpecificErrorState.HasError;
+            _hasChargePointError = chargePointErrorState == ComponentSpecificErrorState.Active;
             _isInterrupted = isInterrupted;
             _cpStatus = cpStatus;
             _isReadingValid = readingState == CurrentReadingState.Valid;
@@ -97,7 +97,7 @@ namespace LoadManagement
 
             lock (_accessLock)
             {
-                var errorStateFlag = chargePointErrorState == ComponentSpecificErrorState.HasError;
+                var errorStateFlag = chargePointErrorState == ComponentSpecificErrorState.Active;
 
                 if (_hasChargePointError == errorStateFlag)
                 {
@@ -145,6 +145,7 @@ namespace LoadManagement
                 }
 
                 _logger.Debug($"Charge point status changed to -> {chargePointStatus:G}");
+                ChargingStateFilter.IsChargePointReadyToCharge(chargePointStatus); // throws for an unlisted status before the state changes
                 _cpStatus = chargePointStatus;
                 callback = Determine();
             }
@@ -211,7 +212,7 @@ namespace LoadManagement
                                  && !_isChargingCompleted
                                  && cpInChargingState)
                     ? Allowance.Allowed
-                    : Allowance.Blocked;
+                    : Allowance.NotAllowed;
 
                 // Returning null tells the caller that nothing changed and no event is due.
                 if (cpAllowed == _lastAllowanceState) { return null; }
@@ -242,26 +243,26 @@ namespace LoadManagement
     public static class ChargingStateFilter
     {
         /// <summary>
-        /// Only Booting, WaitingForApproval and Charge count as ready. A status not listed here
+        /// Only PluggedIn and the charging states count as ready. A status not listed here
         /// throws, so a new enum member has to be added to this switch.
         /// </summary>
         public static bool IsChargePointReadyToCharge(ChargePointStatus state)
         {
             switch (state)
             {
-                case ChargePointStatus.Unknown:
+                case ChargePointStatus.Illegal:
+                case ChargePointStatus.Startup:
+                case ChargePointStatus.Error:
                 case ChargePointStatus.NotAvailable:
-                case ChargePointStatus.Reserved:
-                case ChargePointStatus.Blocked:
-                case ChargePointStatus.Ready:
-                case ChargePointStatus.Valid:
-                case ChargePointStatus.WaitingForSoc:
-                case ChargePointStatus.NotChargeable:
-                case ChargePointStatus.WaitingForChargingFinished:
+                case ChargePointStatus.Terminated:
+                case ChargePointStatus.Available:
+                case ChargePointStatus.ManualStartupRequired:
+                case ChargePointStatus.Interrupted:
                     return false;
-                case ChargePointStatus.Booting:
-                case ChargePointStatus.WaitingForApproval:
-                case ChargePointStatus.Charge:
+                case ChargePointStatus.PluggedIn:
+                case ChargePointStatus.Charging:
+                case ChargePointStatus.ChargingWithReducedCurrent:
+                case ChargePointStatus.ChargingAndVentilation:
                     return true;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(state), state, null);

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using LoadManagement.Enums;
 using LoadManagement.Events;
 using LoadManagement.Exceptions;
@@ -42,7 +42,7 @@ namespace LoadManagement
         /// <summary>
         /// Event which is raised whenever the charging current changed
         /// </summary>
-		public event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+		public event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
 
         /// <summary>
         /// Event which is raised whenever the interruption state changed
@@ -102,7 +102,7 @@ namespace LoadManagement
 
 			if (_actualCurrentValue != null)
 			{
-				ForwardChargingCurrent(this, new ChargingCurrentEventArgs(_actualCurrentValue));
+				ForwardChargingCurrent(this, new CurrentEventArgs(_actualCurrentValue));
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace LoadManagement
 		/// <summary>
 		/// Events use the slot number as sender, not this instance.
 		/// </summary>
-		protected virtual void OnChargingCurrentChanged(ChargingCurrentEventArgs args)
+		protected virtual void OnChargingCurrentChanged(CurrentEventArgs args)
 		{
 			if (!_slot.HasValue)
 			{
@@ -239,7 +239,7 @@ namespace LoadManagement
 
 		#region Eventing related methods
 
-		private void ForwardChargingCurrent(object sender, ChargingCurrentEventArgs args)
+		private void ForwardChargingCurrent(object sender, CurrentEventArgs args)
 		{
 			OnChargingCurrentChanged(args);
 		}
@@ -249,7 +249,7 @@ namespace LoadManagement
 			OnInterruptionStateChanged(args);
 		}
 
-		private void StoreChargingCurrent(object sender, ChargingCurrentEventArgs args)
+		private void StoreChargingCurrent(object sender, CurrentEventArgs args)
 		{
 			_actualCurrentValue = args.Value;
 		}

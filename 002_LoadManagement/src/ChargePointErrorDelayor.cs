@@ -59,7 +59,7 @@ namespace LoadManagement
 
             // Repeated HasError reports do not restart the timer, so the delay counts from the
             // first report.
-            if (errorActive == ComponentSpecificErrorState.HasError)
+            if (errorActive == ComponentSpecificErrorState.Active)
             {
                 if (!_timerIsActive)
                 {
@@ -83,7 +83,7 @@ namespace LoadManagement
 
                 // NoError is evaluated on every clear, but an event is raised only if HasError had
                 // been reported before.
-                Evaluate(new DelayedErrorStateEventArgs(ComponentSpecificErrorState.NoError));
+                Evaluate(new DelayedErrorStateEventArgs(ComponentSpecificErrorState.Inactive));
             }
         }
 
@@ -107,7 +107,7 @@ namespace LoadManagement
         /// </summary>
         private void ErrorActiveTimerElapsed(object sender, ElapsedEventArgs args)
         {
-            Evaluate(new DelayedErrorStateEventArgs(ComponentSpecificErrorState.HasError));
+            Evaluate(new DelayedErrorStateEventArgs(ComponentSpecificErrorState.Active));
         }
 
         private void Evaluate(DelayedErrorStateEventArgs delayedErrorStateEventArgs)

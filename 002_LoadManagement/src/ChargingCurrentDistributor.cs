@@ -4,7 +4,7 @@ using HardwareComponents;
 using LoadManagement.Events;
 using LoadManagement.Interfaces;
 using UnitValues;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 
 namespace LoadManagement
 {
@@ -61,9 +61,9 @@ namespace LoadManagement
             _impl.AvailableBaseCurrentChanged(baseCurrent);
         }
 
-        public event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        public event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
 
-        protected virtual void OnChargingCurrentChanged(uint slot, ChargingCurrentEventArgs e)
+        protected virtual void OnChargingCurrentChanged(uint slot, CurrentEventArgs e)
         {
             ChargingCurrentChanged?.Invoke(slot, e);
         }
@@ -108,7 +108,7 @@ namespace LoadManagement
         #region Boring code. Then again, just forwarding-code.
         private IChargingCurrentDistributorImplementation _impl;
 
-        private void ForwardChargingCurrent(object sender, ChargingCurrentEventArgs args)
+        private void ForwardChargingCurrent(object sender, CurrentEventArgs args)
         {
             // The implementation passes the slot number as the event sender, so the sender must be
             // a boxed uint or this cast throws.

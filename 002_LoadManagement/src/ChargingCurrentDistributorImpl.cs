@@ -78,11 +78,11 @@ namespace LoadManagement
             Calculate();
         }
 
-        public event EventHandler<HardwareComponents.Events.ChargingCurrentEventArgs> ChargingCurrentChanged;
+        public event EventHandler<HardwareComponentsShared.Events.CurrentEventArgs> ChargingCurrentChanged;
 
         protected virtual void OnChargingCurrentChanged(uint slot, CurrentValue current)
         {
-            ChargingCurrentChanged?.Invoke(slot, new HardwareComponents.Events.ChargingCurrentEventArgs(current));
+            ChargingCurrentChanged?.Invoke(slot, new HardwareComponentsShared.Events.CurrentEventArgs(current));
         }
 
         /// <summary>

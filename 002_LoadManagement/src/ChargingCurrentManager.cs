@@ -1,5 +1,5 @@
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using LoadManagement.Enums;
 using LoadManagement.Events;
 using LoadManagement.Interfaces;
@@ -113,13 +113,13 @@ namespace LoadManagement
             _currentRegulator.ErrorStateChanged(value);
         }
 
-        public event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
-        protected virtual void OnChargingCurrentChanged(ChargingCurrentEventArgs args)
+        public event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
+        protected virtual void OnChargingCurrentChanged(CurrentEventArgs args)
         {
             ChargingCurrentChanged?.Invoke(this, args);
         }
 
-        private void ForwardChargingCurrent(object sender, ChargingCurrentEventArgs args)
+        private void ForwardChargingCurrent(object sender, CurrentEventArgs args)
         {
             OnChargingCurrentChanged(args);
         }

@@ -1,5 +1,5 @@
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using LoadManagement.Interfaces;
 using log4net;
 using System;
@@ -76,7 +76,7 @@ namespace LoadManagement
 
         public void Regulate(CurrentValue targetCurrentSetpoint)
         {
-            ChargingCurrentEventArgs eventArg = null;
+            CurrentEventArgs eventArg = null;
 
             lock (_accessLock)
             {
@@ -96,7 +96,7 @@ namespace LoadManagement
                     }
 
                     _chargingCurrent = _targetCurrentSetpoint;
-                    eventArg = new ChargingCurrentEventArgs(_targetCurrentSetpoint);
+                    eventArg = new CurrentEventArgs(_targetCurrentSetpoint);
                 }
 
                 if (eventArg == null)
@@ -134,11 +134,11 @@ namespace LoadManagement
 
                 switch (errorState)
                 {
-                    case ComponentSpecificErrorState.NoError:
+                    case ComponentSpecificErrorState.Inactive:
                         _logger.Debug($"Ramp regulation active. Continue ramp.");
                         _regulationTimer.Start();
                         break;
-                    case ComponentSpecificErrorState.HasError:
+                    case ComponentSpecificErrorState.Active:
                         _logger.Debug($"Ramp regulation active. Pause ramp.");
                         _regulationTimer.Stop();
                         break;
@@ -148,7 +148,7 @@ namespace LoadManagement
             }
         }
 
-        public event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        public event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
 
         private void AdjustChargingCurrent(object sender, ElapsedEventArgs args)
         {
@@ -167,10 +167,10 @@ namespace LoadManagement
 
             // This value is read after the lock is released, so a concurrent Regulate may already
             // have changed it.
-            OnChargingCurrentChanged(new ChargingCurrentEventArgs(_chargingCurrent));
+            OnChargingCurrentChanged(new CurrentEventArgs(_chargingCurrent));
         }
 
-        protected virtual void OnChargingCurrentChanged(ChargingCurrentEventArgs chargingCurrentRegulationEventArgs)
+        protected virtual void OnChargingCurrentChanged(CurrentEventArgs chargingCurrentRegulationEventArgs)
         {
             ChargingCurrentChanged?.Invoke(this, chargingCurrentRegulationEventArgs);
         }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using log4net;
 using UnitValues;
 using LoadManagement.Enums;
@@ -106,7 +106,7 @@ namespace LoadManagement
                 }
 
                 // Error state changed handled by charging current changed
-                if (errorState == ComponentSpecificErrorState.Uninitialized)
+                if (errorState == ComponentSpecificErrorState.Inactive)
                 {
                     return;
                 }
@@ -178,14 +178,14 @@ namespace LoadManagement
 
                 // A charging point is ignored if, and only if, charging is completed (e.g. car is full) but it has not been unplugged yet.
                 // This allows the min current to remain available for other charging points.
-                var newSum = _currentValues.Where<KeyValuePair<uint, CurrentValue>>(value => (false == _chargingCompletedStates.ContainsKey(value.Key)) || (ChargingCompletedState.Completed != _chargingCompletedStates[value.Key]))
+                var newSum = _currentValues.Where<KeyValuePair<uint, CurrentValue>>(value => (false == _chargingCompletedStates.ContainsKey(value.Key)) || (ChargingCompletedState.ChargingCompleted != _chargingCompletedStates[value.Key]))
                                            .Aggregate<KeyValuePair<uint, CurrentValue>, CurrentValue>(CurrentValue.CurrentZero, (current, value) => current + value.Value);
 
                 Logger.Debug($"New charge point current sum: {newSum}");
                 
                 // Contributors are only the slots explicitly reported NotCompleted. A slot that
                 // has a reading but no completion state adds to the sum but is not flagged here.
-                foreach (var keyValuePair in _chargingCompletedStates.Where(entry => entry.Value == ChargingCompletedState.NotCompleted))
+                foreach (var keyValuePair in _chargingCompletedStates.Where(entry => entry.Value == ChargingCompletedState.ChargingActive))
                 {
                     contributingChargePoints.SetSlotToActive(keyValuePair.Key);
                 }

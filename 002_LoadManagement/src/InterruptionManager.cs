@@ -117,7 +117,7 @@ namespace LoadManagement
 
                 _lastInterruptionState = interrupted;
 
-                var args = new ChargingInterruptionStateEventArgs(interrupted ? InterruptionState.Interrupted : InterruptionState.NotInterrupted);
+                var args = new ChargingInterruptionStateEventArgs(interrupted ? InterruptionState.Interrupted : InterruptionState.Continued);
 
                 return () => OnInterruptionStateChanged(args);
             }

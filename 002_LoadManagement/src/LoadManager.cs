@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using LoadManagement.Events;
 using LoadManagement.Interfaces;
 using log4net;
@@ -28,7 +28,7 @@ namespace LoadManagement
 
         public event EventHandler<SmartMeterLifeStateEventArgs> SmartMeterLifeStateChanged;
         public event EventHandler<InvalidCurrentEventArgs> InvalidCurrentChanged;
-        public event EventHandler<ChargingCurrentEventArgs> ChargingCurrentSetpointChanged;
+        public event EventHandler<CurrentEventArgs> ChargingCurrentSetpointChanged;
         public event EventHandler<ChargingInterruptionStateEventArgs> ChargingInterruptionStateChanged;
         public event EventHandler<OvercurrentEventArgs> OvercurrentStateChanged;
 
@@ -71,10 +71,9 @@ namespace LoadManagement
             {
                 _currentSetpoints.Add(cpcl.Key, null);
                 _interruptions.Add(cpcl.Key, null);
-                // Seeded with NaN rather than null. NaN is never equal to a real reading, so the
-                // first reading always passes the duplicate check.
-                _lastChargingSetpointReading.Add(cpcl.Key, new CurrentValue(double.NaN, CurrentUnit.Ampere));
-                _lastChargingCurrentReading.Add(cpcl.Key, new CurrentValue(double.NaN, CurrentUnit.Ampere));
+                // Seeded with null, so the first reading (even NaN) always passes the duplicate check.
+                _lastChargingSetpointReading.Add(cpcl.Key, null);
+                _lastChargingCurrentReading.Add(cpcl.Key, null);
                 _lastInterruptionReading.Add(cpcl.Key, null);
                 _lastChargePointStateReading.Add(cpcl.Key, null);
                 _lastErrorStateReading.Add(cpcl.Key, null);
@@ -371,7 +370,7 @@ namespace LoadManagement
             }
         }
 
-        private void ForwardChargingCurrentSetpointToChargePointControlLoops(object sender, ChargingCurrentEventArgs args)
+        private void ForwardChargingCurrentSetpointToChargePointControlLoops(object sender, CurrentEventArgs args)
         {
             var slot = (uint) sender;
             Logger.Debug($"Forward new setpoint to control loop slot {slot}: {args.Value}");
@@ -388,7 +387,7 @@ namespace LoadManagement
             }
         }
 
-        private void ForwardChargingCurrentSetpointToChargePoint(object sender, ChargingCurrentEventArgs args)
+        private void ForwardChargingCurrentSetpointToChargePoint(object sender, CurrentEventArgs args)
         {
             var slot = (uint) sender;
             // Equals on the new value is used, so a null cached entry simply never matches and the
@@ -463,7 +462,7 @@ namespace LoadManagement
             InvalidCurrentChanged?.Invoke(slot, args);
         }
         
-        protected virtual void OnChargingCurrentSetpointChanged(uint slot, ChargingCurrentEventArgs args)
+        protected virtual void OnChargingCurrentSetpointChanged(uint slot, CurrentEventArgs args)
         {
             ChargingCurrentSetpointChanged?.Invoke(slot, args);
         }

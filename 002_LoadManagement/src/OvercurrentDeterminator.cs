@@ -8,8 +8,8 @@ namespace LoadManagement
     /// <summary>Evaluate if a charging point triggers overcurrent</summary>
     public class OvercurrentDeterminator : IOvercurrentDeterminator
     {
-        private static readonly CurrentValue Threshold1A = new CurrentValue(1, CurrentUnit.A);
-        private static readonly CurrentValue Threshold10A = new CurrentValue(10, CurrentUnit.A);
+        private static readonly CurrentValue Threshold1A = new CurrentValue(1, CurrentUnit.Ampere);
+        private static readonly CurrentValue Threshold10A = new CurrentValue(10, CurrentUnit.Ampere);
 
         /// <summary>Evaluate if a chargepoint triggers overcurrent</summary>
         /// <param name="mode">Current operating mode</param>

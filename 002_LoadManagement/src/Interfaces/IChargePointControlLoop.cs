@@ -1,7 +1,7 @@
 using System;
 using HardwareComponents;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using LoadManagement.Events;
 using LoadManagement.Enums;
 using UnitValues;
@@ -48,6 +48,6 @@ namespace LoadManagement.Interfaces
         /// <summary>
         /// Raised with each new setpoint for the slot.
         /// </summary>
-        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
     }
 }

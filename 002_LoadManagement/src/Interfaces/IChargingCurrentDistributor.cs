@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using LoadManagement.Events;
 using HardwareComponents;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using UnitValues;
 
 namespace LoadManagement.Interfaces

@@ -1,6 +1,6 @@
 using System;
 using LoadManagement.Events;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using UnitValues;
 
 namespace LoadManagement.Interfaces
@@ -14,6 +14,6 @@ namespace LoadManagement.Interfaces
         /// </summary>
         void AvailableBaseCurrentChanged(CurrentValue baseCurrent);
 
-        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
     }
 }

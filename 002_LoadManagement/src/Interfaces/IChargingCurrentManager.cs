@@ -3,7 +3,7 @@ using LoadManagement.Events;
 using LoadManagement.Enums;
 using HardwareComponents;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using UnitValues;
 
 namespace LoadManagement.Interfaces
@@ -34,6 +34,6 @@ namespace LoadManagement.Interfaces
         /// <summary>
         /// Raised when the managed setpoint changes.
         /// </summary>
-        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
     }
 }

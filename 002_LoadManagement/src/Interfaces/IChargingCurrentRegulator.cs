@@ -2,7 +2,7 @@ using System;
 using LoadManagement.Events;
 using HardwareComponents;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using UnitValues;
 
 namespace LoadManagement.Interfaces
@@ -19,6 +19,6 @@ namespace LoadManagement.Interfaces
         /// <summary>
         /// Raised with each regulated value.
         /// </summary>
-        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentChanged;
+        event EventHandler<CurrentEventArgs> ChargingCurrentChanged;
     }
 }

@@ -2,7 +2,7 @@ using System;
 using LoadManagement.Events;
 using HardwareComponents;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.Events;
+using HardwareComponentsShared.Events;
 using UnitValues;
 
 namespace LoadManagement.Interfaces
@@ -18,7 +18,7 @@ namespace LoadManagement.Interfaces
 
         event EventHandler<InvalidCurrentEventArgs> InvalidCurrentChanged;
 
-        event EventHandler<ChargingCurrentEventArgs> ChargingCurrentSetpointChanged;
+        event EventHandler<CurrentEventArgs> ChargingCurrentSetpointChanged;
 
         event EventHandler<ChargingInterruptionStateEventArgs> ChargingInterruptionStateChanged;
 

@@ -8,10 +8,8 @@ namespace LoadManagement.Interfaces
     /// <summary>
     /// Configure is split off so Castle.DynamicProxy can mock ISmartMeterManagerLogic on its own.
     /// </summary>
-    public interface ISmartMeterManager : ISmartMeterManagerLogic
+    public partial interface ISmartMeterManager : ISmartMeterManagerLogic
     {
-        void Configure(LoadManagementMode mode, SmartMeterPhases numUsedPhases, TimeSpan timeout,
-            CurrentValue protectionPathFuse, CurrentValue loadReserve);
     }
 
     /// <summary>

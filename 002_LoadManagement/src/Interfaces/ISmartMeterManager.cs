@@ -8,7 +8,7 @@ namespace LoadManagement.Interfaces
     /// <summary>
     /// Adds configuration to the logic interface; Configure must come before the other members.
     /// </summary>
-    public interface ISmartMeterManager : ISmartMeterManagerLogic
+    public partial interface ISmartMeterManager : ISmartMeterManagerLogic
     {
         void Configure(LoadManagementMode mode, SmartMeterPhases numUsedPhases, TimeSpan timeout, CurrentValue protectionPathFuse, CurrentValue loadReserve);
 
