@@ -215,9 +215,8 @@ namespace CyvaBex
             }
             else if (status.MessageType == "GoodBye")
             {
-                // The connection is stopped before Exit; Exit still sends its own "GoodBye"
-                // through it afterwards.
-                this._connection.Stop();
+                // Exit sends its own "GoodBye" while the connection is still open; Main then
+                // disposes the host, which stops the connection.
                 Exit();
             }
         }
@@ -242,7 +241,7 @@ namespace CyvaBex
             Type tp = asm.GetType(className);
             if (tp == null)
             {
-                throw new FileLoadException("Could not find Type ({0}) in dll.", className);
+                throw new FileLoadException($"Could not find Type ({className}) in dll.", filename);
             }
 
             object appObject = Activator.CreateInstance(tp);
@@ -1134,7 +1133,7 @@ namespace CyvaBex
                 Method = MethodBase.GetCurrentMethod().Name,
                 ParameterList = new[] {
                     new Parameter() {
-                        Type = Helper.SystemType2TypeName(ipAddress.GetType()),
+                        Type = Helper.SystemType2TypeName(typeof(string)),
                         Value = ipAddress.ToString()
                     }
                 }

@@ -83,9 +83,9 @@ namespace CyvaBex
         public event StatusReceived OnStatusReceived;
 
         /// <summary>
-        /// Runs until _stopReceiveThread is set. Stop closes the socket first, which makes the
-        /// blocking Receive throw. The inner catch logs that, and the flag is then read at the
-        /// bottom of the loop.
+        /// Runs until _stopReceiveThread is set. Stop sets it and then closes the socket, which
+        /// makes the blocking Receive return or throw; the flag is then read after the datagram
+        /// or at the bottom of the loop.
         /// </summary>
         private void Receive()
         {
@@ -364,16 +364,16 @@ namespace CyvaBex
         }
 
         /// <summary>
-        /// Closing the socket before setting the flag unblocks Receive. Join then waits for the
-        /// thread to end.
+        /// The flag is set before the socket is closed, so the receive loop that closing unblocks
+        /// ends instead of spinning on the closed socket. Join then waits for the thread to end.
         /// </summary>
         public void Stop()
         {
-            TryCloseUdpClient();
             lock (_receiveThread)
             {
                 _stopReceiveThread = true;
             }
+            TryCloseUdpClient();
             _receiveThread.Join();
         }
 
