@@ -8,7 +8,7 @@ namespace ModbusCommunicationManager.Settings
         /// The flag is handed to the Modbus transport as SlaveBusyUsesRetryCount by the
         /// communication manager.
         /// </summary>
-        public ModbusIpSettings(IPEndPoint ipEndPoint, bool slaveBusyRetryCount)
+        public ModbusIpSettings(IPEndPoint ipEndPoint, bool slaveBusyRetryCount = false)
         {
             ModbusEndPoint = ipEndPoint;
             SlaveBusyRetryCount = slaveBusyRetryCount;

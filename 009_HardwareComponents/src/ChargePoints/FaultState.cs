@@ -4,7 +4,7 @@ namespace HardwareComponents.ChargePoints;
 
 public class FaultState
 {
-    public FaultState(UInt32 info1, UInt32 info2, UInt32 info3, UInt32 info4)
+    public FaultState(UInt32 info1, UInt32 info2 = 0, UInt32 info3 = 0, UInt32 info4 = 0)
     {
         _info1 = info1;
         _info2 = info2;

@@ -281,7 +281,7 @@ namespace HardwareComponents.ChargePoints.Implementations
         protected override void CheckModbusConnection()
         {
             // ABL is reached over Modbus ASCII at 38400 baud.
-            modbusMaster = modbusCommManager.GetModbusAscii(new ModbusSerialSettings(true, SupportedBaudrates.BAUDRATE_38400));
+            modbusMaster = modbusCommManager.GetModbusAscii(new ModbusSerialSettings(true, SupportedBaudrates.Baud_38400));
 
             if (modbusMaster == null)
             {
@@ -394,7 +394,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 Logger.Error($"Can't read register {register}: {ex.Message}");
                 ErrorHandlerDelegates.SetError(
                     ErrorHandler.ErrorToOperationRelationship.Read,
-                    ErrorHandler.Errors.FunctionSpecificErrors.ErrorsDuringModbusRegisterReadWriteOperations,
+                    ErrorHandler.Errors.FunctionSpecificErrors.Communication,
                     register);
             }
         }
@@ -428,7 +428,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                     Logger.Error($"Can't read {register}: Wrong register address received for {register}, got {receivedRegister}");
                     ErrorHandlerDelegates.SetError(
                         ErrorHandler.ErrorToOperationRelationship.Read,
-                        ErrorHandler.Errors.FunctionSpecificErrors.ErrorsDuringModbusRegisterReadWriteOperations,
+                        ErrorHandler.Errors.FunctionSpecificErrors.Communication,
                         register);
 
                     return null;
@@ -436,7 +436,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
                 ErrorHandlerDelegates.SetError(
                     ErrorHandler.ErrorToOperationRelationship.Read,
-                    ErrorHandler.Errors.FunctionSpecificErrors.NoErrors,
+                    ErrorHandler.Errors.FunctionSpecificErrors.NoError,
                     register);
 
                 return registerData;
@@ -495,14 +495,14 @@ namespace HardwareComponents.ChargePoints.Implementations
                 Logger.Error($"Can't write register {register}: {e}");
                 ErrorHandlerDelegates.SetError(
                     ErrorHandler.ErrorToOperationRelationship.Write,
-                    ErrorHandler.Errors.FunctionSpecificErrors.ErrorsDuringModbusRegisterReadWriteOperations,
+                    ErrorHandler.Errors.FunctionSpecificErrors.Communication,
                     register);
                 return false;
             }
 
             ErrorHandlerDelegates.SetError(
                     ErrorHandler.ErrorToOperationRelationship.Write,
-                    ErrorHandler.Errors.FunctionSpecificErrors.NoErrors,
+                    ErrorHandler.Errors.FunctionSpecificErrors.NoError,
                     register);
             return true;
         }
@@ -594,29 +594,29 @@ namespace HardwareComponents.ChargePoints.Implementations
             // event is raised for them.
             if (ablstate < ABLStates.OutletDisabled)
             {
-                CarConnection carConnect = (results[1] & 0x8000) == 0x8000 ? CarConnection.pluggedIn : CarConnection.notConnected;
+                CarConnection carConnect = (results[1] & 0x8000) == 0x8000 ? CarConnection.Connected : CarConnection.Disconnected;
                 OnCarConnectionChanged(new CarConnectionEventArgs(carConnect));
             }
 
-            OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Released));
+            OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
 
             OnStatusChanged(new StatusEventArgs(status));
 
             // Relies on the ChargePointStatus ordering. Every status from Charging through
             // Interrupted counts as charging.
             bool isCharging = status is >= ChargePointStatus.Charging and <= ChargePointStatus.Interrupted;
-            OnChargingStateChanged(new OperatingStateEventArgs(isCharging ? OperatingState.chargingOperation : OperatingState.ready));
+            OnChargingStateChanged(new OperatingStateEventArgs(isCharging ? OperatingState.Started : OperatingState.Stopped));
 
             // Update error state
             if (status == ChargePointStatus.Error)
             {
                 OnFaultStateChanged(new FaultStateEventArgs(new FaultState((uint)ablstate, 0, 0, 0)));
-                ErrorHandlerDelegates?.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.HardOrSoftwareErrorsDetectBasedOnManufacturerSpecificInformation);
+                ErrorHandlerDelegates?.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
             else
             {
                 OnFaultStateChanged(new FaultStateEventArgs(new FaultState(0, 0, 0, 0)));
-                ErrorHandlerDelegates?.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.HardOrSoftwareErrorsDetectBasedOnManufacturerSpecificInformation);
+                ErrorHandlerDelegates?.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
 
             // If switch is not ongoing, follow duty cycle
@@ -750,7 +750,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             }
 
             // Bit 7 of the second word, register 7, is the temperature warning flag.
-            TemperatureWarning temperatureWarning = (results[1] & 0x80) == 0x80 ? TemperatureWarning.on : TemperatureWarning.off;
+            TemperatureWarning temperatureWarning = (results[1] & 0x80) == 0x80 ? TemperatureWarning.On : TemperatureWarning.Off;
 
             OnTemperatureWarningChanged(new TemperatureWarningEventArgs(temperatureWarning));
         }
@@ -847,7 +847,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                     Logger.Error("ChargingCurrent out of range (<6 or >80): " + setpoint.ToAmpereString());
                     ErrorHandlerDelegates.SetError(
                         ErrorHandler.ErrorToOperationRelationship.Write,
-                        ErrorHandler.Errors.FunctionSpecificErrors.ValuesWhichAreReadFromTheSlaveAreOutOfRange,
+                        ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange,
                         20);
                     return;
                 }
@@ -877,7 +877,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 Logger.Error($"ChargingCurrent out of range DutyCycle (<80 or >1000): {dutyCycle} ({setpoint.ToAmpereString()})");
                 ErrorHandlerDelegates.SetError(
                     ErrorHandler.ErrorToOperationRelationship.Write,
-                    ErrorHandler.Errors.FunctionSpecificErrors.ValuesWhichAreReadFromTheSlaveAreOutOfRange,
+                    ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange,
                     20);
                 return false;
             }

@@ -1,5 +1,3 @@
-extern alias ModbusCommManagerClass;
-
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,11 +8,10 @@ using HardwareComponents.Exceptions;
 using HardwareComponents.Extensions;
 using HardwareComponents.Interfaces.ElectricMeters;
 using HardwareComponentsShared.Events;
-using ModbusCommManagerClass::ModbusCommunicationManager.Settings;
+using ModbusCommunicationManager.Settings;
 using NModbus;
 using Schedulers;
 using UnitValues;
-using static ErrorHandler.ErrorHandlerDelegates;
 using ComponentNotIdentifiableException = HardwareComponentsShared.Exceptions.ComponentNotIdentifiableException;
 using ComponentNotReachableException = HardwareComponentsShared.Exceptions.ComponentNotReachableException;
 using EnergyCounterEnergyInput = HardwareComponentsShared.EnergyCounterEnergyInput;
@@ -30,7 +27,7 @@ using OperatingStateEventArgs = HardwareComponents.Events.ChargePoints.Operating
 using StatusEventArgs = HardwareComponents.Events.ChargePoints.StatusEventArgs;
 using Timeout = System.Threading.Timeout;
 using ChargePointParameters =
-    HardwareComponents.Implementations.ChargePoints.ChargePointCore.ChargePointParameters;
+    HardwareComponents.ChargePoints.ChargePointParameters;
 using FunctionSpecificErrors = ErrorHandler.Errors.FunctionSpecificErrors;
 using SerialNumberEventArgs = HardwareComponentsShared.Events.SerialNumberEventArgs;
 using ElectricMeterError = HardwareComponents.Events.ElectricMeters.ElectricMeterErrorEventArgs;
@@ -100,7 +97,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         // The line runs at 57600 baud with no parity and the driver enabler on. If no master is
         // returned, startup stops with an exception.
         this.modbusMaster = this.modbusCommManager.GetModbusRtu(
-            new ModbusSerialSettings(useDriverEnabler: true, SupportedBaudrates.Baud57600, Parity.None));
+            new ModbusSerialSettings(slaveBusyRetryCount: true, SupportedBaudrates.Baud_57600, Parity.None));
 
         if (this.modbusMaster is null)
         {
@@ -226,9 +223,9 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
                 throw new InvalidResponseLengthException((uint)len, (uint?)results?.Length);
             }
 
-            // After a successful read, SetError is called with ErrorIsSet for this register, the
+            // After a successful read, SetError is called with NoError for this register, the
             // same value used after successful writes.
-            SetError(ErrorToOperationRelationship.ReadHoldingRegisters, FunctionSpecificErrors.ErrorIsSet, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError, register);
             return results;
         }
         catch (Exception ex)
@@ -268,11 +265,11 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         catch (Exception ex)
         {
             Logger.Error($"Can't write register {register}: {ex}");
-            SetError(ErrorToOperationRelationship.WriteHoldingRegister, FunctionSpecificErrors.ErrorOccurred, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
             return false;
         }
 
-        SetError(ErrorToOperationRelationship.WriteHoldingRegister, FunctionSpecificErrors.ErrorIsSet, register);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.NoError, register);
         return true;
     }
 
@@ -339,7 +336,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             if (!enforceNoError)
             {
                 Logger.Error($"Can't write register {register}: {ex}");
-                SetError(ErrorToOperationRelationship.WriteHoldingRegister, FunctionSpecificErrors.ErrorOccurred,
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication,
                     register);
             }
 
@@ -350,14 +347,14 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             if (!enforceNoError)
             {
                 Logger.Error($"Can't write register {register}: {ex}");
-                SetError(ErrorToOperationRelationship.WriteHoldingRegister, FunctionSpecificErrors.ErrorOccurred,
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication,
                     register);
             }
 
             return false;
         }
 
-        SetError(ErrorToOperationRelationship.WriteHoldingRegister, FunctionSpecificErrors.ErrorIsSet, register);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.NoError, register);
         return true;
     }
 
@@ -444,7 +441,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         }
 
         Logger.Error($"Can't read register {register}: {ex.Message}");
-        SetError(ErrorToOperationRelationship.ReadHoldingRegisters, FunctionSpecificErrors.ErrorOccurred, register);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication, register);
     }
 
     /// <summary>
@@ -573,8 +570,8 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         OnStatusChanged(new StatusEventArgs(status));
         OnInterruptionStateChanged(new InterruptionStateEventArgs(Interruption));
 
-        // This range check relies on the enum order from Charging to ChargingError.
-        var isCharging = status >= ChargePointStatus.Charging && status <= ChargePointStatus.ChargingError;
+        // This range check relies on the enum order from Charging to ChargingAndVentilation.
+        var isCharging = status >= ChargePointStatus.Charging && status <= ChargePointStatus.ChargingAndVentilation;
         OnChargingStateChanged(new OperatingStateEventArgs(isCharging ? OperatingState.Started : OperatingState.Stopped));
     }
 
@@ -617,7 +614,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
 
         if (ParseCarConnection(results, out var carConnection))
         {
-            SetError(ErrorToOperationRelationship.ReadDiscreteInput, FunctionSpecificErrors.ErrorIsSet,
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError,
                 16394);
             if (carConnection != CarConnection.Unknown)
             {
@@ -626,7 +623,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         }
         else
         {
-            SetError(ErrorToOperationRelationship.ReadDiscreteInput, FunctionSpecificErrors.ErrorOccurred,
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication,
                 16394);
         }
     }
@@ -651,11 +648,11 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
         OnFaultStateChanged(new FaultStateEventArgs(new FaultState(faultState, 0, 0, 0)));
         if (faultState != 0)
         {
-            SetError(Errors.ChargePointCore.FunctionUnspecificErrors.UnspecifiedCloseError);
+            ErrorHandlerDelegates.SetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
         }
         else
         {
-            UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.UnspecifiedCloseError);
+            ErrorHandlerDelegates.UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
         }
     }
 
@@ -900,8 +897,8 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             {
                 Logger.Error($"ChargingCurrent out of range [0..{this._maxSupportedCurrent!.ToAmpereString()}]): {
                     setpoint.ToAmpereString()}");
-                SetError(ErrorToOperationRelationship.WriteHoldingRegister,
-                    FunctionSpecificErrors.InputParameterOutOfRange, REGISTER_CHARGING_CURRENT);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write,
+                    FunctionSpecificErrors.ValueOutOfRange, REGISTER_CHARGING_CURRENT);
                 return;
             }
 
@@ -927,7 +924,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
                 // Write new current setpoint directly when already running.
                 WriteChargingCurrentSetpoint(this._chargeCurrentSetpoint);
             }
-        })) ?? Task.CompletedTask;
+        }) ?? Task.CompletedTask);
     }
 
     /// <summary>
@@ -1039,7 +1036,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
                     Logger.Error("Can't disable interruption");
                 }
             }
-        })) ?? Task.CompletedTask;
+        }) ?? Task.CompletedTask);
     }
 
     /// <summary>
@@ -1058,7 +1055,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             {
                 Logger.Error("Can't set operation state");
             }
-        })) ?? Task.CompletedTask;
+        }) ?? Task.CompletedTask);
     }
 
     public override event EventHandler<FaultStateEventArgs>? FaultStateChanged;

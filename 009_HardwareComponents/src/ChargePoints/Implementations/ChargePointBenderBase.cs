@@ -199,8 +199,8 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
         else
         {
             Logger.Error($"Can't read {register}: {ex.Message}");
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Reading,
-                ErrorHandler.Errors.FunctionSpecificErrors.NotReachable, register);
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read,
+                ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
         }
     }
 
@@ -231,8 +231,8 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             if (result == null || result.Length != len)
                 throw new InvalidResponseLengthException((uint)len, (uint?)result?.Length);
             // A successful read clears any earlier read error recorded for this register.
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Reading,
-                ErrorHandler.Errors.FunctionSpecificErrors.None, register);
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read,
+                ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
             return result;
         }
         catch (Exception ex)
@@ -290,15 +290,15 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             else
             {
                 Logger.Error($"Can't write register {register}: {ex.Message}");
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Writing,
-                    ErrorHandler.Errors.FunctionSpecificErrors.NotReachable, register);
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write,
+                    ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
             }
 
             return false;
         }
 
-        ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Writing,
-            ErrorHandler.Errors.FunctionSpecificErrors.None, register);
+        ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write,
+            ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
         return true;
     }
 
@@ -586,13 +586,13 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
         {
             //setzt den Fehler für Fehlerstatuse
             ErrorHandlerDelegates.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors
-                .ChargePointErrorsAvailable);
+                .ComponentSpecificError);
         }
         else
         {
             //löscht den Error für Fehlerstatus
             ErrorHandlerDelegates.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors
-                .ChargePointErrorsAvailable);
+                .ComponentSpecificError);
         }
 
         // FaultState receives the four words in reverse read order, each with its bytes swapped.
@@ -610,17 +610,17 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
     {
         // Any interruption reported by the switcher overrides states 1 to 4 as Interrupted. A
         // fault (5) is reported as Error even while interrupted.
-        InterruptionState iState = _switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Allowed;
+        InterruptionState iState = _switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued;
         switch (state)
         {
             case 1:
-                return iState == InterruptionState.Allowed ? ChargePointStatus.Available : ChargePointStatus.Interrupted;
+                return iState == InterruptionState.Continued ? ChargePointStatus.Available : ChargePointStatus.Interrupted;
             case 2:
-                return iState == InterruptionState.Allowed ? ChargePointStatus.PluggedIn : ChargePointStatus.Interrupted;
+                return iState == InterruptionState.Continued ? ChargePointStatus.PluggedIn : ChargePointStatus.Interrupted;
             case 3:
-                return iState == InterruptionState.Allowed ? ChargePointStatus.Charging : ChargePointStatus.Interrupted;
+                return iState == InterruptionState.Continued ? ChargePointStatus.Charging : ChargePointStatus.Interrupted;
             case 4:
-                return iState == InterruptionState.Allowed ? ChargePointStatus.ChargingAndVentilation : ChargePointStatus.Interrupted;
+                return iState == InterruptionState.Continued ? ChargePointStatus.ChargingAndVentilation : ChargePointStatus.Interrupted;
             case 5:
                 return ChargePointStatus.Error;
             default:
@@ -662,22 +662,22 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
         // while the fault state 5 counts as parsed but raises no car-connection event.
         if (ParseCarConnection(result[0], out carConnection))
         {
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parsing, ErrorHandler.Errors.FunctionSpecificErrors.None, 122);
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parse, ErrorHandler.Errors.FunctionSpecificErrors.NoError, 122);
             if (carConnection != CarConnection.Unknown)
                 OnCarConnectionChanged(new CarConnectionEventArgs(carConnection));
         }
         else
         {
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parsing, ErrorHandler.Errors.FunctionSpecificErrors.NotReachable, 122);
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parse, ErrorHandler.Errors.FunctionSpecificErrors.Communication, 122);
         }
 
-        OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Allowed));
+        OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
         OnStatusChanged(new StatusEventArgs(chargePointStatus));
         // Running is derived from the numeric value of ChargePointStatus lying in the half-open
         // range 8 to 11. This depends on the enum's underlying values.
         OperatingState opState = (ushort) chargePointStatus >= 8 && (ushort) chargePointStatus < 11
-            ? OperatingState.Running
-            : OperatingState.Standby;
+            ? OperatingState.Started
+            : OperatingState.Stopped;
         OnChargingStateChanged(new OperatingStateEventArgs(opState));
     }
 
@@ -749,8 +749,8 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
                 if (setpoint.IsNaN || setpoint.AsAmpere < UInt16.MinValue || setpoint.AsAmpere > UInt16.MaxValue)
                 {
                     Logger.Error($"ChargingCurrent out of range (<{UInt16.MinValue} or >{UInt16.MaxValue}): {setpoint.ToAmpereString()}");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Writing,
-                        ErrorHandler.Errors.FunctionSpecificErrors.OverRange, 1000);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write,
+                        ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange, 1000);
                     return;
                 }
 

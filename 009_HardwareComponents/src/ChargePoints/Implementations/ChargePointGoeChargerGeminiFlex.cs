@@ -13,7 +13,6 @@ using static HardwareComponents.Extensions.ConverterExtensions;
 using HardwareComponents.Events.ElectricMeters;
 using HardwareComponentsShared.Events;
 using HardwareComponentsShared.DataTypes;
-using static HardwareComponentsShared.DataTypes.DataTypes;
 using ModbusCommunicationManager.Settings;
 using System.Net;
 using System.Threading.Tasks;
@@ -110,7 +109,7 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
         else
         {
             Logger.Error($"Can't read {register}: {ex.Message}");
-            ErrorHandlerDelegates.SetError(EM.ElectricMeter, ErrorHandler.Errors.FunctionSpecificErrors.ReadConfigurationFailed, register);
+            ErrorHandlerDelegates.SetError(EM.Read, ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
         }
     }
 
@@ -126,7 +125,7 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
                 throw new InvalidResponseLengthException(len, (uint?)result?.Length);
             }
 
-            ErrorHandlerDelegates.SetError(EM.ElectricMeter, ErrorHandler.Errors.FunctionSpecificErrors.Operational, register);
+            ErrorHandlerDelegates.SetError(EM.Read, ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
             return result;
         }
         catch (Exception ex)
@@ -146,7 +145,7 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
                 throw new InvalidResponseLengthException(len, (uint?)result?.Length);
             }
 
-            ErrorHandlerDelegates.SetError(EM.ElectricMeter, ErrorHandler.Errors.FunctionSpecificErrors.Operational, register);
+            ErrorHandlerDelegates.SetError(EM.Read, ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
             return result;
         }
         catch (Exception ex)
@@ -182,12 +181,12 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
             else
             {
                 Logger.Error($"Can't write register {register}: {ex.Message}");
-                ErrorHandlerDelegates.SetError(EM.ChargePoint, ErrorHandler.Errors.FunctionSpecificErrors.ReadConfigurationFailed, register);
+                ErrorHandlerDelegates.SetError(EM.Write, ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
             }
             return false;
         }
 
-        ErrorHandlerDelegates.SetError(EM.ChargePoint, ErrorHandler.Errors.FunctionSpecificErrors.Operational, register);
+        ErrorHandlerDelegates.SetError(EM.Write, ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
         return true;
     }
 
@@ -319,11 +318,11 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
         // in the first FaultState field and the other three are always zero.
         if (registryResult[0] > 0)
         {
-            ErrorHandlerDelegates.SetError(error.FunctionUnspecificErrors.Charger);
+            ErrorHandlerDelegates.SetError(error.FunctionUnspecificErrors.ComponentSpecificError);
         }
         else
         {
-            ErrorHandlerDelegates.UnsetError(error.FunctionUnspecificErrors.Charger);
+            ErrorHandlerDelegates.UnsetError(error.FunctionUnspecificErrors.ComponentSpecificError);
         }
         OnFaultStateChanged(new FaultStateEventArgs(new FaultState(registryResult[0], 0u, 0u, 0u)));
     }
@@ -384,17 +383,17 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
         OnStatusChanged(new StatusEventArgs(status));
 
         // A car counts as plugged in only if the connection register is nonzero and the status
-        // falls in the PluggedIn to CarStopped range of the enum. This depends on the enum's
+        // falls in the PluggedIn to Interrupted range of the enum. This depends on the enum's
         // declaration order.
-        var car = chargerConnectionValue == 0 || status < ChargePointStatus.PluggedIn || status > ChargePointStatus.CarStopped
-            ? CarConnection.NoCarPluggedIn
-            : CarConnection.CarPluggedIn;
+        var car = chargerConnectionValue == 0 || status < ChargePointStatus.PluggedIn || status > ChargePointStatus.Interrupted
+            ? CarConnection.Disconnected
+            : CarConnection.Connected;
         OnCarConnectionChanged(new CarConnectionEventArgs(car));
 
-        // Charging means Charging or later in the enum but before CarStopped, so this also relies
+        // Charging means Charging or later in the enum but before Interrupted, so this also relies
         // on enum order.
-        bool charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.CarStopped;
-        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.On : OperatingState.Off));
+        bool charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.Interrupted;
+        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Started : OperatingState.Stopped));
     }
 
     private void ReadInterruptionState()
@@ -574,7 +573,7 @@ public class ChargePointGoeChargerGeminiFlex : ChargePointCore, Interfaces.Elect
             if (setpoint.IsNaN || setpoint.AsAmpere < 6 || setpoint.AsAmpere > 20)
             {
                 Logger.Error($"ChargingCurrent out of range (<6 or >20): {setpoint.ToAmpereString()}");
-                ErrorHandlerDelegates.SetError(EM.ChargePoint, ErrorHandler.Errors.FunctionSpecificErrors.OutOfRange, 211);
+                ErrorHandlerDelegates.SetError(EM.Write, ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange, 211);
                 return;
             }
 

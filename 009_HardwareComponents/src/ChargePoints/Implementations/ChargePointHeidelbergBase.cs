@@ -220,7 +220,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             }
 
             Logger.Error($"Can't read register {register}: {ex.Message}");
-            ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)ModBusOperation.ReadHoldingReg, (FunctionSpecificErrors)ReadOperationErrors.ReadNotPerformedNotSpecifiedError, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication, register);
         }
 
         private ushort[] ReadInputRegisters(ushort register, ushort len, OnReadException onReadExceptionCallback)
@@ -234,7 +234,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     throw new InvalidResponseLengthException(len, (uint?)val?.Length);
                 }
-                ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)ModBusOperation.ReadHoldingReg, (FunctionSpecificErrors)ReadOperationErrors.ReadSuccessful, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError, register);
                 return val;
             }
             catch (Exception ex)
@@ -252,7 +252,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     throw new InvalidResponseLengthException(len, (uint?)val?.Length);
                 }
-                ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)ModBusOperation.ReadHoldingReg, (FunctionSpecificErrors)ReadOperationErrors.ReadSuccessful, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError, register);
                 return val;
             }
             catch (Exception ex)
@@ -301,11 +301,11 @@ namespace HardwareComponents.ChargePoints.Implementations
             catch (Exception e)
             {
                 Logger.Error($"Can't write register {register}: {e}");
-                ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)(uint)ModBusOperation.WriteSingleReg, (FunctionSpecificErrors)ReadOperationErrors.ReadNotPerformedNotSpecifiedError, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
                 return false;
             }
 
-            ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)(uint)ModBusOperation.WriteSingleReg, (FunctionSpecificErrors)ReadOperationErrors.ReadSuccessful, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.NoError, register);
             return true;
         }
 
@@ -369,28 +369,28 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             // Reported on every successful status poll, with the state taken from the phase
             // switcher and not from the device.
-            OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Off : InterruptionState.On));
+            OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
 
             ChargePointStatus status = ParseChargePointStatus(regValue[0]);
             OnStatusChanged(new StatusEventArgs(status));
 
             if (status == ChargePointStatus.Error)
             {
-                ErrorHandlerDelegates.SetError((FunctionUnspecificErrors)ChargePointCoreErrors.SensorReports2Or3Phases);
+                ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.ComponentSpecificError);
             }
             else
             {
                 // Relies on the enum order: only values from Charging up to, but not including,
-                // Error count as charging.
-                var charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.Error;
-                OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.On : OperatingState.Off));
+                // Interrupted count as charging.
+                var charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.Interrupted;
+                OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Started : OperatingState.Stopped));
 
-                ErrorHandlerDelegates.UnsetError((FunctionUnspecificErrors)ChargePointCoreErrors.SensorReports2Or3Phases);
+                ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.ComponentSpecificError);
             }
 
             if (ParseCarConnection(regValue[0], out CarConnection carConnection))
             {
-                ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)(uint)ModBusOperation.ReadInputReg, (FunctionSpecificErrors)ReadOperationErrors.ReadSuccessful, 5);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError, 5);
                 // Unknown connection is not forwarded, so listeners keep the last known state.
                 if (carConnection != CarConnection.Unknown)
                 {
@@ -399,7 +399,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             }
             else
             {
-                ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)(uint)ModBusOperation.ReadInputReg, (FunctionSpecificErrors)ReadOperationErrors.ReadNotPerformedNotSpecifiedError, 5);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication, 5);
             }
         }
 
@@ -627,7 +627,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 if (setpoint.IsNaN || (!setpoint.IsZero && setpoint < CurrentSetpointRangeMin) || setpoint > CurrentSetpointRangeMax)
                 {
                     Logger.Error($"ChargingCurrent out of range (<{CurrentSetpointRangeMin.ToAmpereString()} or >{CurrentSetpointRangeMax.ToAmpereString()}): {setpoint.ToAmpereString()}");
-                    ErrorHandlerDelegates.SetError((ErrorToOperationRelationship)(uint)ModBusOperation.WriteSingleReg, (FunctionSpecificErrors)WriteOperationErrors.WriteNotPerformedValueOutOfRange, 261);
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.ValueOutOfRange, 261);
                     return;
                 }
 

@@ -1,6 +1,5 @@
 using System.Net;
 using HardwareComponents.Interfaces.ChargePoints;
-using HardwareComponents.Settings;
 using HardwareComponentsShared.Exceptions;
 using ModbusCommunicationManager.Settings;
 using Schedulers;

@@ -1,5 +1,4 @@
 using HardwareComponents.Interfaces.ChargePoints;
-using HardwareComponents.Settings;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
 using Timers;
@@ -28,7 +27,7 @@ public sealed class ChargePointHeidelbergEnergyControl : ChargePointHeidelbergBa
     {
         // Uses RS-232 at 19200 baud; the master is fetched again on every check rather than
         // cached.
-        modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(isRs232: true, baudrate: SupportedBaudrates.Baud19200));
+        modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(slaveBusyRetryCount: true, baud: SupportedBaudrates.Baud_19200));
         // A null master fails the check instead of surfacing later at the first register access.
         if (modbusMaster == null) throw new System.NullReferenceException("ModbusMaster instance is null");
     }

@@ -1,4 +1,3 @@
-using HardwareComponents.Settings;
 using Schedulers;
 using Timers;
 

@@ -175,7 +175,7 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
         else
         {
             Logger.Error($"Can't read register {register}: {ex.Message}");
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, ErrorHandler.Errors.FunctionSpecificErrors.AccessFailed, register);
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
         }
     }
 
@@ -232,7 +232,7 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
             else
             {
                 Logger.Error($"Can't write register {register}: {ex}");
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.AccessFailed, register);
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
             }
             return false;
         }
@@ -314,10 +314,10 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
         if (carStatus != CarConnection.Unknown) OnCarConnectionChanged(new CarConnectionEventArgs(carStatus));
 
         var status = ParseChargePointStatus(chargingState.Value, cableState.Value);
-        // This relies on the declared order of ChargePointStatus: any status between Interrupted
-        // and NorthLedError, exclusive, during an active interruption causes the disable write (0
+        // This relies on the declared order of ChargePointStatus: any status between Error and
+        // Interrupted, exclusive, during an active interruption causes the disable write (0
         // to 5014) to be sent again.
-        if (Interruption == InterruptionState.Active && status is > ChargePointStatus.Interrupted and < ChargePointStatus.NorthLedError)
+        if (Interruption == InterruptionState.Interrupted && status is > ChargePointStatus.Error and < ChargePointStatus.Interrupted)
         {
             if (WriteRegister(5014, 0))
             {
@@ -328,12 +328,12 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
                 Logger.Error("Can't reset interrupt state on active interruption.");
             }
         }
-        OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Active : InterruptionState.Inactive));
+        OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
         OnStatusChanged(new StatusEventArgs(status));
-        // Charging covers every status from Charging up to, but not including, NorthLedError in
+        // Charging covers every status from Charging up to, but not including, Interrupted in
         // the enum order.
-        var charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.NorthLedError;
-        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Active : OperatingState.Inactive));
+        var charging = status >= ChargePointStatus.Charging && status < ChargePointStatus.Interrupted;
+        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Started : OperatingState.Stopped));
     }
 
     private void ReadChargingCurrent()
@@ -484,7 +484,7 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
                 else
                 {
                     Logger.Debug("No compatible Modbus protocol version found");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, ErrorHandler.Errors.FunctionSpecificErrors.AccessFailed, 1013);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, ErrorHandler.Errors.FunctionSpecificErrors.Communication, 1013);
                 }
             }
         }
@@ -531,9 +531,9 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
         // Any nonzero fault register sets the general charge-point error, and zero clears it
         // again.
         if (value != 0)
-            ErrorHandlerDelegates.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ChargePointError);
+            ErrorHandlerDelegates.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
         else
-            ErrorHandlerDelegates.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ChargePointError);
+            ErrorHandlerDelegates.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
     }
 
     private void ReadRFIDRegisters()
@@ -550,7 +550,7 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
         {
             // The interruption state changes only when the write succeeds; a failed write leaves
             // it unchanged.
-            Interruption = state ? InterruptionState.Inactive : InterruptionState.Active;
+            Interruption = state ? InterruptionState.Continued : InterruptionState.Interrupted;
             return true;
         }
 
@@ -604,7 +604,7 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
             if (setpoint.IsNaN || setpoint.AsMilliAmpere is < 6000 or > 63000)
             {
                 Logger.Error("ChargingCurrent out of range (<6000mA or >63000mA): " + setpoint);
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.OutputValueOutOfRange, 5004);
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange, 5004);
                 return;
             }
 

@@ -124,7 +124,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         modbusMaster = modbusCommManager!.GetModbusRtu(
             new ModbusSerialSettings(
                 true,
-                SupportedBaudrates.E57600,
+                SupportedBaudrates.Baud_57600,
                 Parity.None,
                 8,
                 StopBits.Two
@@ -257,7 +257,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             }
 
             // A successful read clears any earlier read error recorded for this register.
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.READ, FunctionSpecificErrors.None, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.NoError, register);
 
             return result;
         }catch (Exception e)
@@ -303,13 +303,13 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             if (!forceAnNoError)
             {
                 Logger.Error($"Can't write register {register}: {e}");
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.WRITE, FunctionSpecificErrors.WriteServiceAccess, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
             }
             return false;
         }
 
         // A successful write clears any earlier write error for this register.
-        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.WRITE, FunctionSpecificErrors.None, register);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.NoError, register);
 
         return true;
     }
@@ -340,12 +340,12 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         catch (Exception e)
         {
             Logger.Error($"Can't write register {register}: {e}");
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.WRITE, FunctionSpecificErrors.WriteServiceAccess, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
 
             return false;
         }
 
-        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.WRITE, FunctionSpecificErrors.None, register);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.NoError, register);
         return true;
     }
 
@@ -447,7 +447,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         else
         {
             Logger.Error($"Can't read register {register}: {ex.Message}");
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.READ, FunctionSpecificErrors.ReadAccess, register);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication, register);
         }
     }
 
@@ -533,27 +533,27 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             {
                 OnCarConnectionChanged(new CarConnectionEventArgs(carConnection));
             }
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.None, 0x100);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.NoError, 0x100);
         }
         else
         {
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.ParseActuatorState, 0x100);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.ValueOutOfRange, 0x100);
         }
 
         // This relies on the ChargePointStatus ordering: every status from PluggedIn up to, but
-        // not including, Error counts as working.
-        var charging = status is >= ChargePointStatus.PluggedIn and < ChargePointStatus.Error;
+        // not including, Interrupted counts as working.
+        var charging = status is >= ChargePointStatus.PluggedIn and < ChargePointStatus.Interrupted;
 
         OnStatusChanged(new StatusEventArgs(status));
-        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Working : OperatingState.InWork));
+        OnChargingStateChanged(new OperatingStateEventArgs(charging ? OperatingState.Started : OperatingState.Stopped));
 
         if (status == ChargePointStatus.Error)
         {
-            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.ReportedByChargePoint);
+            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.ComponentSpecificError);
         }
         else
         {
-            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.ReportedByChargePoint);
+            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.ComponentSpecificError);
         }
     }
 
@@ -660,11 +660,11 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         if (result[0] > maximumPresentableValue)
         {
             Logger.Error($"Can't parse register {registerPhaseSwitchingPause}: {result[0]} is over {maximumPresentableValue}s");
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.ParseActuatorState, registerPhaseSwitchingPause);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.ValueOutOfRange, registerPhaseSwitchingPause);
             return null;
         }
 
-        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.None, registerPhaseSwitchingPause);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.NoError, registerPhaseSwitchingPause);
         var timeInSeconds = result[0];
         return TimeSpan.FromSeconds(timeInSeconds);
     }
@@ -1198,7 +1198,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             if (setpoint.IsNaN || setpoint < LoadCurrentLimits.Min || setpoint > LoadCurrentLimits.Max)
             {
                 Logger.Error($"ChargingCurrent out of range {LoadCurrentLimits}");
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.WRITE, FunctionSpecificErrors.WriteOutOfRange, CurrentMaxHoldingRegister);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.ValueOutOfRange, CurrentMaxHoldingRegister);
                 return;
             }
 
@@ -1334,11 +1334,11 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         if (!Enum.IsDefined(typeof(CpState), result[0]))
         {
             Logger.Error($"Can't parse the cpState \"{result[0]}\".");
-            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.ParseActuatorState, registerCableState);
+            ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.ValueOutOfRange, registerCableState);
             return;
         }
 
-        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.PARSE, FunctionSpecificErrors.None, registerCableState);
+        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Parse, FunctionSpecificErrors.NoError, registerCableState);
         _phaseSwitchStateDetector.ParseCpState((CpState) result[0]);
     }
 

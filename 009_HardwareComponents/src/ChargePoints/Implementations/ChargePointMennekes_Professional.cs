@@ -1,9 +1,7 @@
-using HardwareComponents.ChargePoints.ChargePointStateConverter;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Interfaces.ChargePoints;
 
 using ModbusCommunicationManager;
-using ModbusCommunicationManager.ModbusClients;
 
 using Schedulers;
 

@@ -4,10 +4,10 @@ using System.Net;
 using System.Threading.Tasks;
 using ErrorHandler;
 using HardwareComponents.Events.ChargePoints;
+using HardwareComponents.Events.ElectricMeters;
 using HardwareComponents.Exceptions;
 using HardwareComponents.Interfaces.ChargePoints;
 using HardwareComponents.Interfaces.ElectricMeters;
-using HardwareComponents.Tools;
 using HardwareComponentsShared;
 using HardwareComponentsShared.Events;
 using HardwareComponentsShared.Exceptions;
@@ -147,7 +147,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     throw new InvalidResponseLengthException((uint)len, (uint?)retVal?.Length);
                 }
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ReadOperationException, 
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, 
                     ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
         
                 return retVal;
@@ -172,8 +172,8 @@ namespace HardwareComponents.ChargePoints.Implementations
             else
             {
                 Logger.Error($"Can't read register {register}: {ex.Message}");
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ReadOperationException, 
-                    ErrorHandler.Errors.FunctionSpecificErrors.OperationException, register);
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, 
+                    ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
             }
         }
 
@@ -183,7 +183,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             {
                 var retVal = modbusMaster.ReadInputRegisters((byte)ClientId, register, len);
                 if (retVal?.Length != len) throw new InvalidResponseLengthException((uint)len, (uint?)retVal?.Length);
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ReadOperationException, 
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, 
                     ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
                 return retVal;
             }
@@ -214,11 +214,11 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     Logger.Error(
                         $"Can't read discrete input register {register}: Wrong message length received for {register}, got {retVal?.Length} but expected {len}");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ReadOperationException, 
-                        ErrorHandler.Errors.FunctionSpecificErrors.OperationException, register);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, 
+                        ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
                     return null;
                 }
-                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ReadOperationException, 
+                ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read, 
                     ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
                 return retVal[0];
             }
@@ -258,12 +258,12 @@ namespace HardwareComponents.ChargePoints.Implementations
                 else
                 {
                     Logger.Error($"Can't write register {register}: {e}");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.WriteOperationException, 
-                        ErrorHandler.Errors.FunctionSpecificErrors.OperationException, register);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, 
+                        ErrorHandler.Errors.FunctionSpecificErrors.Communication, register);
                 }
                 return false;
             }
-            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.WriteOperationException, 
+            ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, 
                 ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);
             return true;
         }
@@ -415,11 +415,11 @@ namespace HardwareComponents.ChargePoints.Implementations
             // the same poll.
             if (retVal[0] != 0)
             {
-                ErrorHandlerDelegates.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.DeviceSpecificError1);
+                ErrorHandlerDelegates.SetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
             else
             {
-                ErrorHandlerDelegates.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.DeviceSpecificError1);
+                ErrorHandlerDelegates.UnsetError(ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
         }
 
@@ -505,13 +505,13 @@ namespace HardwareComponents.ChargePoints.Implementations
             {
                 if (AmtronStateToCarConnection((AmtronState) amtronState, out carConnection))
                 {
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ParseOperationException, 
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parse, 
                         ErrorHandler.Errors.FunctionSpecificErrors.NoError, chargePointStateRegister);
                 }
                 else
                 {
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.ParseOperationException, 
-                        ErrorHandler.Errors.FunctionSpecificErrors.OperationException, chargePointStateRegister);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Parse, 
+                        ErrorHandler.Errors.FunctionSpecificErrors.Communication, chargePointStateRegister);
                 }
             }
 
@@ -552,7 +552,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             // The published interruption state comes from the switcher, not from the Interruption
             // property.
-            OnInterruptionStateChanged(new InterruptionStateEventArgs((InterruptionState) (_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.NotInterrupted) ));
+            OnInterruptionStateChanged(new InterruptionStateEventArgs((InterruptionState) (_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued) ));
             OnStatusChanged(new StatusEventArgs(chargingState));
             OnChargingStateChanged(new OperatingStateEventArgs(chargingActive ? OperatingState.Started : OperatingState.Stopped));
         }
@@ -573,14 +573,14 @@ namespace HardwareComponents.ChargePoints.Implementations
                 if (_autoStartChargingEnabled)
                 {
                     Logger.Info("Abort switching operation state - auto start charging isn't disabled");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.WriteOperationException, ErrorHandler.Errors.FunctionSpecificErrors.NotAllowed, (ushort)1025);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.OperationCurrentlyNotPossible, (ushort)1025);
                     return;
                 }
 
                 if (state == OperatingState.Started && _alreadyStarted)
                 {
                     Logger.Info("Abort switching operation state - Started already sent");
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.WriteOperationException, ErrorHandler.Errors.FunctionSpecificErrors.NotAllowed, (ushort)1025);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, ErrorHandler.Errors.FunctionSpecificErrors.OperationCurrentlyNotPossible, (ushort)1025);
                     return;
                 }
 
@@ -641,8 +641,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                 if (setpoint.IsNaN || setpoint.AsAmpere < 0 || setpoint.AsAmpere > 32 || (setpoint.AsAmpere < 6 && setpoint.AsAmpere > 0))
                 {
                     Logger.Error("ChargingCurrent out of range (<0 or >32 or (<6 and >0)): " + setpoint.ToAmpereString());
-                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.WriteOperationException, 
-                        ErrorHandler.Errors.FunctionSpecificErrors.OutOfRange, REGISTER_CHARGING_CURRENT);
+                    ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Write, 
+                        ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange, REGISTER_CHARGING_CURRENT);
                     return;
                 }
 

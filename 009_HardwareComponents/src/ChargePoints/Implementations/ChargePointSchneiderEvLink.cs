@@ -15,12 +15,12 @@ using HardwareComponentsShared;
 using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Events;
 using HardwareComponentsShared.Exceptions;
-using ModbusCommunicationManager.ModbusCommunication;
 using ModbusCommunicationManager.Settings;
 using NModbus;
 using Schedulers;
 using Timers;
 using UnitValues;
+using Errors = ErrorHandler.Errors;
 
 namespace HardwareComponents.ChargePoints.Implementations
 {
@@ -206,8 +206,8 @@ namespace HardwareComponents.ChargePoints.Implementations
             else
             {
                 Logger.Error($"Can't read {register}: {ex.Message}");
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.CommunicationTheGridMeter,
-                    Errors.FunctionSpecificErrors.FunctionCallFailed, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read,
+                    Errors.FunctionSpecificErrors.Communication, register);
             }
         }
 
@@ -259,8 +259,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                 }
 
                 // A successful read clears any earlier error stored for this register.
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.CommunicationTheGridMeter,
-                    Errors.FunctionSpecificErrors.NoErrorSet, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read,
+                    Errors.FunctionSpecificErrors.NoError, register);
                 return registers;
             }
             catch (Exception e)
@@ -304,8 +304,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                     Logger.Error($"Can't write register {register}: {ex.Message}");
                     if (withErrorReport)
                     {
-                        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.CommunicationToTheChargePoint,
-                        Errors.FunctionSpecificErrors.FunctionCallFailed,
+                        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write,
+                        Errors.FunctionSpecificErrors.Communication,
                         register);
                     }
                 }
@@ -315,8 +315,8 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             if (withErrorReport)
             {
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.CommunicationToTheChargePoint,
-                    Errors.FunctionSpecificErrors.NoErrorSet, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write,
+                    Errors.FunctionSpecificErrors.NoError, register);
             }
 
             return true;
@@ -520,18 +520,18 @@ namespace HardwareComponents.ChargePoints.Implementations
             // Interruption state comes from the phase switcher, not from the register read above.
             // It is raised on every poll.
             OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted
-                ? InterruptionState.On
-                : InterruptionState.Off));
+                ? InterruptionState.Interrupted
+                : InterruptionState.Continued));
 
             // Output interruption value 5 raises the charge point error even when the status
             // register itself is not in an error state.
             if (status == ChargePointStatus.Error || outputInterruptionRegistry[0] == 5)
             {
-                ErrorHandlerDelegates.SetError(Errors.ChargePointCore.FunctionUnspecificErrors.ChargePointError);
+                ErrorHandlerDelegates.SetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
             else
             {
-                ErrorHandlerDelegates.UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.ChargePointError);
+                ErrorHandlerDelegates.UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
             }
 
             // Charging is reported only for states from Charging up to, but not including,
@@ -539,7 +539,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             // charging.
             bool chargingState = status >= ChargePointStatus.Charging
                                  && status < ChargePointStatus.ChargingAndVentilation;
-            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.On : OperatingState.Off));
+            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.Started : OperatingState.Stopped));
         }
 
         private void ReadChargingCurrentSetpoint() =>
@@ -770,8 +770,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     Logger.Error(
                         $"ChargingCurrent out of range (<{byte.MinValue} or >{ushort.MaxValue}): {setpoint.ToAmpereString()}");
-                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.CommunicationToTheChargePoint,
-                        Errors.FunctionSpecificErrors.AddressIlligal, HOLDING_REGISTER_CURRENTMAX);
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write,
+                        Errors.FunctionSpecificErrors.ValueOutOfRange, HOLDING_REGISTER_CURRENTMAX);
                     return;
                 }
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using log4net;
-using ModbusCommunicationManager.Exceptions;
 using ModbusCommunicationManager.Settings;
 using NModbus;
 using NModbus.Extensions;
@@ -75,7 +74,7 @@ namespace HardwareComponents.ChargePoints.Implementations
         {
             // The serial link is fixed at 57600 baud with no parity; a null master fails here
             // instead of on the first read.
-            modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(true, SupportedBaudrates.Rate57600, System.IO.Ports.Parity.None));
+            modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(true, SupportedBaudrates.Baud_57600, System.IO.Ports.Parity.None));
 
             if (modbusMaster == null)
             {
@@ -135,7 +134,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             catch (Exception e)
             {
                 Logger.Error($"Can't write register {register}: {e}");
-                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.CommunicationError, register);
+                ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.Communication, register);
                 return false;
             }
 
@@ -266,17 +265,17 @@ namespace HardwareComponents.ChargePoints.Implementations
 
                 default:
                     Logger.Error($"Can't read register {register}: {ex.Message}");
-                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, Errors.FunctionSpecificErrors.CommunicationError, register);
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read, Errors.FunctionSpecificErrors.Communication, register);
                     break;
             }
         }
 
         private void EventChargingState(ChargePointStatus state)
         {
-            // Relies on the enum order: every status from Charging up to but not including Error
+            // Relies on the enum order: every status from Charging up to but not including Interrupted
             // counts as Started.
             OperatingState chargingState = (state >= ChargePointStatus.Charging &&
-                                            state < ChargePointStatus.Error) ?
+                                            state < ChargePointStatus.Interrupted) ?
                     OperatingState.Started :
                     OperatingState.Stopped;
 
@@ -314,7 +313,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             ushort[] stateRegisters = _statusUnknownDelay.Delay(ReadInputRegisters(139, 1, HandleReadException));
 
             // Interruption is taken from the switcher, not from the device.
-            InterruptionState interruptionState = _switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.NotInterrupted;
+            InterruptionState interruptionState = _switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued;
 
             if (stateRegisters != null && chargingEnabledRegister != null)
             {
@@ -479,11 +478,11 @@ namespace HardwareComponents.ChargePoints.Implementations
             {
                 if (overtemperatureRegister[0] != 0)
                 {
-                    ErrorHandlerDelegates.SetError(Errors.ChargePointCore.FunctionUnspecificErrors.TemperatureOverRange);
+                    ErrorHandlerDelegates.SetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
                 }
                 else
                 {
-                    ErrorHandlerDelegates.UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.TemperatureOverRange);
+                    ErrorHandlerDelegates.UnsetError(Errors.ChargePointCore.FunctionUnspecificErrors.ComponentSpecificError);
                 }
             }
 
@@ -518,7 +517,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 if (setpoint.IsNaN || setpoint.AsAmpere < 0 || setpoint.AsAmpere > 255)
                 {
                     Logger.Error($"ChargingCurrent out of range (<{ushort.MinValue} or >{ushort.MaxValue}): {setpoint.ToAmpereString()}");
-                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.WriteValueError, REGISTER_CHARGING_CURRENT);
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.ValueOutOfRange, REGISTER_CHARGING_CURRENT);
                     return;
                 }
 

@@ -1,9 +1,6 @@
 using HardwareComponents.Events.ChargePoints;
-using HardwareComponents.Events.HardwareComponents;
-using HardwareComponents.ModbusCommunicationManagerCSharp.Extensions;
 using HardwareComponentsShared.Events;
 using HardwareComponentsShared.Exceptions;
-using HardwareComponentsShared.Helpers;
 using log4net;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
@@ -45,7 +42,7 @@ namespace HardwareComponents.ChargePoints.Implementations
         {
             // Serial RTU with the special timeout setting; a null master is turned into an
             // exception so connecting fails instead of polling later with nothing.
-            modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(isSpecialTimout: true));
+            modbusMaster = modbusCommManager.GetModbusRtu(new ModbusSerialSettings(slaveBusyRetryCount: true, baud: SupportedBaudrates.Baud_19200));
             if (modbusMaster == null)
             {
                 throw new NullReferenceException("ModbusMaster instance is null");
@@ -124,8 +121,8 @@ namespace HardwareComponents.ChargePoints.Implementations
             {
                 Logger.Error($"Can't read register {register}: {ex.Message}");
                 ErrorHandlerDelegates.SetError(
-                    ErrorHandler.ErrorToOperationRelationship.ReadProcessData,
-                    ErrorHandler.Errors.FunctionSpecificErrors.DeviceCommunicationError,
+                    ErrorHandler.ErrorToOperationRelationship.Read,
+                    ErrorHandler.Errors.FunctionSpecificErrors.Communication,
                     register
                 );
             }
@@ -152,7 +149,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 }
 
                 ErrorHandlerDelegates.SetError(
-                    ErrorHandler.ErrorToOperationRelationship.ReadProcessData,
+                    ErrorHandler.ErrorToOperationRelationship.Read,
                     ErrorHandler.Errors.FunctionSpecificErrors.NoError,
                     register
                 );
@@ -221,8 +218,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     Logger.Error($"Can't write register {register}: {e}");
                     ErrorHandlerDelegates.SetError(
-                        ErrorHandler.ErrorToOperationRelationship.WriteProcessData,
-                        ErrorHandler.Errors.FunctionSpecificErrors.DeviceCommunicationError,
+                        ErrorHandler.ErrorToOperationRelationship.Write,
+                        ErrorHandler.Errors.FunctionSpecificErrors.Communication,
                         register
                     );
                 }
@@ -230,7 +227,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             }
 
             ErrorHandlerDelegates.SetError(
-                ErrorHandler.ErrorToOperationRelationship.WriteProcessData,
+                ErrorHandler.ErrorToOperationRelationship.Write,
                 ErrorHandler.Errors.FunctionSpecificErrors.NoError,
                 register
             );
@@ -315,8 +312,8 @@ namespace HardwareComponents.ChargePoints.Implementations
         {
             // Operating only for status codes 8 to 10 inclusive; everything else reports Standby.
             OperatingState operatingState = ((ushort)state >= 8 && (ushort)state < 11)
-                ? OperatingState.Operating
-                : OperatingState.Standby;
+                ? OperatingState.Started
+                : OperatingState.Stopped;
             OnChargingStateChanged(new OperatingStateEventArgs(operatingState));
         }
 
@@ -427,7 +424,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 {
                     Logger.Error("ChargingCurrent out of range (<6 or >32): " + setpoint.ToAmpereString());
                     ErrorHandlerDelegates.SetError(
-                        ErrorHandler.ErrorToOperationRelationship.WriteProcessData,
+                        ErrorHandler.ErrorToOperationRelationship.Write,
                         ErrorHandler.Errors.FunctionSpecificErrors.ValueOutOfRange,
                         ChargingCurrentRegister
                     );

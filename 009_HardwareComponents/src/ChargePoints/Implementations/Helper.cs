@@ -8,7 +8,7 @@ namespace HardwareComponents.ChargePoints.Implementations
     /// </summary>
     public static class Helper
     {
-        public static float FromRegistryValueToFloat(ushort[] registerValue)
+        public static float FromRegistryValueToFloat(this ushort[] registerValue)
         {
             if (registerValue.Length != 2)
             {

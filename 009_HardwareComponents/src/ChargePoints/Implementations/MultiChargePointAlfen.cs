@@ -7,7 +7,6 @@ using ErrorHandler.Errors;
 using ErrorHandler.Errors.ChargePointCore;
 using ErrorHandler.Interfaces;
 using HardwareComponents.ChargePoints.Implementations.ChargePointAlfen;
-using HardwareComponents.ChargePoints.Specifications;
 using HardwareComponents.Exceptions;
 using HardwareComponents.Interfaces.ChargePoints;
 using HardwareComponents.Interfaces.ElectricMeters;
@@ -365,13 +364,13 @@ namespace HardwareComponents.ChargePoints.Implementations
     public void SetWrongComponentError()
     {
       foreach (var socketEntry in _setErrorsByClientIds)
-        socketEntry.Value.SetError(FunctionUnspecificErrors.WrongComponent);
+        socketEntry.Value.SetError(FunctionUnspecificErrors.WrongComponentFound);
     }
 
     public void UnsetWrongComponentError()
     {
       foreach (var socketEntry in _setErrorsByClientIds)
-        socketEntry.Value.UnsetError(FunctionUnspecificErrors.WrongComponent);
+        socketEntry.Value.UnsetError(FunctionUnspecificErrors.WrongComponentFound);
     }
 
     public void SetConnected(bool isConnected)
@@ -401,9 +400,9 @@ namespace HardwareComponents.ChargePoints.Implementations
       // An active device-specific error is reported to the sockets as TestModeActive. Any other
       // state clears it.
       if (chargePointInternalError == ComponentSpecificErrorState.Active)
-        SetClientChargerError(clientAddress, FunctionUnspecificErrors.TestModeActive);
+        SetClientChargerError(clientAddress, FunctionUnspecificErrors.ComponentSpecificError);
       else
-        UnsetClientChargerError(clientAddress, FunctionUnspecificErrors.TestModeActive);
+        UnsetClientChargerError(clientAddress, FunctionUnspecificErrors.ComponentSpecificError);
     }
 
     /// <inheritdoc />
@@ -424,7 +423,7 @@ namespace HardwareComponents.ChargePoints.Implementations
       else
       {
         _logger.Error($"Can't read register [{clientAddress}] {register}: {ex.Message}");
-        SetClientChargerError(clientAddress, ErrorToOperationRelationship.Read, FunctionSpecificErrors.ReadFailed, register);
+        SetClientChargerError(clientAddress, ErrorToOperationRelationship.Read, FunctionSpecificErrors.Communication, register);
       }
     }
 
@@ -527,7 +526,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             _logger.Error($"Can't write register [{clientAddress}] {register}: {ex}");
             // A failed write is reported with ReadFailed and the Write relationship, because the
             // same error code is used for both directions.
-            SetClientChargerError(clientAddress, ErrorToOperationRelationship.Write, FunctionSpecificErrors.ReadFailed, register);
+            SetClientChargerError(clientAddress, ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
           }
           
           return false;

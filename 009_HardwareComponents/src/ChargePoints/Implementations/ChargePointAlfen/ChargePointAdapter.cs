@@ -4,10 +4,10 @@ using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Events.ElectricMeters;
 using HardwareComponents.Interfaces.ChargePoints;
 using HardwareComponents.Interfaces.ElectricMeters;
-using HardwareComponents.Properties;
 using HardwareComponentsShared;
 using HardwareComponentsShared.Events;
 using log4net;
+using ModbusCommunicationManager;
 using ModbusCommunicationManager.Interfaces;
 using UnitValues;
 

@@ -11,6 +11,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using UnitValues;
+using Errors = ErrorHandler.Errors;
 
 namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
 {
@@ -107,7 +108,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
                 if( setpoint.IsNaN || setpoint.AsAmpere < 0 || setpoint.AsAmpere > 32 )
                 {
                     _logger.Error( $"ChargingCurrent out of range (<0 or >32): {setpoint.ToAmpereString( )}" );
-                    _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.SoftwareGenericError, Errors.FunctionSpecificErrors.ChargingCurrentOutOfRange, ChargingCurrentRegister, true );
+                    _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.ValueOutOfRange, ChargingCurrentRegister, true );
                     return;
                 }
 
@@ -156,7 +157,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             if( registryValue.Length != 4 )
             {
                 _logger.Error( $"ChargingCurrent out of expected size of 4: {registryValue.Length}" );
-                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.SoftwareGenericError, Errors.FunctionSpecificErrors.ChargingCurrentOutOfRange, startingAddress, true );
+                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Write, Errors.FunctionSpecificErrors.ValueOutOfRange, startingAddress, true );
                 return false;
             }
 
@@ -359,7 +360,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             // result on as either an invalid value or data that is not credible.
             if( state.Item2.HasValue )
             {
-                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.CommunicationError, Errors.FunctionSpecificErrors.InvalidValueInRegisterRead, Mode3StateRegister, true );
+                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Parse, Errors.FunctionSpecificErrors.NoError, Mode3StateRegister, true );
 
                 // With Unknown (state F) no connection event is raised, so subscribers keep the
                 // last known connection.
@@ -370,7 +371,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             }
             else
             {
-                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.CommunicationError, Errors.FunctionSpecificErrors.DataRetrievedNotCredible, Mode3StateRegister, true );
+                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Parse, Errors.FunctionSpecificErrors.ValueOutOfRange, Mode3StateRegister, true );
             }
 
             OnInterruptionStateChanged( new InterruptionStateEventArgs( _setpointZeroCurrentManager.InterruptionState ) );
@@ -461,7 +462,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             // false.
             if( Enum.IsDefined( typeof( SelectablePhases ), registryValue[ 0 ] ) )
             {
-                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.CommunicationError, Errors.FunctionSpecificErrors.InvalidValueInRegisterRead, ActiveHardwareLevelRegister, false );
+                _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Parse, Errors.FunctionSpecificErrors.NoError, ActiveHardwareLevelRegister, false );
                 var selectablePhases = ( SelectablePhases ) registryValue[ 0 ];
                 // The device state maps only to P1 or P3. The switching states are never reported
                 // from here.
@@ -469,7 +470,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
                 return;
             }
 
-            _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.CommunicationError, Errors.FunctionSpecificErrors.DataRetrievedNotCredible, ActiveHardwareLevelRegister, true );
+            _multiChargePointRegisterProvider.HandleClientChargerError( ClientId, ErrorToOperationRelationship.Parse, Errors.FunctionSpecificErrors.ValueOutOfRange, ActiveHardwareLevelRegister, true );
         }
 
         #endregion
