@@ -35,13 +35,13 @@ namespace EChargeIIApp
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.WrongChargerError:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandler.SetWrongChargerError();
                     break;
-                case FunctionUnspecificErrors.ChargePointNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.SetChargePointNotReachableError();
                     break;
-                case FunctionUnspecificErrors.ChargePointSpecificError:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.SetChargePointSpecificError();
                     break;
                 default:
@@ -56,13 +56,13 @@ namespace EChargeIIApp
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.WrongChargerError:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandler.UnsetWrongChargerError();
                     break;
-                case FunctionUnspecificErrors.ChargePointNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.UnsetChargePointNotReachableError();
                     break;
-                case FunctionUnspecificErrors.ChargePointSpecificError:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.UnsetChargePointSpecificError();
                     break;
                 default:

@@ -13,6 +13,8 @@ using HardwareComponents.Decoders;
 using HardwareComponents.ElectricMeters;
 using HardwareComponents.Interfaces.ChargePoints;
 using HardwareComponents.Interfaces.ElectricMeters;
+using HardwareComponentsShared.Interfaces.Decoders;
+using HardwareComponentsShared.DataTypes;
 using log4net;
 using ModbusCommunicationManager;
 using ModbusCommunicationManager.Settings;
@@ -147,10 +149,10 @@ namespace EChargeIIApp
                 switch (etsConfiguration.EtsCommon.GridInterruption)
                 {
                   case GridInterruptionType.Interrupt0A:
-                    gridInterruptableCp = new GridInterruptableChargePoint0A(chargePointTemp);
+                    gridInterruptableCp = new GridInterruptableChargePoint(chargePointTemp, GridInterruptionType.Interrupt0A);
                     break;
                   case GridInterruptionType.Interrupt6A:
-                    gridInterruptableCp = new GridInterruptableChargePoint6A(chargePointTemp, etsConfiguration.EtsLoadManagement.IsEnabled);
+                    gridInterruptableCp = new GridInterruptableChargePoint(chargePointTemp, GridInterruptionType.Interrupt6A, etsConfiguration.EtsLoadManagement.IsEnabled);
                     break;
                   default:
                     throw new ArgumentOutOfRangeException();
@@ -498,10 +500,10 @@ namespace EChargeIIApp
     /// </summary>
     private static IElectricMeter CreateElectricMeter(uint slot, EtsChargePoint.ExternalElectricMeterConfig etsEEM)
     {
-      var eemCurrentCfg = GetCurrentConfigFromEtsConfig(etsEEM);
-      var eemPowerCfg = GetPowerConfigFromEtsConfig(etsEEM);
-      var eemEnergyCfg = GetEnergyConfigFromEtsConfig(etsEEM);
-      var errorConfig = GetErrorConfigFromEtsConfig(etsEEM);
+      var eemCurrentCfg = GetCurrentConfigFromEtsConfig(slot, etsEEM);
+      var eemPowerCfg = GetPowerConfigFromEtsConfig(slot, etsEEM);
+      var eemEnergyCfg = GetEnergyConfigFromEtsConfig(slot, etsEEM);
+      var errorConfig = GetErrorConfigFromEtsConfig(slot, etsEEM);
 
       var registerConfig = new RegistersConfiguration(eemCurrentCfg, eemPowerCfg, eemEnergyCfg, errorConfig);
       var modbusProvider = GetModbusAccessProviderFromEtsConfig(etsEEM);
@@ -513,7 +515,7 @@ namespace EChargeIIApp
     /// PowerOnly meters have no current registers. Single-phase meters use only L1, and the sum
     /// register is unused.
     /// </summary>
-    private static RegistersConfiguration<CurrentValue>? GetCurrentConfigFromEtsConfig(EtsChargePoint.ExternalElectricMeterConfig etsEEM)
+    private static RegistersConfiguration<CurrentValue>? GetCurrentConfigFromEtsConfig(uint slot, EtsChargePoint.ExternalElectricMeterConfig etsEEM)
     {
       if (etsEEM.CurrentPowerConfig == EtsChargePoint.CurrentPowerConfigType.PowerOnly)
       {
@@ -521,7 +523,7 @@ namespace EChargeIIApp
       }
 
       var registerType = etsEEM.IsCurrentInputRegister ? ModbusRegisterType.InputRegister : ModbusRegisterType.HoldingRegister;
-      var decoder = GetDecoder("Current", etsEEM.DecoderCurrent, etsEEM.IsBigEndian, etsEEM.RegWidthCurrent, etsEEM.ScalingCurrent);
+      var decoder = GetDecoder(slot, "Current", etsEEM.DecoderCurrent, etsEEM.IsBigEndian, etsEEM.RegWidthCurrent, etsEEM.ScalingCurrent);
 
       return etsEEM.IsThreePhasesConnection
         ? new RegistersConfiguration<CurrentValue>(etsEEM.RegAddrCurrentL1, etsEEM.RegAddrCurrentL2, etsEEM.RegAddrCurrentL3, null, registerType, decoder)
@@ -531,7 +533,7 @@ namespace EChargeIIApp
     /// <summary>
     /// CurrentOnly meters have no power registers. L1 to L3 or L1 alone, as for current.
     /// </summary>
-    private static RegistersConfiguration<PowerValue>? GetPowerConfigFromEtsConfig(EtsChargePoint.ExternalElectricMeterConfig etsEEM)
+    private static RegistersConfiguration<PowerValue>? GetPowerConfigFromEtsConfig(uint slot, EtsChargePoint.ExternalElectricMeterConfig etsEEM)
     {
       if (etsEEM.CurrentPowerConfig == EtsChargePoint.CurrentPowerConfigType.CurrentOnly)
       {
@@ -539,7 +541,7 @@ namespace EChargeIIApp
       }
 
       var registerType = etsEEM.IsPowerInputRegister ? ModbusRegisterType.InputRegister : ModbusRegisterType.HoldingRegister;
-      var decoder = GetDecoder("Power", etsEEM.DecoderPower, etsEEM.IsBigEndian, etsEEM.RegWidthPower, etsEEM.ScalingPower);
+      var decoder = GetDecoder(slot, "Power", etsEEM.DecoderPower, etsEEM.IsBigEndian, etsEEM.RegWidthPower, etsEEM.ScalingPower);
 
       return etsEEM.IsThreePhasesConnection
         ? new RegistersConfiguration<PowerValue>(etsEEM.RegAddrPowerL1, etsEEM.RegAddrPowerL2, etsEEM.RegAddrPowerL3, null, registerType, decoder)
@@ -549,7 +551,7 @@ namespace EChargeIIApp
     /// <summary>
     /// NotUsed returns early, so the default branch below only catches values outside this enum.
     /// </summary>
-    private static RegistersConfiguration<EnergyValue>? GetEnergyConfigFromEtsConfig(EtsChargePoint.ExternalElectricMeterConfig etsEEM)
+    private static RegistersConfiguration<EnergyValue>? GetEnergyConfigFromEtsConfig(uint slot, EtsChargePoint.ExternalElectricMeterConfig etsEEM)
     {
       if (etsEEM.EnergyConfiguration == EtsChargePoint.EnergyConfigurationType.NotUsed)
       {
@@ -557,7 +559,7 @@ namespace EChargeIIApp
       }
 
       var registerType = etsEEM.IsEnergyInputRegister ? ModbusRegisterType.InputRegister : ModbusRegisterType.HoldingRegister;
-      var decoder = GetDecoder("Energy", etsEEM.DecoderEnergy, etsEEM.IsBigEndian, etsEEM.RegWidthEnergy, etsEEM.ScalingEnergy);
+      var decoder = GetDecoder(slot, "Energy", etsEEM.DecoderEnergy, etsEEM.IsBigEndian, etsEEM.RegWidthEnergy, etsEEM.ScalingEnergy);
 
       switch (etsEEM.EnergyConfiguration)
       {
@@ -574,7 +576,7 @@ namespace EChargeIIApp
       }
     }
 
-    private static RegisterConfigurationError? GetErrorConfigFromEtsConfig(EtsChargePoint.ExternalElectricMeterConfig etsEEM)
+    private static RegisterConfigurationError? GetErrorConfigFromEtsConfig(uint slot, EtsChargePoint.ExternalElectricMeterConfig etsEEM)
     {
       if (!etsEEM.HasErrorRegister)
       {
@@ -584,12 +586,12 @@ namespace EChargeIIApp
       var registerType = etsEEM.IsErrorInputRegister ? ModbusRegisterType.InputRegister : ModbusRegisterType.HoldingRegister;
       // The error register always decodes as unsigned with unity scaling. Only its width and byte
       // order come from the configuration.
-      var decoder = GetDecoder("Error", EtsChargePoint.DecoderType.UInt, etsEEM.IsBigEndian, etsEEM.RegWidthError, EtsChargePoint.ScalingType.Unity);
+      var decoder = GetDecoder(slot, "Error", EtsChargePoint.DecoderType.UInt, etsEEM.IsBigEndian, etsEEM.RegWidthError, EtsChargePoint.ScalingType.Unity);
 
       return new RegisterConfigurationError(etsEEM.RegAddrError, registerType, decoder, etsEEM.ErrorThreshold);
     }
 
-    private static IElectricMeterValueDecoder GetDecoder(string description, EtsChargePoint.DecoderType decoderType, 
+    private static IElectricMeterValueDecoder GetDecoder(uint slot, string description, EtsChargePoint.DecoderType decoderType, 
                                                                             bool isBigEndian, 
                                                                             EtsChargePoint.RegisterWidthType registerWidth, 
                                                                             EtsChargePoint.ScalingType scaling)
@@ -604,33 +606,33 @@ namespace EChargeIIApp
         case EtsChargePoint.DecoderType.Iskra:
           Logger.Info($"Ignore byte-order. {decoderType} is always little-endian.");
           Logger.Info($"Ignore register size. {decoderType} is always 32bit.");
-          return new IskraDecoder(1, description, scaling.Factor());
+          return new IskraDecoder(slot, description, scaling.Factor());
         case EtsChargePoint.DecoderType.UInt:
           // The register count sets the width: one register is 16 bits, two are 32 and four are
           // 64. A combination not listed falls through to the throw below.
           if (registerWidth == EtsChargePoint.RegisterWidthType.OneRegister_16Bits)
-            return new UInt16Decoder(1, description, endianness, scaling.Factor());
+            return new UInt16Decoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.TwoRegisters_32Bits)
-            return new UInt32Decoder(1, description, endianness, scaling.Factor());
+            return new UInt32Decoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.FourRegisters_64Bits)
-            return new UInt64Decoder(1, description, endianness, scaling.Factor());
+            return new UInt64Decoder(slot, description, endianness, scaling.Factor());
           break;
         case EtsChargePoint.DecoderType.Int:
           if (registerWidth == EtsChargePoint.RegisterWidthType.OneRegister_16Bits)
-            return new Int16Decoder(1, description, endianness, scaling.Factor());
+            return new Int16Decoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.TwoRegisters_32Bits)
-            return new Int32Decoder(1, description, endianness, scaling.Factor());
+            return new Int32Decoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.FourRegisters_64Bits)
-            return new Int64Decoder(1, description, endianness, scaling.Factor());
+            return new Int64Decoder(slot, description, endianness, scaling.Factor());
           break;
         // A 16-bit float is decoded as IEEE 754 half precision.
         case EtsChargePoint.DecoderType.Float:
           if (registerWidth == EtsChargePoint.RegisterWidthType.OneRegister_16Bits)
-            return new Ieee754HalfFloatDecoder(1, description, endianness, scaling.Factor());
+            return new Ieee754HalfFloatDecoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.TwoRegisters_32Bits)
-            return new Ieee754SingleDecoder(1, description, endianness, scaling.Factor());
+            return new Ieee754SingleDecoder(slot, description, endianness, scaling.Factor());
           if (registerWidth == EtsChargePoint.RegisterWidthType.FourRegisters_64Bits)
-            return new Ieee754DoubleDecoder(1, description, endianness, scaling.Factor());
+            return new Ieee754DoubleDecoder(slot, description, endianness, scaling.Factor());
           break;
       }
 
@@ -747,9 +749,8 @@ namespace EChargeIIApp
           // up.
           var index = co / 50u - 1u;
 
-          // Count equals the number of configured slots after CreateChargePoints, or 5 before it
-          // runs.
-          if (index < ChargePointEntryCollection.Count)
+          // A slot whose creation threw has no key.
+          if (ChargePointEntryCollection.ContainsKey(index))
           {
             // Enum.GetName returns null for undefined values. The name is only used in log text.
             var coShortName = Enum.GetName(typeof(CoChargePoint), co - index * 50u);
@@ -813,145 +814,146 @@ namespace EChargeIIApp
           return null;
         case ChargePointType.abbEvLunicProS_V3_10_16:
         case ChargePointType.abbEvLunicProM_V1_11:
-          IChargePointCore chargePointCoreAbb = new ChargePointABB(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreAbb, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreAbb = new ChargePointABB(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreAbb, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.abbTerraAc:
-          IChargePointCore chargePointCoreAbbTerra = new ChargePointAbbTerraAc(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreAbbTerra, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreAbbTerra = new ChargePointAbbTerraAc(new ChargePointParameters(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreAbbTerra, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.ablEMH1_1W2201:
         case ChargePointType.ablEMH1_1W1121:
         case ChargePointType.ablEMH1_1W2221:
         case ChargePointType.ablEMH1_basic_1W2208:
-          IChargePointCore chargePointCoreABL = new ChargePointABL(slot, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreABL, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreABL = new ChargePointABL(new ChargePointParameters(slot, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreABL, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.ebeeAll_V5_12:
-          IChargePointCore chargePointCoreEBee = new ChargePointEbee(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreEBee, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreEBee = new ChargePointEbee(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreEBee, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.kebaKeContactP30CSeries_V3_10_16:
         case ChargePointType.kebaKeContactP30XSeries_V1_11:
-          IChargePointCore chargePointCoreKeba = new ChargePointKeba(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreKeba, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreKeba = new ChargePointKeba(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreKeba, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmtronXtra:
-          var temperatureWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegreeCelsius);
+          var temperatureWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
           // The lower limit is 1 °C below the configured warning. A warning of 60 gives limits of
           // 59 °C and 60 °C.
           var temperatureWarningLimits = new TemperatureWarningLimits(temperatureWarning - 1, temperatureWarning);
-          IChargePointCore chargePointCoreMennekes_AmtronXtra = new ChargePointMennekes_XtraPremium(slot,
+          IChargePointCore chargePointCoreMennekes_AmtronXtra = new ChargePointMennekes_XtraPremium(new ChargePointParameters(slot,
                                                                                                     etsCp.ChargePointModbusIpEndPoint,
                                                                                                     etsCp.ModbusClientId,
                                                                                                     currentLimits,
                                                                                                     temperatureWarningLimits,
-                                                                                                    errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreMennekes_AmtronXtra, electricMeter, chargingCompletedMonitoring);
+                                                                                                    errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreMennekes_AmtronXtra, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmtronPremium:
-          var temperatureWarning2 = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegreeCelsius);
+          var temperatureWarning2 = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
           var temperatureWarningLimits2 = new TemperatureWarningLimits(temperatureWarning2 - 1, temperatureWarning2);
-          IChargePointCore chargePointCoreMennekes_AmtronPremium = new ChargePointMennekes_XtraPremium(slot,
+          IChargePointCore chargePointCoreMennekes_AmtronPremium = new ChargePointMennekes_XtraPremium(new ChargePointParameters(slot,
                                                                                                        etsCp.ChargePointModbusIpEndPoint,
                                                                                                        etsCp.ModbusClientId,
                                                                                                        currentLimits,
                                                                                                        temperatureWarningLimits2,
-                                                                                                       errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreMennekes_AmtronPremium, electricMeter, chargingCompletedMonitoring);
+                                                                                                       errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreMennekes_AmtronPremium, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmtronProfessional_V_5_12:
         case ChargePointType.mennekesAmtronChargeControl11:
         case ChargePointType.mennekesAmtronChargeControl11C2:
-          IChargePointCore chargePointCoreMennekes_AmtronProfessional = new ChargePointMennekes_Professional(slot,
+          IChargePointCore chargePointCoreMennekes_AmtronProfessional = new ChargePointMennekes_Professional(new ChargePointParameters(slot,
                                                                                                              etsCp.ChargePointModbusIpEndPoint,
                                                                                                              etsCp.ModbusClientId,
                                                                                                              currentLimits,
-                                                                                                             errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreMennekes_AmtronProfessional, electricMeter, chargingCompletedMonitoring);
+                                                                                                             errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreMennekes_AmtronProfessional, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmedioProfessional_V_5_12:
-          IChargePointCore chargePointCoreMennekes_AmedioProfessional = new ChargePointMennekes_Professional(slot,
+          IChargePointCore chargePointCoreMennekes_AmedioProfessional = new ChargePointMennekes_Professional(new ChargePointParameters(slot,
                                                                                                              etsCp.ChargePointModbusIpEndPoint,
                                                                                                              etsCp.ModbusClientId,
                                                                                                              currentLimits,
-                                                                                                             errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreMennekes_AmedioProfessional, electricMeter, chargingCompletedMonitoring);
+                                                                                                             errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreMennekes_AmedioProfessional, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmtronCompact:
-          IChargePointCore chargePointCoreMennekes_AmtronCompact = new ChargePointMennekesAmtronCompact(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreMennekes_AmtronCompact, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreMennekes_AmtronCompact = new ChargePointMennekesAmtronCompact(new ChargePointParameters(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreMennekes_AmtronCompact, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.stoehrBaseLineRTU:
         case ChargePointType.stoehrDesignLineRTU:
         case ChargePointType.stoehrDesignTowerRTU:
-          IChargePointCore chargePointCoreStoehr = new ChargePointStoehr(slot, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
+          IChargePointCore chargePointCoreStoehr = new ChargePointStoehr(new ChargePointParameters(slot, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
           // Only the Stoehr and the Schrack Cion Home and Semipublic stations receive the external
           // meter error delegate.
-          return new ChargePoint(chargePointCoreStoehr, electricMeter, chargingCompletedMonitoring, externalElectricMeterErrorDelegate);
+          return new ChargePoint(chargePointCoreStoehr, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring, externalElectricMeterErrorDelegate: externalElectricMeterErrorDelegate);
 
         case ChargePointType.heidelbergEnergyControl:
-          var temperatureWarningHeidelbergEnergyControl = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegreeCelsius);
+          var temperatureWarningHeidelbergEnergyControl = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
           var temperatureWarningLimitsHeidelbergEnergyControl = new TemperatureWarningLimits(temperatureWarningHeidelbergEnergyControl - 1, temperatureWarningHeidelbergEnergyControl);
-          IChargePointCore chargePointCoreHeidelbergEnergyControl = new ChargePointHeidelbergEnergyControl(slot,
+          IChargePointCore chargePointCoreHeidelbergEnergyControl = new ChargePointHeidelbergEnergyControl(new ChargePointParameters(slot,
                                                                                                            etsCp.ModbusClientId,
                                                                                                            currentLimits,
                                                                                                            temperatureWarningLimitsHeidelbergEnergyControl,
-                                                                                                           errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreHeidelbergEnergyControl, electricMeter, chargingCompletedMonitoring);
+                                                                                                           errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreHeidelbergEnergyControl, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.heidelbergConnectHome:
-          var temperatureWarningHeidelbergConnectHome = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegreeCelsius);
+          var temperatureWarningHeidelbergConnectHome = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
           var temperatureWarningLimitsHeidelbergConnectHome = new TemperatureWarningLimits(temperatureWarningHeidelbergConnectHome - 1, temperatureWarningHeidelbergConnectHome);
-          IChargePointCore chargePointCoreHeidelbergConnectHome = new ChargePointHeidelbergConnectHome(slot,
+          IChargePointCore chargePointCoreHeidelbergConnectHome = new ChargePointHeidelbergConnectHome(new ChargePointParameters(slot,
                                                                                                        etsCp.ChargePointModbusIpEndPoint,
                                                                                                        etsCp.ModbusClientId,
                                                                                                        currentLimits,
                                                                                                        temperatureWarningLimitsHeidelbergConnectHome,
-                                                                                                       errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreHeidelbergConnectHome, electricMeter, chargingCompletedMonitoring);
+                                                                                                       errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreHeidelbergConnectHome, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.alfenEveSingleSLine:
         case ChargePointType.alfenEveSingleProLine:
         case ChargePointType.alfenEveDoubleProLine:
-          var temperatureWarningAlfen = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegreeCelsius);
+          var temperatureWarningAlfen = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
           var temperatureWarningLimitsAlfen = new TemperatureWarningLimits(temperatureWarningAlfen - 1, temperatureWarningAlfen);
           // Alfen stations on the same endpoint share one multi-point object, and each slot
           // becomes its own instance on it.
           return GetMultiPointInstance(etsCp.ChargePointModbusIpEndPoint, ip => new MultiChargePointAlfen(ip))
-            .CreateInstance(slot,
-                            (ModbusIndividualAddress)etsCp.ModbusClientId,
-                            currentLimits,
-                            temperatureWarningLimitsAlfen,
-                            errorCallbackDelegates,
+            .CreateInstance(new ChargePointParameters(slot,
+                                                      (ModbusIndividualAddress)etsCp.ModbusClientId,
+                                                      currentLimits,
+                                                      temperatureWarningLimitsAlfen,
+                                                      errorCallbackDelegates),
+                            PhaseRotation.L123,
                             electricMeter,
                             chargingCompletedMonitoring);
 
         case ChargePointType.eweGoWallboxSmartLight:
         case ChargePointType.eweGoWallboxSmart:
-          IChargePointCore chargePointCoreEweGoSmart = new ChargePointEweGoSmart(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreEweGoSmart, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreEweGoSmart = new ChargePointEweGoSmart(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreEweGoSmart, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.schneiderEvLinkWallboxG4Smart:
-          IChargePointCore chargePointCoreSchneiderEvLinkWallbox = new ChargePointSchneiderEvLink(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreSchneiderEvLinkWallbox, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreSchneiderEvLinkWallbox = new ChargePointSchneiderEvLink(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreSchneiderEvLinkWallbox, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.schrackIChargeCionHome:
         case ChargePointType.schrackIChargeCionSemipublic:
-          IChargePointCore chargePointCoreSchrackIChargeCion = new ChargePointSchrackIChargeCion(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreSchrackIChargeCion, electricMeter, chargingCompletedMonitoring, externalElectricMeterErrorDelegate);
+          IChargePointCore chargePointCoreSchrackIChargeCion = new ChargePointSchrackIChargeCion(new ChargePointParameters(slot, (ModbusIndividualAddress)etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreSchrackIChargeCion, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring, externalElectricMeterErrorDelegate: externalElectricMeterErrorDelegate);
 
         case ChargePointType.schrackIChargeCionPro:
-          IChargePointCore chargePointCoreSchrackIChargeCionPro = new ChargePointSchrackIChargeCionPro(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates);
-          return new ChargePoint(chargePointCoreSchrackIChargeCionPro, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreSchrackIChargeCionPro = new ChargePointSchrackIChargeCionPro(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, etsCp.ModbusClientId, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreSchrackIChargeCionPro, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.goeChargerGemini:
         case ChargePointType.goeChargerGeminiFlex:
         case ChargePointType.goeChargerHomeFix:
         case ChargePointType.goeChargerHomePlus:
           // The go-e types always use unit ID 1 and ignore the configured client ID.
-          IChargePointCore chargePointCoreGeminiFlex = new ChargePointGoeChargerGeminiFlex(slot, etsCp.ChargePointModbusIpEndPoint, 1, currentLimits, errorCallbackDelegates, null);
-          return new ChargePoint(chargePointCoreGeminiFlex, electricMeter, chargingCompletedMonitoring);
+          IChargePointCore chargePointCoreGeminiFlex = new ChargePointGoeChargerGeminiFlex(new ChargePointParameters(slot, etsCp.ChargePointModbusIpEndPoint, 1, currentLimits, errorCallbackDelegates));
+          return new ChargePoint(chargePointCoreGeminiFlex, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         default:
           throw new ArgumentOutOfRangeException();

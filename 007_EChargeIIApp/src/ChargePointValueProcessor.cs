@@ -31,7 +31,7 @@ namespace EChargeIIApp
             {
                 case CurrentUnit.Ampere:
                     return "'A'";
-                case CurrentUnit.Milliampere:
+                case CurrentUnit.MilliAmpere:
                     return "'mA'";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(unit), unit, null);
@@ -58,7 +58,7 @@ namespace EChargeIIApp
                     {
                         // A true value starts charging and anything false stops it; value must be
                         // a boxed bool or the cast throws.
-                        OperatingState operatingState = (bool)value == true ? OperatingState.Start : OperatingState.Stop;
+                        OperatingState operatingState = (bool)value == true ? OperatingState.Started : OperatingState.Stopped;
                         // Each handler blocks until the charger call completes.
                         cp.SwitchOperationState(operatingState).Wait();
                     };
@@ -68,7 +68,7 @@ namespace EChargeIIApp
                     {
                         // True resumes and false interrupts, the reverse sense of the start/stop
                         // object.
-                        InterruptionState interruptionState = (bool) value == true ? InterruptionState.Resume : InterruptionState.Interruption;
+                        InterruptionState interruptionState = (bool) value == true ? InterruptionState.Continued : InterruptionState.Interrupted;
                         cp.SwitchInterruptionState(interruptionState).Wait();
                     };
                 case CoChargePoint.CoControlUnlockPlug:

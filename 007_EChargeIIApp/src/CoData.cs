@@ -1,6 +1,4 @@
 using HardwareComponents.Interfaces.ChargePoints;
-using BusinessLogicBase;
-using TypeConversion.Converters;
 using UnitValues;
 using EChargeIIApp.Converters;
 using EChargeIIApp.Tools;

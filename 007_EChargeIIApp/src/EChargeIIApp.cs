@@ -1,9 +1,7 @@
-using BusinessLogicBase;
 using ErrorHandler;
 using ErrorHandler.Events;
 using ErrorHandler.Interfaces;
 using EChargeIIApp.ETSConfiguration;
-using HardwareComponents.Communication.ModbusRtuSerial;
 using System.IO.Ports;
 
 namespace EChargeIIApp

@@ -2,6 +2,7 @@ using ErrorHandler;
 using ErrorHandler.Errors.ExternalElectricMeter;
 using ErrorHandler.Interfaces;
 using System;
+using Errors = ErrorHandler.Errors;
 
 namespace EChargeIIApp
 {
@@ -33,10 +34,10 @@ namespace EChargeIIApp
             // a new enum member needs a case here and in UnsetError.
             switch (error)
             {
-                case FunctionUnspecificErrors.ConnectionToExternalElectricMeterHardwareFails:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.SetExternalElectricMeterNotReachableError();
                     break;
-                case FunctionUnspecificErrors.OtherExternalElectricMeterSpecificError:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.SetExternalElectricMeterSpecificError();
                     break;
                 default:
@@ -52,10 +53,10 @@ namespace EChargeIIApp
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.ConnectionToExternalElectricMeterHardwareFails:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.UnsetExternalElectricMeterNotReachableError();
                     break;
-                case FunctionUnspecificErrors.OtherExternalElectricMeterSpecificError:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.UnsetExternalElectricMeterSpecificError();
                     break;
                 default:

@@ -7,8 +7,8 @@ using static EChargeIIApp.ETSConfiguration.EtsConfiguration;
 namespace EChargeIIApp
 {
     /// <summary>
-    /// Owns the three cyclic send timers. A timer is created only for Threshold or
-    /// ThresholdAndCyclic, and is null for None.
+    /// Owns the three cyclic send timers. A timer is created only for OnChangeAndCyclic or
+    /// Cyclic, and is null for OnChange.
     /// </summary>
     public class KnxCyclicTimers
     {
@@ -74,11 +74,11 @@ namespace EChargeIIApp
         {
             switch (sendingBehavior.SendingType)
             {
-                case CoSendingType.None:
+                case CoSendingType.OnChange:
                     Logger.Info($"   {sendingType}: cyclic sending disabled");
                     return null;
-                case CoSendingType.Threshold:
-                case CoSendingType.ThresholdAndCyclic:
+                case CoSendingType.OnChangeAndCyclic:
+                case CoSendingType.Cyclic:
                     var timer = _createTimer(sendingType);
                     // The interval is configured in seconds and the timer takes milliseconds. For
                     // example, 60 s gives 60000.

@@ -44,15 +44,15 @@ namespace EChargeIIApp.Converters
                 // amperes.
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt7_012:
                     Logger.Info($"DPT 7.012 detected: interpret as 'mA'");
-                    return CurrentUnit.mA;
+                    return CurrentUnit.MilliAmpere;
 
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt9_021:
                     Logger.Info($"DPT 9.021 detected: interpret as 'mA'");
-                    return CurrentUnit.mA;
+                    return CurrentUnit.MilliAmpere;
 
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt14_019:
                     Logger.Info($"DPT 14.019 detected: interpret as 'A'");
-                    return CurrentUnit.A;
+                    return CurrentUnit.Ampere;
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(etsDlmMeterTypeDptCode), etsDlmMeterTypeDptCode, null);
@@ -69,11 +69,11 @@ namespace EChargeIIApp.Converters
             {
                 case EtsConfiguration.LoadManagementPowerDptCode.Dpt9_024:
                     Logger.Info($"DPT 9.024 detected: interpret as 'kW'");
-                    return PowerUnit.kW;
+                    return PowerUnit.KiloWatt;
 
                 case EtsConfiguration.LoadManagementPowerDptCode.Dpt14_056:
                     Logger.Info($"DPT 14.056 detected: interpret as 'W'");
-                    return PowerUnit.W;
+                    return PowerUnit.Watt;
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(etsDlmMeterTypeDptCode), etsDlmMeterTypeDptCode, null);

@@ -1,12 +1,8 @@
 using System.IO.Ports;
 using System.Net;
-using BusinessLogicBase;
-using ErrorHandler.Exceptions;
 using EChargeIIApp.Exceptions;
-using HardwareComponents.Communication.Connector;
+using HardwareComponents.ChargePoints;
 using log4net;
-using TypeConversion.Converters;
-using Utils;
 
 namespace EChargeIIApp.ETSConfiguration
 {
@@ -134,16 +130,6 @@ namespace EChargeIIApp.ETSConfiguration
         /// Null when no external meter is attached to this charge point.
         /// </summary>
         public ExternalElectricMeterConfig? ExternalElectricMeter;
-    }
-
-    public enum GridInterruptionType : byte
-    {
-        /// <summary>
-        /// Sets the current a charge point falls back to while the grid operator interrupts
-        /// charging: 0 A or 6 A.
-        /// </summary>
-        Interrupt0A = 0,
-        Interrupt6A = 1
     }
 
     public enum SendingBehaviorType

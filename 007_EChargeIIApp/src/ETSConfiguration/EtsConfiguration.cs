@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Net;
 using EChargeIIApp.ETSConfiguration.Extensions;
+using HardwareComponents.ChargePoints;
 using log4net;
 
 namespace EChargeIIApp.ETSConfiguration
@@ -456,7 +457,7 @@ namespace EChargeIIApp.ETSConfiguration
       if (EtsCommon.CountOfChargePoints > MAX_COUNT_CHARGEPOINT)
       {
         Logger.Warn($"Configured number of charge points ({EtsCommon.CountOfChargePoints}) larger than supported. Limiting to the first {MAX_COUNT_CHARGEPOINT}.");
-        EtsCommon.CountOfChargePoints = MAX_COUNT_CHARGEPOINT;
+        EtsCommon.CountOfChargePoints = (byte)MAX_COUNT_CHARGEPOINT;
       }
 
       // A new instance on every call, so the Add calls below cannot meet duplicate keys from an

@@ -3,8 +3,9 @@ namespace EChargeIIApp.ETSConfiguration {
   /// Value type, so assignment copies every field and a default instance has load control off, all
   /// bytes zero, heartbeat 0 and no monitor object.
   /// </summary>
-  public struct EtsDlm {
+  public struct EtsLoadManagement {
     public bool IsEnabled;
+    public EtsConfiguration.LoadManagementType LoadManagementMode;
     public EtsConfiguration.DlmConnectionPhase ConnectionPhase;
     public EtsConfiguration.DlmMeterType MeterType;
     public byte MeterTypeDptCode;

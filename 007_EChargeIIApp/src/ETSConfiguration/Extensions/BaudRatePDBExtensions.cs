@@ -15,19 +15,19 @@ namespace EChargeIIApp.ETSConfiguration.Extensions
       switch (@this)
       {
         case EtsChargePoint.BaudRatePDB.B2400:
-          return SupportedBaudrates.Baudrate_2400;
+          return SupportedBaudrates.Baud_2400;
         case EtsChargePoint.BaudRatePDB.B4800:
-          return SupportedBaudrates.Baudrate_4800;
+          return SupportedBaudrates.Baud_4800;
         case EtsChargePoint.BaudRatePDB.B9600:
-          return SupportedBaudrates.Baudrate_9600;
+          return SupportedBaudrates.Baud_9600;
         case EtsChargePoint.BaudRatePDB.B19200:
-          return SupportedBaudrates.Baudrate_19200;
+          return SupportedBaudrates.Baud_19200;
         case EtsChargePoint.BaudRatePDB.B38400:
-          return SupportedBaudrates.Baudrate_38400;
+          return SupportedBaudrates.Baud_38400;
         case EtsChargePoint.BaudRatePDB.B57600:
-          return SupportedBaudrates.Baudrate_57600;
+          return SupportedBaudrates.Baud_57600;
         case EtsChargePoint.BaudRatePDB.B115200:
-          return SupportedBaudrates.Baudrate_115200;
+          return SupportedBaudrates.Baud_115200;
         default:
           throw new ArgumentOutOfRangeException(nameof(@this), @this, null);
       }
