@@ -673,7 +673,7 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
 
         OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
         OnStatusChanged(new StatusEventArgs(chargePointStatus));
-        // Running is derived from the numeric value of ChargePointStatus lying in the half-open
+        // Started is derived from the numeric value of ChargePointStatus lying in the half-open
         // range 8 to 11. This depends on the enum's underlying values.
         OperatingState opState = (ushort) chargePointStatus >= 8 && (ushort) chargePointStatus < 11
             ? OperatingState.Started

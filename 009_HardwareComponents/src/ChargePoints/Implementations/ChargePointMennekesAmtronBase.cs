@@ -1193,7 +1193,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         // serial link. Without a scheduler the call completes and does nothing.
         await (_scheduler?.DoOnce(() =>
         {
-            // NaN or a value outside LoadCurrentLimits is rejected with a WriteOutOfRange error
+            // NaN or a value outside LoadCurrentLimits is rejected with a ValueOutOfRange error
             // and nothing is sent. Clamping happens only when a device value is read back.
             if (setpoint.IsNaN || setpoint < LoadCurrentLimits.Min || setpoint > LoadCurrentLimits.Max)
             {

@@ -310,7 +310,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
         private void EventChargingState(ChargePointStatus state)
         {
-            // Operating only for status codes 8 to 10 inclusive; everything else reports Standby.
+            // Started only for status codes 8 to 10 inclusive; everything else reports Stopped.
             OperatingState operatingState = ((ushort)state >= 8 && (ushort)state < 11)
                 ? OperatingState.Started
                 : OperatingState.Stopped;

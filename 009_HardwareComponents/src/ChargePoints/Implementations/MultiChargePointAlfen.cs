@@ -397,7 +397,7 @@ namespace HardwareComponents.ChargePoints.Implementations
     /// <inheritdoc />
     public void HandleClientChargerSpecificError(byte clientAddress, ComponentSpecificErrorState chargePointInternalError)
     {
-      // An active device-specific error is reported to the sockets as TestModeActive. Any other
+      // An active device-specific error is reported to the sockets as ComponentSpecificError. Any other
       // state clears it.
       if (chargePointInternalError == ComponentSpecificErrorState.Active)
         SetClientChargerError(clientAddress, FunctionUnspecificErrors.ComponentSpecificError);
@@ -524,7 +524,7 @@ namespace HardwareComponents.ChargePoints.Implementations
           else
           {
             _logger.Error($"Can't write register [{clientAddress}] {register}: {ex}");
-            // A failed write is reported with ReadFailed and the Write relationship, because the
+            // A failed write is reported with Communication and the Write relationship, because the
             // same error code is used for both directions.
             SetClientChargerError(clientAddress, ErrorToOperationRelationship.Write, FunctionSpecificErrors.Communication, register);
           }
