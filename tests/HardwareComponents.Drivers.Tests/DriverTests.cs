@@ -56,9 +56,10 @@ namespace HardwareComponents.Drivers.Tests
                 cp.StatusChanged += (_, e) => Status = e.Value;
                 cp.CarConnectionChanged += (_, e) => Car = e.Value;
                 cp.ChargingStateChanged += (_, e) => Charging = e.Value;
+                cp.ConnectedChanged += (_, e) => Connected = e.Value;
+                if (cp.GetElectricMeterType() == null) return;
                 cp.ChargingCurrentSumChanged += (_, e) => CurrentSum = e.Value;
                 cp.ChargingPowerSumChanged += (_, e) => PowerSum = e.Value;
-                cp.ConnectedChanged += (_, e) => Connected = e.Value;
             }
         }
 
@@ -142,7 +143,7 @@ namespace HardwareComponents.Drivers.Tests
             File.Delete(file);
             _cleanup.Add(rig.Device);
 
-            var manager = new Manager(s => new SerialLine(rig.Device.Port, make == "abl"),
+            var manager = new Manager(_ => new SerialLine(rig.Device.Port, make == "abl"),
                 (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
             var endPoint = new IPEndPoint(IPAddress.Loopback, rig.Device.Port);
             var limits = new CurrentLimits(new Ampere(6), new Ampere(16));
@@ -172,6 +173,11 @@ namespace HardwareComponents.Drivers.Tests
                     "schneider" => new ChargePointSchneiderEvLink(p),
                     "abl" => new ChargePointABL(p),
                     "amtron" => new ChargePointMennekesAmtronCompact(p),
+                    "bender" => new ChargePointEbee(p),
+                    "heidelberg" => new ChargePointHeidelbergConnectHome(p),
+                    "abbterra" => new ChargePointAbbTerraAc(p),
+                    "schrack" => new ChargePointSchrackIChargeCion(p),
+                    "stoehr" => new ChargePointStoehr(p),
                     _ => throw new ArgumentException(make)
                 };
                 var cp = new ChargePoint(core);
@@ -218,19 +224,27 @@ namespace HardwareComponents.Drivers.Tests
         [InlineData("abl", 20, new ushort[] { 166 })]
         [InlineData("amtron", 770, new ushort[] { 0x4120, 0 })]
         [InlineData("alfen", 1210, new ushort[] { 0x4120, 0 })]
+        [InlineData("bender", 1000, new ushort[] { 10 })]
+        [InlineData("heidelberg", 261, new ushort[] { 100 })]
+        [InlineData("abbterra", 16640, new ushort[] { 0, 10000 })]
+        [InlineData("schrack", 101, new ushort[] { 10 })]
         public void DriverConnectsReportsChargingAndWritesSetpoint(string make, int register, ushort[] written)
         {
             var rig = Start(make);
+            var meter = rig.Cp.GetElectricMeterType() != null;
 
-            WaitFor(() => rig.Seen.Charging != null && rig.Seen.Car != null && rig.Seen.CurrentSum != null && rig.Seen.PowerSum != null,
+            WaitFor(() => rig.Seen.Charging != null && rig.Seen.Car != null && (!meter || rig.Seen.CurrentSum != null && rig.Seen.PowerSum != null),
                 "status, car connection, current and power");
             Assert.Equal(ConnectedEventArgs.ConnectedState.Connected, rig.Seen.Connected);
             Assert.False(rig.Errors.IsSet(FunctionUnspecificErrors.WrongComponentFound));
             Assert.Equal(ChargePointStatus.Charging, rig.Seen.Status);
             Assert.Equal(CarConnection.Connected, rig.Seen.Car);
             Assert.Equal(OperatingState.Started, rig.Seen.Charging);
-            Assert.Equal(32, ((CurrentValue)rig.Seen.CurrentSum).AsAmpere, 1);
-            Assert.Equal(7360, ((PowerValue)rig.Seen.PowerSum).AsWatt, 1);
+            if (meter)
+            {
+                Assert.Equal(32, ((CurrentValue)rig.Seen.CurrentSum).AsAmpere, 1);
+                Assert.Equal(7360, ((PowerValue)rig.Seen.PowerSum).AsWatt, 1);
+            }
 
             rig.Cp.SetChargingCurrentSetpoint(new Ampere(10)).Wait(Timeout);
             Assert.Equal(written, Registers(rig, 1, (ushort)register, written.Length));
@@ -274,6 +288,11 @@ namespace HardwareComponents.Drivers.Tests
         [InlineData("abl")]
         [InlineData("amtron")]
         [InlineData("alfen")]
+        [InlineData("bender")]
+        [InlineData("heidelberg")]
+        [InlineData("abbterra")]
+        [InlineData("schrack")]
+        [InlineData("stoehr")] // refuses every box of its make
         public void WrongIdentificationGivesWrongComponentError(string make)
         {
             var rig = Start(make, withIdentification: false);
@@ -294,6 +313,10 @@ namespace HardwareComponents.Drivers.Tests
         [InlineData("abl", 5, 20)]
         [InlineData("amtron", 17, 770)]
         [InlineData("alfen", 33, 1210)]
+        [InlineData("bender", double.NaN, 1000)]
+        [InlineData("heidelberg", 17, 261)]
+        [InlineData("abbterra", 33, 16640)]
+        [InlineData("schrack", 256, 101)]
         public void SetpointOutsideTheMakesRangeIsRejected(string make, double ampere, int register)
         {
             var rig = Start(make);
