@@ -82,6 +82,8 @@ static class KnxConnector
         return 0;
     }
 
+    static bool _exiting;
+
     static void Command(string input)
     {
         if (input.Length == 0) return;
@@ -90,6 +92,7 @@ static class KnxConnector
         if (f[0] == "exit")
         {
             SendRequest("Exit", new JArray());
+            _exiting = true;
         }
         else if (f[0] == "goodbye")
         {
@@ -183,6 +186,8 @@ static class KnxConnector
         else if (kind != "Ping")
         {
             Console.WriteLine($"< {kind} (state {msg["State"]})");
+            // After `exit`, the host's GoodBye ends the stand-in too.
+            if (kind == "GoodBye" && _exiting) Environment.Exit(0);
         }
     }
 
@@ -190,7 +195,8 @@ static class KnxConnector
     {
         var method = (string)msg["Method"];
         var p = msg["ParameterList"] as JArray ?? new JArray();
-        var index = p.Count > 0 && p[0]["Value"].Type == JTokenType.Integer ? (uint)p[0]["Value"] : 0u;
+        // The first parameter is a CO or parameter index, except for SetRunLedCode (-1: no code).
+        var index = p.Count > 0 && p[0]["Value"].Type == JTokenType.Integer ? (uint)(long)p[0]["Value"] : 0u;
         JToken result = true;
         string error = "";
         switch (method)

@@ -61,10 +61,10 @@ namespace ModbusDevice
                 return _store.TryGetValue((unit, table), out var r) && r.TryGetValue(address, out var v) ? v : null;
         }
 
-        /// <summary>Serves on 127.0.0.1 at the port (0: a free one, see Port).</summary>
-        public ModbusDeviceServer Start(int port)
+        /// <summary>Serves on 127.0.0.1 (or another loopback address) at the port (0: a free one, see Port).</summary>
+        public ModbusDeviceServer Start(int port, IPAddress address = null)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener = new TcpListener(address ?? IPAddress.Loopback, port);
             _listener.Start();
             Task.Run(async () =>
             {

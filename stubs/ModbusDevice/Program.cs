@@ -1,8 +1,9 @@
-// Stand-in device program: ModbusDevice <port> <data file> [<data file> ...] serves Modbus TCP on
-// 127.0.0.1 (port 0: a free one, printed). Lines on stdin: "set <unit> <table> <address> <value>",
+// Stand-in device program: ModbusDevice [<loopback address>:]<port> <data file> [<data file> ...]
+// serves Modbus TCP on 127.0.0.1 or the given 127.x.y.z address (port 0: a free one, printed). Lines on stdin: "set <unit> <table> <address> <value>",
 // "get <unit> <table> <address>", "quit". Without stdin it serves until killed.
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 
 namespace ModbusDevice
@@ -13,12 +14,19 @@ namespace ModbusDevice
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: ModbusDevice <port> <data file> [<data file> ...]");
+                Console.Error.WriteLine("usage: ModbusDevice [<loopback address>:]<port> <data file> [<data file> ...]");
                 return 2;
             }
 
-            using var server = new ModbusDeviceServer(args.Skip(1).ToArray()).Start(int.Parse(args[0]));
-            Console.WriteLine($"listening on 127.0.0.1:{server.Port}");
+            var endPoint = args[0].Split(':');
+            var address = endPoint.Length == 2 ? IPAddress.Parse(endPoint[0]) : IPAddress.Loopback;
+            if (!IPAddress.IsLoopback(address))
+            {
+                Console.Error.WriteLine("only loopback addresses are served");
+                return 2;
+            }
+            using var server = new ModbusDeviceServer(args.Skip(1).ToArray()).Start(int.Parse(endPoint[^1]), address);
+            Console.WriteLine($"listening on {address}:{server.Port}");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
