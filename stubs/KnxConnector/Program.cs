@@ -10,7 +10,8 @@
 // - WriteValue, SetRunLedCode, TriggerTrafficLed, SendValueReadRequest, SetDnsServer -> printed,
 //   acked with Result true
 // Standard input, one command a line:
-//   <co> <value>            OnValueReceived with the Type the CO's DPT needs, Id "KnxConnector_<n>"
+//   <co> <value> [<type>]   OnValueReceived with the Type the CO's DPT needs (or the type named),
+//                           Id "KnxConnector_<n>"
 //   log basic|extended      OnLogModeChanged
 //   goodbye                 GoodBye status (the connector going away)
 //   exit                    Exit
@@ -109,7 +110,9 @@ static class KnxConnector
             var co = uint.Parse(f[0]);
             if (f.Length < 2) { Console.WriteLine("! <co> <value>"); return; }
             if (!Dpts.TryGetValue(co, out var dpt)) { Console.WriteLine($"! CO {co} has no DPT in the parameter file"); return; }
-            var (type, value) = ValueFor(dpt.Main, f[1]);
+            // An optional third field sends the text under that type name instead of the DPT's.
+            var parts = f[1].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var (type, value) = parts.Length > 1 ? (parts[1], (JToken)parts[0]) : ValueFor(dpt.Main, parts[0]);
             SendRequest("OnValueReceived", new JArray(Param("DWord", co), Param(type, value)));
         }
     }
