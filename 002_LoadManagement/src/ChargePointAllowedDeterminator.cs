@@ -7,7 +7,7 @@ using log4net;
 namespace LoadManagement
 {
     /// <summary>
-    /// Combines the blocking conditions of one charge point into a single Allowed or Blocked state.
+    /// Combines the blocking conditions of one charge point into a single Allowed or NotAllowed state.
     /// The event is raised only when that state changes.
     /// </summary>
     public class ChargePointAllowedDeterminator : IChargePointAllowedDeterminator
@@ -16,7 +16,7 @@ namespace LoadManagement
         private ILog _logger;
         private uint? _slot;
         /// <summary>
-        /// This starts as null, so the first Determine always reports a state, even Blocked.
+        /// This starts as null, so the first Determine always reports a state, even NotAllowed.
         /// </summary>
         private Allowance? _lastAllowanceState;
 

@@ -57,7 +57,7 @@ namespace LoadManagement
 
             _logger.Debug($"Received error state -> {errorActive:G}");
 
-            // Repeated HasError reports do not restart the timer, so the delay counts from the
+            // Repeated Active reports do not restart the timer, so the delay counts from the
             // first report.
             if (errorActive == ComponentSpecificErrorState.Active)
             {
@@ -81,7 +81,7 @@ namespace LoadManagement
                     _timerIsActive = false;
                 }
 
-                // NoError is evaluated on every clear, but an event is raised only if HasError had
+                // Inactive is evaluated on every clear, but an event is raised only if Active had
                 // been reported before.
                 Evaluate(new DelayedErrorStateEventArgs(ComponentSpecificErrorState.Inactive));
             }
@@ -96,8 +96,8 @@ namespace LoadManagement
 
         private bool _timerIsActive;
         /// <summary>
-        /// This defaults to the first enum member. The first NoError therefore raises nothing,
-        /// provided that member is NoError.
+        /// This defaults to the first enum member. The first Inactive therefore raises nothing,
+        /// provided that member is Inactive.
         /// </summary>
         private ComponentSpecificErrorState _currentErrorState;
 

@@ -183,7 +183,7 @@ namespace LoadManagement
 
                 Logger.Debug($"New charge point current sum: {newSum}");
                 
-                // Contributors are only the slots explicitly reported NotCompleted. A slot that
+                // Contributors are only the slots explicitly reported ChargingActive. A slot that
                 // has a reading but no completion state adds to the sum but is not flagged here.
                 foreach (var keyValuePair in _chargingCompletedStates.Where(entry => entry.Value == ChargingCompletedState.ChargingActive))
                 {

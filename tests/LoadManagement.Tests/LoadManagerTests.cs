@@ -153,7 +153,8 @@ namespace LoadManagement.Tests
 
             Rig.Until(() => rig.LifeStates.Contains(SmartMeterState.Dead));
             rig.Meter(1, 1, 1);
-            Rig.Until(() => rig.LifeStates.ToArray()[^1] == SmartMeterState.Alive);
+            // Alive lasts only one timeout (0.1 s) before the next Dead, so look at the whole sequence.
+            Rig.Until(() => rig.LifeStates.SkipWhile(s => s != SmartMeterState.Dead).Contains(SmartMeterState.Alive));
         }
 
         [Fact]
