@@ -24,13 +24,13 @@ namespace Modbus.IO
         /// <summary>Attempts after the first on timeout, I/O or checksum errors.</summary>
         public int Retries { get; set; } = 3;
 
-        /// <summary>TCP: a reply whose transaction id lags by up to this many is skipped and read again.</summary>
+        /// <summary>TCP: a reply whose transaction id lags by less than this many is skipped and read again.</summary>
         public uint RetryOnOldResponseThreshold { get; set; }
 
         /// <summary>Whether a "slave busy" exception reply uses up an attempt; if not, it is retried until the slave answers.</summary>
         public bool SlaveBusyUsesRetryCount { get; set; }
 
-        public int WaitToRetryMilliseconds { get; set; } = 250;
+        private const int WaitToRetryMilliseconds = 250;
 
         public int ReadTimeout
         {
@@ -143,7 +143,7 @@ namespace Modbus.IO
                 var body = ReadExactly(length);
                 var lag = (ushort)(_transactionId - transactionId);
                 if (lag == 0) return body.Skip(1).ToArray();
-                if (lag > RetryOnOldResponseThreshold)
+                if (lag >= RetryOnOldResponseThreshold)
                     throw new IOException(
                         $"Response was not of expected transaction ID. Expected {_transactionId}, received {transactionId}.");
             }
