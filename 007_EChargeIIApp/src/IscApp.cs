@@ -75,6 +75,7 @@ namespace EChargeIIApp
                 (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
             _chargePointManager = new ChargePointManager(connector.IsCoActive, modbus);
             var gateway = _errorHandlers.Gateway;
+            ICollection<uint> slotsWithConfigError = new uint[0];
             try
             {
                 _chargePointManager.CreateChargePoints(_config,
@@ -84,6 +85,7 @@ namespace EChargeIIApp
             catch (ComponentConfigException e)
             {
                 Logger.Error(e.Message);
+                slotsWithConfigError = e.SlotsWithConfigError.Keys;
                 foreach (var slotWithError in e.SlotsWithConfigError)
                 {
                     var handler = _errorHandlers.ChargePoints[slotWithError.Key - 1];
@@ -112,6 +114,11 @@ namespace EChargeIIApp
             foreach (var entry in _entries)
             {
                 SetupChargePoint(entry);
+            }
+
+            foreach (var slot in slotsWithConfigError.Where(slot => _entries.All(entry => entry.Index + 1 != slot)))
+            {
+                SetupErrorCos(slot - 1);
             }
 
             _cyclicTimers.SetupCyclicTimers(_config.EtsCommon.SendingBehaviors);
@@ -327,6 +334,7 @@ namespace EChargeIIApp
             var cp = entry.ChargePoint;
             var offset = entry.Index * 50;
             var handler = _errorHandlers.ChargePoints[entry.Index];
+            SetupErrorCos(entry.Index);
             foreach (var co in entry.ActiveCommunicationObjectList)
             {
                 try
@@ -434,14 +442,6 @@ namespace EChargeIIApp
                             send = Setup(co, null, s => new Value(s));
                             cp.RFIDTagChanged += (s, e) => send(e.Value);
                             break;
-                        case CoChargePoint.CoStatusErrorActive:
-                            send = Setup(co, SendingBehaviorType.Error, s => new Value(s));
-                            handler.ErrorCurrentlyActiveChanged += (s, e) => send(e.IsActive);
-                            break;
-                        case CoChargePoint.CoStatusLastErrorMessage:
-                            send = Setup(co, SendingBehaviorType.Error, s => new Value(s));
-                            handler.LastErrorChanged += (s, e) => send(e.Value);
-                            break;
                         case CoChargePoint.CoControlStartStopLoading:
                         case CoChargePoint.CoControlChargingInterruption:
                         case CoChargePoint.CoControlChargeCurrentSetpoint:
@@ -470,6 +470,19 @@ namespace EChargeIIApp
             cp.StatusChanged += (s, e) => _loadManager.ChargePointStateReadingChanged(slot, e.Value);
             cp.ChargingCompletedStateChanged += (s, e) => _loadManager.ChargingCompletedStateChanged(slot, e.Value);
             handler.ErrorCurrentlyActiveChanged += (s, e) => _loadManager.ErrorStateChanged(slot, e.IsActive ? ComponentSpecificErrorState.Active : ComponentSpecificErrorState.Inactive);
+        }
+
+        /// <summary>
+        /// Joins a slot's error COs (active for every slot, see ChargePointManager.WebPageCOs) to its
+        /// error handler: for each entry, and for a slot whose configuration error left it without one.
+        /// </summary>
+        private void SetupErrorCos(uint index)
+        {
+            var handler = _errorHandlers.ChargePoints[index];
+            var sendErrorActive = Setup((uint)CoChargePoint.CoStatusErrorActive + index * 50, SendingBehaviorType.Error, s => new Value(s));
+            handler.ErrorCurrentlyActiveChanged += (s, e) => sendErrorActive(e.IsActive);
+            var sendLastError = Setup((uint)CoChargePoint.CoStatusLastErrorMessage + index * 50, SendingBehaviorType.Error, s => new Value(s));
+            handler.LastErrorChanged += (s, e) => sendLastError(e.Value);
         }
 
         private Action<object> SetupCurrent(uint co)

@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace EChargeIIApp.Tests
 {
     /// <summary>
-    /// Records the calls made on an interface; a member named in Returns gives that value, a Task
-    /// member a completed task.
+    /// Records the calls made on an interface; a member named in Returns gives that value (a
+    /// Func&lt;object[], object&gt; there answers from the call's arguments), a Task member a completed task.
     /// </summary>
     public class Fake<T> : DispatchProxy where T : class
     {
@@ -28,7 +28,7 @@ namespace EChargeIIApp.Tests
             }
             if (Returns.TryGetValue(method.Name, out var value))
             {
-                return value;
+                return value is Func<object[], object> answer ? answer(args) : value;
             }
             if (method.ReturnType == typeof(Task))
             {
