@@ -53,11 +53,11 @@ namespace EndToEnd.Tests
             slot1.WaitFor(l => l == "write 1 hr 1000 16", mark);
 
             // Low meter currents let the load management ramp the slots up, high ones take them
-            // back down to their minimum.
+            // back down to their minimum. The house meter includes slot 2's own 5 A per phase.
             mark = slot2.Count;
             foreach (var co in new[] { 10, 11, 12 })
             {
-                connector.Send($"{co} 2");
+                connector.Send($"{co} 10");
             }
             slot2.WaitFor(l => l == "write 1 hr 1000 7", mark);
             mark = slot2.Count;

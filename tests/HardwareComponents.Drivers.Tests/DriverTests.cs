@@ -132,11 +132,14 @@ namespace HardwareComponents.Drivers.Tests
             }
         }
 
-        /// <summary>Starts the stand-in with the make's data (without the "id" lines if asked) and connects the driver.</summary>
-        private Rig Start(string make, bool withIdentification = true)
+        /// <summary>
+        /// Starts the stand-in with the make's data (without the "id" lines if asked, later lines overriding
+        /// earlier ones) and connects the driver.
+        /// </summary>
+        private Rig Start(string make, bool withIdentification = true, params string[] moreLines)
         {
             var lines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "data", make + ".txt"))
-                .Where(l => withIdentification || !l.Contains("# id"));
+                .Where(l => withIdentification || !l.Contains("# id")).Concat(moreLines);
             var file = Path.GetTempFileName();
             File.WriteAllLines(file, lines);
             var rig = new Rig { Device = new ModbusDeviceServer(file) { Log = TextWriter.Null }.Start(0) };
@@ -278,6 +281,29 @@ namespace HardwareComponents.Drivers.Tests
             // The box re-enables itself and keeps charging: the next status poll disables it again.
             rig.Device.Set(1, "hr", 5014, 1);
             WaitFor(() => rig.Device.Get(1, "hr", 5014) == 0, "the disable write");
+        }
+
+        [Fact]
+        public void XtraPremiumStopWritesCommandThree()
+        {
+            // Autostart off: with it on, the driver refuses start/stop.
+            var rig = Start("xtrapremium", true, "1 di 525 0");
+            WaitFor(() => rig.Seen.Status != null, "status");
+
+            rig.Cp.SwitchOperationState(OperatingState.Stopped).Wait(Timeout);
+
+            Assert.Equal((ushort)3, rig.Device.Get(1, "hr", 1025));
+        }
+
+        [Fact]
+        public void KebaUnlockWritesZero()
+        {
+            var rig = Start("keba");
+            WaitFor(() => rig.Seen.Status != null, "status");
+
+            rig.Cp.UnlockCarConnection().Wait(Timeout);
+
+            Assert.Equal((ushort)0, rig.Device.Get(1, "hr", 5012));
         }
 
         [Theory]
