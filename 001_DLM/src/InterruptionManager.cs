@@ -13,6 +13,7 @@ namespace DLM
         private readonly object _accessLock = new object();
         private bool _knxInterruption = false;
         private bool _overCurrent = false;
+        private bool _overCurrentPending = false;
         private bool? _lastInterruptionState = null;
         private ITimer _delayTimer;
 
@@ -59,6 +60,7 @@ namespace DLM
                 {
                     case OvercurrentState.Inactive:
                         _delayTimer.Stop();
+                        _overCurrentPending = false;
                         _overCurrent = false;
                         postLockAction = EvaluateInterruption();
                         break;
@@ -66,6 +68,7 @@ namespace DLM
                     // Active only arms the delay; interruption is flagged when the timer expires,
                     // so a short spike cleared by Inactive within the delay never interrupts.
                     case OvercurrentState.Active:
+                        _overCurrentPending = true;
                         if (!_delayTimer.Enabled)
                         {
                             _delayTimer.Start();
@@ -113,14 +116,16 @@ namespace DLM
         }
 
         /// <summary>
-        /// Runs on the timer's thread; if Inactive wins the race for the lock, it still flags
-        /// overcurrent after Stop.
+        /// Runs on the timer's thread; if Inactive wins the race for the lock, the pending
+        /// overcurrent is already cleared and nothing is flagged.
         /// </summary>
         private void DelayExpired(object unused, System.Timers.ElapsedEventArgs args)
         {
             Action postLockAction = null;
             lock (_accessLock)
             {
+                if (!_overCurrentPending)
+                    return;
                 _overCurrent = true;
                 postLockAction = EvaluateInterruption();
             }
