@@ -367,10 +367,18 @@ namespace CyvaBex
             DataPointType coDpt;
             // The DPT of each CO is looked up from the connector once and then cached for as long
             // as the host lives; a failing lookup (e.g. result 0) throws and nothing is cached.
-            if (!this._coDptMap.TryGetValue(coId, out coDpt))
+            bool cached;
+            lock (this._coDptMap)
+            {
+                cached = this._coDptMap.TryGetValue(coId, out coDpt);
+            }
+            if (!cached)
             {
                 coDpt = this.GetCoDpt(coId);
-                this._coDptMap.Add(coId, coDpt);
+                lock (this._coDptMap)
+                {
+                    this._coDptMap[coId] = coDpt;
+                }
             }
 
             object value;
@@ -840,10 +848,18 @@ namespace CyvaBex
 
             // try to get MDPT from cache; replace cache content if not found
             DataPointType coDpt;
-            if (!this._coDptMap.TryGetValue(coId, out coDpt))
+            bool cached;
+            lock (this._coDptMap)
+            {
+                cached = this._coDptMap.TryGetValue(coId, out coDpt);
+            }
+            if (!cached)
             {
                 coDpt = this.GetCoDpt(coId);
-                this._coDptMap.Add(coId, coDpt);
+                lock (this._coDptMap)
+                {
+                    this._coDptMap[coId] = coDpt;
+                }
             }
 
             // Convert value to corresponding DPT
