@@ -309,8 +309,9 @@ namespace UnitValues
                 int hash = -177567199;
                 // unchecked lets the multiplication wrap on overflow instead of throwing in a
                 // checked build.
-                hash = (hash * (int)0xA5555529) + this.Value.GetHashCode();
-                hash = (hash * (int)0xA5555529) + this.Unit.GetHashCode();
+                // Equals compares across units with a tolerance, so only NaN-ness can enter the
+                // hash without splitting values that Equals treats as equal.
+                hash = (hash * (int)0xA5555529) + this.IsNaN.GetHashCode();
                 return hash;
             }
         }
