@@ -108,7 +108,7 @@ namespace EChargeIIApp
         private void DoWork()
         {
             Logger.Info("Receiver thread starting");
-            while (_doAdd == AddToStore)
+            while (_doAdd == AddToStore && _workerThread == Thread.CurrentThread)
             {
                 ReqData data;
                 lock (_store)
@@ -314,11 +314,27 @@ namespace EChargeIIApp
             _coReqIdLookup.Remove(pair.Value.CO);
 
             // When the active queue empties, the next queue takes over. A third non-empty queue
-            // that was never recorded as next is not returned until a new Add activates it.
+            // that was never recorded as next then becomes the next queue.
             if (activeQueue.Count == 0)
             {
+                var emptiedQueue = _activeQueue;
                 _activeQueue = _nextQueue;
                 _nextQueue = RequestQueueType.None;
+                if (_activeQueue != RequestQueueType.None)
+                {
+                    if (emptiedQueue != RequestQueueType.Begin && _activeQueue != RequestQueueType.Begin && _queueDataBeginRange.Count > 0)
+                    {
+                        _nextQueue = RequestQueueType.Begin;
+                    }
+                    else if (emptiedQueue != RequestQueueType.Main && _activeQueue != RequestQueueType.Main && _queueDataMainRange.Count > 0)
+                    {
+                        _nextQueue = RequestQueueType.Main;
+                    }
+                    else if (emptiedQueue != RequestQueueType.End && _activeQueue != RequestQueueType.End && _queueDataEndRange.Count > 0)
+                    {
+                        _nextQueue = RequestQueueType.End;
+                    }
+                }
             }
 
             Logger.Debug($"CO lookup: {_coReqIdLookup.Count}, Queue: {activeQueue.Count}");

@@ -36,6 +36,14 @@ namespace EChargeIIApp.Tests
             Assert.Equal(new ReqData(60, "newer"), c.GetNext());
             Assert.Equal(new ReqData(61, "begin"), c.GetNext());
             Assert.Null(c.GetNext());
+
+            // With Main active and End next, a Begin request still follows once both are drained.
+            c.Add(100, 63, "main");
+            c.Add(0xFFFFFFF1, 64, "end");
+            c.Add(4, 65, "begin");
+            Assert.Equal(new ReqData(63, "main"), c.GetNext());
+            Assert.Equal(new ReqData(64, "end"), c.GetNext());
+            Assert.Equal(new ReqData(65, "begin"), c.GetNext());
         }
 
         private class Handler : IReceivingQueueHandler
