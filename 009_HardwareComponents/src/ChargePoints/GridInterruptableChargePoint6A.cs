@@ -111,11 +111,11 @@ namespace HardwareComponents.ChargePoints
                 {
                     case InterruptionState.Interrupted:
 
-                        _interruptedGrid = true;
+                        // The limits are stored only on the first Interrupted, so a repeated
+                        // Interrupted keeps the user's limits for Continued to restore.
+                        if (!_interruptedGrid) _lastCurrentLimits = _base.LoadCurrentLimits;
 
-                        // The limits are overwritten on every Interrupted, so a repeated
-                        // Interrupted stores the 6 A limits and Continued then restores those.
-                        _lastCurrentLimits = _base.LoadCurrentLimits;
+                        _interruptedGrid = true;
 
                         // The minimum is raised to 6 A and the previous maximum is kept.
                         _base.LoadCurrentLimits = new Interfaces.ChargePoints.CurrentLimits(INTERRUPTION_CURRENT, _lastCurrentLimits.Max);
