@@ -49,7 +49,7 @@ namespace HardwareComponents.Drivers.Tests
         /// <summary>Last value of each event the charge point raised.</summary>
         private sealed class Seen
         {
-            public volatile object Status, Car, Charging, CurrentSum, PowerSum, Connected;
+            public volatile object Status, Car, Charging, CurrentSum, PowerSum, Connected, Energy;
 
             public Seen(IChargePoint cp)
             {
@@ -60,6 +60,7 @@ namespace HardwareComponents.Drivers.Tests
                 if (cp.GetElectricMeterType() == null) return;
                 cp.ChargingCurrentSumChanged += (_, e) => CurrentSum = e.Value;
                 cp.ChargingPowerSumChanged += (_, e) => PowerSum = e.Value;
+                cp.EnergyConsumptionTotalChanged += (_, e) => Energy = e.Value;
             }
         }
 
@@ -134,12 +135,14 @@ namespace HardwareComponents.Drivers.Tests
 
         /// <summary>
         /// Starts the stand-in with the make's data (without the "id" lines if asked, later lines overriding
-        /// earlier ones) and connects the driver.
+        /// earlier ones, a line "-start" dropping the data lines that begin with start) and connects the driver.
         /// </summary>
         private Rig Start(string make, bool withIdentification = true, params string[] moreLines)
         {
             var lines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "data", make + ".txt"))
-                .Where(l => withIdentification || !l.Contains("# id")).Concat(moreLines);
+                .Where(l => withIdentification || !l.Contains("# id"))
+                .Where(l => !moreLines.Any(m => m.StartsWith('-') && l.StartsWith(m[1..])))
+                .Concat(moreLines.Where(m => !m.StartsWith('-')));
             var file = Path.GetTempFileName();
             File.WriteAllLines(file, lines);
             var rig = new Rig { Device = new ModbusDeviceServer(file) { Log = TextWriter.Null }.Start(0) };
@@ -293,6 +296,16 @@ namespace HardwareComponents.Drivers.Tests
             rig.Cp.SwitchOperationState(OperatingState.Stopped).Wait(Timeout);
 
             Assert.Equal((ushort)3, rig.Device.Get(1, "hr", 1025));
+        }
+
+        [Fact]
+        public void BenderOnTheOlderProtocolCountsWholeKilowattHours()
+        {
+            // Without the precise register 716 the driver reads 200-205: 2 kWh, 345 Wh and 0 Wh.
+            var rig = Start("bender", true, "-1 hr 716", "1 hr 200 0 2 0 345 0 0");
+            WaitFor(() => rig.Seen.Energy != null, "energy");
+
+            Assert.Equal(2345, ((EnergyValue)rig.Seen.Energy).AsWattHour, 1);
         }
 
         [Fact]

@@ -437,7 +437,7 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             // 1st : Full kWh , i.e. after reaching 1 kWh the value is incremented and the decimal (Wh) register is reset to 0.
             // 2nd : Decimal Wh, value from 0 to 999.
             // 3rd : The meter value in Wh.
-            // Adding the three values gives the current meter value.
+            // Adding the three values, with the full kWh scaled to Wh, gives the current meter value.
             var result = ReadRegisters32(200, 3, HandleReadExceptionWithErrorReporting);
             if (result == null)
                 return;
@@ -459,7 +459,7 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             // As register B is reset to 0 when 1 kWh is reached and there has to be added the register registerk0WH that gives the Wh of the current kWh.
             // Examples : 50,000 kWh consumption would result in 50,50,0 (meaning 50 kWh, 50 Wh, 0 Wh) and 50,651 consumption is 50,651,0 (= 50 kWh, 651 Wh, 0 Wh)
             // and 50,651 consumption would be 50,651,1 (=50 kWh, 651 Wh, 1 Wh) and 50 kWh consumption would be 51,0,1 (= 51 kWh, 0 Wh, 1 Wh)
-            var cp = registerkWH + registerWH + registerk0WH;
+            var cp = registerkWH * 1000 + registerWH + registerk0WH;
 
             EnergyValue energyValue = new WattHour(cp);
             OnEnergyConsumptionTotalChanged(new EnergyEventArgs(energyValue));
