@@ -224,9 +224,9 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             //read current ChargingCurrent setpoint on WallBox to prevent an unsolicited changing
             if (ReadChargingCurrentSetpointRegister() is { } currentSetpoint)
             {
-                // The setpoint read from the device is written back unchanged, so the station
-                // keeps its current value instead of falling back to another one. The read itself
-                // may already have written a clamped value.
+                // The setpoint read from the device, pushed into the load current limits, is
+                // written back, so the station keeps its current value instead of falling back to
+                // another one.
                 WriteChargingCurrentSetpoint(currentSetpoint);
             }
         }
@@ -707,14 +707,14 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
         var currentValue = (CurrentValue) current;
 
         // If the device holds a value outside LoadCurrentLimits, the clamped value is written
-        // immediately, but the unclamped device value is still returned and reported.
+        // immediately and returned and reported in place of the device value.
         if (LoadCurrentLimits.PushIntoLimits(ref currentValue))
         {
             Logger.Info($"Enforcing CurrentSetpoint to ETS ChargeCurrent limit {currentValue}.");
             WriteChargingCurrentSetpoint(currentValue);
         }
 
-        return current;
+        return currentValue;
     }
 
     /// <summary>
