@@ -20,35 +20,28 @@ namespace HardwareComponents {
         private PowerValue _powerSum = PowerValue.PowerNaN;
 
         public CurrentPowerAggregatorThreePhases() {
-            // An unset current is derived from the stored power of the same phase, and the result
-            // is cached through the setter. After that first read the getter returns the stored
-            // value.
+            // An unset current is derived from the stored power of the same phase on every read,
+            // so later power assignments are reflected until a current is assigned.
             _returnCurrentL1 = () => {
-                CurrentL1 = new CurrentValue(_powerL1);
-                return _currentL1;
+                return new CurrentValue(_powerL1);
             };
             _returnCurrentL2 = () => {
-                CurrentL2 = new CurrentValue(_powerL2);
-                return _currentL2;
+                return new CurrentValue(_powerL2);
             };
             _returnCurrentL3 = () => {
-                CurrentL3 = new CurrentValue(_powerL3);
-                return _currentL3;
+                return new CurrentValue(_powerL3);
             };
             _returnCurrentSum = CalculateCurrentSum;
-            // An unset power is derived from the stored current of the same phase and cached the
-            // same way. If neither current nor power was ever set, the NaN default is converted.
+            // An unset power is derived from the stored current of the same phase on every read
+            // the same way. If neither current nor power was ever set, the NaN default is converted.
             _returnPowerL1 = () => {
-                PowerL1 = new PowerValue(_currentL1);
-                return _powerL1;
+                return new PowerValue(_currentL1);
             };
             _returnPowerL2 = () => {
-                PowerL2 = new PowerValue(_currentL2);
-                return _powerL2;
+                return new PowerValue(_currentL2);
             };
             _returnPowerL3 = () => {
-                PowerL3 = new PowerValue(_currentL3);
-                return _powerL3;
+                return new PowerValue(_currentL3);
             };
             _returnPowerSum = CalculatePowerSum;
         }
