@@ -147,7 +147,19 @@ namespace HardwareComponents
         {
             // A failed retry starts the timer again for another 30 seconds.
             _connectingTimer?.Stop();
-            ReStartConnecting();
+            try
+            {
+                ReStartConnecting();
+            }
+            catch (Exception ex)
+            {
+                // An unexpected failure schedules another attempt as well.
+                _logger?.Error($"Failed to reconnect to charge point: {ex}");
+                lock (_connectingTimerLock)
+                {
+                    _connectingTimer?.Start();
+                }
+            }
         }
 
         /// <summary>
