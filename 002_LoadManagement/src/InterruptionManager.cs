@@ -20,6 +20,7 @@ namespace LoadManagement
 
         private bool _knxInterruption;
         private bool _overCurrent;
+        private bool _overCurrentPending;
 
         private bool? _lastInterruptionState;
         private ITimer _delayTimer;
@@ -68,10 +69,12 @@ namespace LoadManagement
                         // Inactive cancels a pending delay, so an overcurrent shorter than the
                         // delay never interrupts.
                         _delayTimer.Stop();
+                        _overCurrentPending = false;
                         _overCurrent = false;
                         ev = EvaluateInterruption();
                         break;
                     case OvercurrentState.Active:
+                        _overCurrentPending = true;
                         // Repeated Active reports do not restart the delay, so it counts from the
                         // first one.
                         if (_delayTimer.Enabled)
@@ -124,14 +127,16 @@ namespace LoadManagement
         }
 
         /// <summary>
-        /// Runs on the timer's thread. If the timer fires just as Inactive arrives, it can still
-        /// set overcurrent after the stop; the next Inactive report clears it.
+        /// Runs on the timer's thread. If the timer fires just as Inactive arrives and Inactive
+        /// takes the lock first, the pending overcurrent is already cleared and nothing is flagged.
         /// </summary>
         private void DelayExpired(object unused, ElapsedEventArgs args)
         {
             Action ev = null;
             lock (_accessLock)
             {
+                if (!_overCurrentPending)
+                    return;
                 _overCurrent = true;
                 ev = EvaluateInterruption();
             }
