@@ -132,8 +132,8 @@ namespace UnitValues
             {
                 int hash = -177567199;
                 // unchecked lets the multiplication wrap on overflow instead of throwing.
-                hash = (hash * (int)0xA5555529) + this.Value.GetHashCode();
-                hash = (hash * (int)0xA5555529) + this.Unit.GetHashCode();
+                // Equals compares within a tolerance, so only the NaN state can be hashed.
+                hash = (hash * (int)0xA5555529) + Double.IsNaN(this.Value).GetHashCode();
                 return hash;
             }
         }
