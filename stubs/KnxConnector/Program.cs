@@ -1,5 +1,5 @@
 // STAND-IN for the KNX connector service of the device (we don't have the real one). It speaks the
-// host's UDP protocol on 127.0.0.1:52162 as 004_CyvaBex (UdpConnection, CyvaBex) implements it:
+// host's UDP protocol on 127.0.0.1:52162 as CyvaBex (UdpConnection, CyvaBex) implements it:
 // one datagram per message, a type digit (1 Response, 2 Request, 3 Status) followed by JSON.
 //
 //   KnxConnector [parameter file]     (default: installation.txt beside the program)

@@ -1,5 +1,5 @@
 // Stand-in (Modbus replacement library): the byte stream a Modbus transport reads and writes;
-// 008's SerialPortAdapter and TcpClientAdapter implement it.
+// ModbusCommunicationManager's SerialPortAdapter and TcpClientAdapter implement it.
 using System;
 
 namespace Modbus.IO

@@ -1,4 +1,4 @@
-// Stand-in (Modbus replacement library): the masters 008 creates (TCP, RTU, ASCII) with the
+// Stand-in (Modbus replacement library): the masters ModbusCommunicationManager creates (TCP, RTU, ASCII) with the
 // function codes its SecureModbusMaster calls; each builds the request PDU and checks the reply.
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in (Modbus replacement library): the exception thrown when a slave answers with a Modbus
-// exception reply. 008 catches Modbus.SlaveException, the 009 drivers NModbus.SlaveException; the
+// exception reply. ModbusCommunicationManager catches Modbus.SlaveException, the HardwareComponents drivers NModbus.SlaveException; the
 // master throws Modbus.SlaveException, which derives from NModbus.SlaveException, so both catch it.
 using System;
 
@@ -35,7 +35,7 @@ namespace NModbus
 
 namespace NModbus.Extensions
 {
-    // Namespace imported (unused) by a 009 driver.
+    // Namespace imported (unused) by a HardwareComponents driver.
     internal static class NamespaceMarker
     {
     }

@@ -36,7 +36,7 @@ namespace EndToEnd.Tests
             {
                 started.WaitFor(l => l.StartsWith("listening on", StringComparison.OrdinalIgnoreCase));
             }
-            using var host = new Started(Dll("004_CyvaBex", "CyvaBex"), $"{Dll("007_EChargeIIApp", "EChargeIIApp")} 127.0.0.1");
+            using var host = new Started(Dll("CyvaBex", "CyvaBex"), $"{Dll("EChargeIIApp", "EChargeIIApp")} 127.0.0.1");
 
             // Handshake, and the status register (2: car connected) on the status CO.
             connector.WaitFor(l => l.Contains("HelloAgain"));

@@ -27,7 +27,7 @@ using Manager = ModbusCommunicationManager.ModbusCommunicationManager;
 namespace HardwareComponents.Drivers.Tests
 {
     /// <summary>
-    /// Each wallbox driver as 007's ChargePointManager creates it (ChargePointParameters, wrapped in
+    /// Each wallbox driver as EChargeIIApp's ChargePointManager creates it (ChargePointParameters, wrapped in
     /// ChargePoint) against the Modbus device stand-in on 127.0.0.1, loaded with that make's registers
     /// from data/. Serial makes reach the stand-in through an in-memory line that reframes RTU/ASCII.
     /// </summary>
