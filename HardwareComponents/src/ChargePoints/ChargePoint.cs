@@ -680,7 +680,7 @@ namespace HardwareComponents.ChargePoints
             _highestPhaseSimulation?.UpdateCarConnection(args.Value);
         }
 
-        private void FilterSimulationHighestPhase(object unused, HardwareComponentsShared.Events.CurrentEventArgs args)
+        private void FilterSimulationHighestPhase(object sender, HardwareComponentsShared.Events.CurrentEventArgs args)
         {
             // The latest simulated value is stored even when it is suppressed. This lets the error
             // handler replay it as soon as the meter fails, without waiting for the next setpoint
@@ -693,10 +693,10 @@ namespace HardwareComponents.ChargePoints
                     return;
                 }
             }
-            FilteredChargingCurrentHighestPhaseChanged?.Invoke(unused, args);
+            FilteredChargingCurrentHighestPhaseChanged?.Invoke(sender, args);
         }
 
-        private void FilterElectricMeterHighestPhase(object unused, HardwareComponentsShared.Events.CurrentEventArgs args)
+        private void FilterElectricMeterHighestPhase(object sender, HardwareComponentsShared.Events.CurrentEventArgs args)
         {
             lock (_electricMeterErrorState)
             {
@@ -707,7 +707,7 @@ namespace HardwareComponents.ChargePoints
                     return;
                 }
             }
-            FilteredChargingCurrentHighestPhaseChanged?.Invoke(unused, args);
+            FilteredChargingCurrentHighestPhaseChanged?.Invoke(sender, args);
         }
 
         private void OnEnergyConsumptionTotalChanged(object sender, HardwareComponentsShared.Events.EnergyEventArgs args)
