@@ -575,32 +575,32 @@ namespace HardwareComponents.ElectricMeters
 
             if (_registerConfig.EnergyRegisterConfig != null)
             {
-                var powerRegister = _registerConfig.EnergyRegisterConfig.Value;
+                var energyRegister = _registerConfig.EnergyRegisterConfig.Value;
 
-                if (powerRegister.L1 != null)
+                if (energyRegister.L1 != null)
                 {
-                    var val = ReadEnergyRegister(powerRegister.L1.Value, powerRegister.RegisterType, powerRegister.Decoder);
+                    var val = ReadEnergyRegister(energyRegister.L1.Value, energyRegister.RegisterType, energyRegister.Decoder);
                     if (val == null) return;
                     calc.EnergyL1 = val;
                 }
 
-                if (powerRegister.L2 != null)
+                if (energyRegister.L2 != null)
                 {
-                    var val = ReadEnergyRegister(powerRegister.L2.Value, powerRegister.RegisterType, powerRegister.Decoder);
+                    var val = ReadEnergyRegister(energyRegister.L2.Value, energyRegister.RegisterType, energyRegister.Decoder);
                     if (val == null) return;
                     calc.EnergyL2 = val;
                 }
 
-                if (powerRegister.L3 != null)
+                if (energyRegister.L3 != null)
                 {
-                    var val = ReadEnergyRegister(powerRegister.L3.Value, powerRegister.RegisterType, powerRegister.Decoder);
+                    var val = ReadEnergyRegister(energyRegister.L3.Value, energyRegister.RegisterType, energyRegister.Decoder);
                     if (val == null) return;
                     calc.EnergyL3 = val;
                 }
 
-                if (powerRegister.Sum != null)
+                if (energyRegister.Sum != null)
                 {
-                    var val = ReadEnergyRegister(powerRegister.Sum.Value, powerRegister.RegisterType, powerRegister.Decoder);
+                    var val = ReadEnergyRegister(energyRegister.Sum.Value, energyRegister.RegisterType, energyRegister.Decoder);
                     if (val == null) return;
                     calc.EnergySum = val;
                 }
