@@ -562,9 +562,7 @@ namespace HardwareComponents.ElectricMeters
 
         private EnergyValue? ReadEnergyRegister(ushort addr, ModbusRegisterType registerType, IElectricMeterValueDecoder decoder)
         {
-            var len = decoder.RegisterSize;
-            
-            var data = ReadRegisters(addr, registerType, len, _handleReadException);
+            var data = ReadRegisters(addr, registerType, decoder.RegisterSize, _handleReadException);
 
             return data == null ? null : new WattHour(decoder.ParseValue(data));
         }
@@ -613,9 +611,7 @@ namespace HardwareComponents.ElectricMeters
 
         private double? ReadErrorRegister(ushort addr, ModbusRegisterType registerType, IElectricMeterValueDecoder decoder)
         {
-            var len = decoder.RegisterSize;
-
-            var data = ReadRegisters(addr, registerType, len, _handleReadException);
+            var data = ReadRegisters(addr, registerType, decoder.RegisterSize, _handleReadException);
 
             return data == null ? null : decoder.ParseValue(data);
         }
