@@ -19,7 +19,7 @@ namespace HardwareComponents.Decoders
             switch (byteValues.Length)
             {
                 case 2: // half-length
-                    return HalfFloat.ToHalf(byteValues, 0);
+                    return HalfFloat.HalfToSingle(byteValues, 0);
                 case 4:
                     return BitConverter.ToSingle(byteValues, 0);
                 case 8:
@@ -39,16 +39,16 @@ namespace HardwareComponents.Decoders
         private static byte[] ToByteArray(IList<ushort> input)
         {
             var count = input.Count;
-            var registerSize = input.Count * 2;
+            var byteCount = input.Count * 2;
 
-            var retVal = new byte[registerSize];
+            var retVal = new byte[byteCount];
 
             for (var i = 0; i < count; i++)
             {
-                var foeIdx = count - 1 - i;
+                var sourceIndex = count - 1 - i;
 
-                retVal[i * 2 + 1] = (byte) ((input[foeIdx] & 0xFF00) >> 8);
-                retVal[i * 2 + 0] = (byte) (input[foeIdx] & 0xFF);
+                retVal[i * 2 + 1] = (byte) ((input[sourceIndex] & 0xFF00) >> 8);
+                retVal[i * 2 + 0] = (byte) (input[sourceIndex] & 0xFF);
             }
 
             return retVal;

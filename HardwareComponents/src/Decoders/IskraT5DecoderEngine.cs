@@ -13,10 +13,8 @@ namespace HardwareComponents.Decoders
             // The high byte of the first register is a signed power-of-ten exponent; the remaining
             // 24 bits are an unsigned mantissa. Example: {0xFE01, 0x86A0} gives 100000 × 10^-2 =
             // 1000.
-            var scalingFactor = (sbyte) (registerValue[0] >> 8);
-            var value = ((uint) ((registerValue[0] & 0xFF) << 16) | registerValue[1]) * Math.Pow(10, scalingFactor);
-
-            return value;
+            var exponent = (sbyte) (registerValue[0] >> 8);
+            return ((uint) ((registerValue[0] & 0xFF) << 16) | registerValue[1]) * Math.Pow(10, exponent);
         }
 
         /// <inheritdoc />

@@ -7,7 +7,7 @@ namespace HardwareComponents.Decoders.Helper
         /// <summary>
         /// Widens an IEEE 754 half to single by rebiasing the exponent. Example: 0x3C00 gives 1.0f.
         /// </summary>
-        public static float ToHalf(byte[] value, int startIndex)
+        public static float HalfToSingle(byte[] value, int startIndex)
         {
             var halfBits = BitConverter.ToInt16(value, startIndex);
 
