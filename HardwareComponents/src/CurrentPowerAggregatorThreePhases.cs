@@ -110,8 +110,7 @@ namespace HardwareComponents {
                     currentL3 = CurrentL3;
                 } catch (NotSupportedException) {}
                 
-                // ReSharper disable once RedundantCast
-                return (CurrentValue) new CurrentValue?[] {currentL1, currentL2, currentL3}.Max()!;
+                return new CurrentValue?[] {currentL1, currentL2, currentL3}.Max()!;
             }
         }
 

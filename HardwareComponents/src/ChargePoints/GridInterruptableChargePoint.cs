@@ -29,7 +29,7 @@ public class GridInterruptableChargePoint
         Logger = LogManager.GetLogger(FullName + ": Grid-Interruption: ");
         // Takes a copy of the limits at construction, so later grid clamping of the base limits
         // does not show up here.
-        EtsLoadCurrentLimits = new CurrentLimitsImmutable((CurrentLimitsImmutable)_base.LoadCurrentLimits);
+        EtsLoadCurrentLimits = new CurrentLimitsImmutable(_base.LoadCurrentLimits);
             
         _base.ConnectedChanged += BaseHasNewConnectedState;
         _base.InterruptionStateChanged += BaseHasNewInterruptionState;
