@@ -707,8 +707,8 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             // Sum power
 
-            CurrentValue currentSum = new Ampere(highestSinglePhaseDc / ABL_REGISTER_SCALE);
-            OnChargingCurrentHighestPhaseValueChanged(new CurrentEventArgs(currentSum));
+            CurrentValue highestPhaseCurrent = new Ampere(highestSinglePhaseDc / ABL_REGISTER_SCALE);
+            OnChargingCurrentHighestPhaseValueChanged(new CurrentEventArgs(highestPhaseCurrent));
 
             CurrentValue totalCurrent = new Ampere(phasesDcSum / ABL_REGISTER_SCALE);
             OnChargingCurrentSumChanged(new CurrentEventArgs(totalCurrent));

@@ -127,19 +127,19 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
 
         // The maximum supported current is later used as the upper bound in
         // SetChargingCurrentSetpoint.
-        var maxSupportedCurrent88 = ReadOnCheckAvailability(16390, 2);
-        this._maxSupportedCurrent = CurrentSetpointRegisterValueToCurrentValue(maxSupportedCurrent88);
+        var maxSupportedCurrentRegisters = ReadOnCheckAvailability(16390, 2);
+        this._maxSupportedCurrent = CurrentSetpointRegisterValueToCurrentValue(maxSupportedCurrentRegisters);
 
         if (this._maxSupportedCurrent is null)
         {
             throw new ComponentNotIdentifiableException("Charge point not identifiable");
         }
 
-        var currentSetpoint180 = ReadOnCheckAvailability(16398, 2);
+        var currentSetpointRegisters = ReadOnCheckAvailability(16398, 2);
 
         // _chargeCurrentSetpoint must be non-null after this, because ParseChargePointStatus and
         // SwitchInterruptionState dereference it without a check.
-        InitializeCurrentSetpoint(currentSetpoint180);
+        InitializeCurrentSetpoint(currentSetpointRegisters);
 
         if (this._chargeCurrentSetpoint is null)
         {
@@ -771,16 +771,16 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             // While interrupted, a non-zero reading is clamped into the limits and kept as the
             // resume value, and the active setpoint is forced to zero. The event still carries the
             // unclamped reading.
-            var loadCurrentLimit = readCurrentSetpoint;
+            var limitedSetpoint = readCurrentSetpoint;
 
-            if (this.LoadCurrentLimits.PushIntoLimits(ref loadCurrentLimit))
+            if (this.LoadCurrentLimits.PushIntoLimits(ref limitedSetpoint))
             {
                 Logger.Info($"Limiting CurrentSetpoint to ETS ChargeCurrent limit {readCurrentSetpoint}.");
             }
 
-            this._duringInterruptionCurrentSetpoint = loadCurrentLimit;
+            this._duringInterruptionCurrentSetpoint = limitedSetpoint;
 
-            Logger.Info($"Storing '{loadCurrentLimit}' as new value and set interruption state.");
+            Logger.Info($"Storing '{limitedSetpoint}' as new value and set interruption state.");
             this._chargeCurrentSetpoint = UnitValues.CurrentValue.CurrentZero;
 
             return readCurrentSetpoint;

@@ -422,12 +422,12 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
     {
         if (_modbusProtocolVersion == ProtocolVersion.V14)
         {
-            var cp = ReadRegisters32(218, 1, HandleReadExceptionWithErrorReporting); // kWh int (precise)
+            var energyRegisters = ReadRegisters32(218, 1, HandleReadExceptionWithErrorReporting); // kWh int (precise)
 
-            if (cp != null)
+            if (energyRegisters != null)
             {
                 // In V14 the single 32-bit register 218 is reported as Wh.
-                EnergyValue energyValue = new WattHour(cp[0]);
+                EnergyValue energyValue = new WattHour(energyRegisters[0]);
                 OnEnergyConsumptionTotalChanged(new EnergyEventArgs(energyValue));
             }
         }
@@ -459,9 +459,9 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             // As register B is reset to 0 when 1 kWh is reached and there has to be added the register registerk0WH that gives the Wh of the current kWh.
             // Examples : 50,000 kWh consumption would result in 50,50,0 (meaning 50 kWh, 50 Wh, 0 Wh) and 50,651 consumption is 50,651,0 (= 50 kWh, 651 Wh, 0 Wh)
             // and 50,651 consumption would be 50,651,1 (=50 kWh, 651 Wh, 1 Wh) and 50 kWh consumption would be 51,0,1 (= 51 kWh, 0 Wh, 1 Wh)
-            var cp = registerkWH * 1000 + registerWH + registerk0WH;
+            var energyWattHours = registerkWH * 1000 + registerWH + registerk0WH;
 
-            EnergyValue energyValue = new WattHour(cp);
+            EnergyValue energyValue = new WattHour(energyWattHours);
             OnEnergyConsumptionTotalChanged(new EnergyEventArgs(energyValue));
         }
     }

@@ -499,14 +499,14 @@ public class ChargePointKebaBase : ChargePointCore, IElectricMeter
 
         if (value == null) return;
 
-        var value2 = value.Value;
+        var rawVersion = value.Value;
         // The top three bytes become the version text; 0x01020300 reads as "1.2.3", and the low
         // byte is dropped.
-        var value3 = (value2 >> 24) & 0xFF;
-        var value4 = (value2 >> 16) & 0xFF;
-        var value5 = (value2 >> 8) & 0xFF;
-        var value6 = value3.ToString() + "." + value4.ToString() + "." + value5.ToString();
-        OnFirmwareVersionChanged(new FirmwareVersionEventArgs(new FirmwareVersion(value6)));
+        var major = (rawVersion >> 24) & 0xFF;
+        var minor = (rawVersion >> 16) & 0xFF;
+        var patch = (rawVersion >> 8) & 0xFF;
+        var versionString = major.ToString() + "." + minor.ToString() + "." + patch.ToString();
+        OnFirmwareVersionChanged(new FirmwareVersionEventArgs(new FirmwareVersion(versionString)));
     }
 
     private void ReadEnergyConsumptionTotal()
