@@ -522,7 +522,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             ushort dutyCycle = (ushort)(results[1] & 0x0fff);
 
-            return new Ampere(((CurrentValue)new Ampere(ConvertDutyCycleToChargeCurrent(dutyCycle))).AsRoundedAmpere);
+            return new Ampere(new Ampere(ConvertDutyCycleToChargeCurrent(dutyCycle)).AsRoundedAmpere);
         }
 
         /// <summary>

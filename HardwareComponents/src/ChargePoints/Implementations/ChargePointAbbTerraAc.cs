@@ -220,7 +220,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             // goes through the callback and returns null.
             if (results is null || results.Length != len)
             {
-                throw new InvalidResponseLengthException((uint)len, (uint?)results?.Length);
+                throw new InvalidResponseLengthException(len, (uint?)results?.Length);
             }
 
             // After a successful read, SetError is called with NoError for this register, the
@@ -1275,7 +1275,7 @@ public class ChargePointAbbTerraAc : ChargePointCore, IElectricMeter
             // Only a scheduler this instance created is disposed here.
             if (this._schedulerOwner)
             {
-                ((IDisposable)_scheduler)?.Dispose();
+                _scheduler?.Dispose();
             }
 
             this._energyCounter.EnergyValueChanged -= OnEnergyConsumptionTotalChanged;

@@ -229,7 +229,7 @@ public class ChargePointBenderBase : ChargePointCore, IElectricMeter, IDisposabl
             // A null or wrong-length response is turned into an exception, so it goes through the
             // same callback as a transport failure.
             if (result == null || result.Length != len)
-                throw new InvalidResponseLengthException((uint)len, (uint?)result?.Length);
+                throw new InvalidResponseLengthException(len, (uint?)result?.Length);
             // A successful read clears any earlier read error recorded for this register.
             ErrorHandlerDelegates.SetError(ErrorHandler.ErrorToOperationRelationship.Read,
                 ErrorHandler.Errors.FunctionSpecificErrors.NoError, register);

@@ -471,22 +471,19 @@ namespace HardwareComponents.ChargePoints.Implementations
                     // with 10 A, 10 A and 0 A gives 3000 W, 3000 W and 0 W.
                     double currentRatioL1 = current1 / sumOfCharging;
                     double powerValueL1 = chargingPower.AsWatt * currentRatioL1;
-                    var val = new Watt(powerValueL1);
-                    OnChargingPowerL1Changed(new PowerEventArgs(val));
+                    OnChargingPowerL1Changed(new PowerEventArgs(new Watt(powerValueL1)));
                 }
                 if (current2 != null && chargingPower != null && sumOfCharging != null)
                 {
                     double currentRatioL2 = current2 / sumOfCharging;
                     double powerValueL2 = chargingPower.AsWatt * currentRatioL2;
-                    var val = new Watt(powerValueL2);
-                    OnChargingPowerL2Changed(new PowerEventArgs(val));
+                    OnChargingPowerL2Changed(new PowerEventArgs(new Watt(powerValueL2)));
                 }
                 if (current3 != null && chargingPower != null && sumOfCharging != null)
                 {
                     double currentRatioL3 = current3 / sumOfCharging;
                     double powerValueL3 = chargingPower.AsWatt * currentRatioL3;
-                    var val = new Watt(powerValueL3);
-                    OnChargingPowerL3Changed(new PowerEventArgs(val));
+                    OnChargingPowerL3Changed(new PowerEventArgs(new Watt(powerValueL3)));
                 }
             }
 
@@ -507,15 +504,14 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             // The two registers form one 32-bit Wh count, first register high word: e.g. 0x0001
             // and 0x2345 give 0x00012345 = 74565 Wh.
-            var val = new WattHour((uint)(u16EnergyMeterLs[0] << 16 | u16EnergyMeterLs[1]));
-            OnEnergyConsumptionTotalChanged(new EnergyEventArgs(val));
+            OnEnergyConsumptionTotalChanged(new EnergyEventArgs(new WattHour((uint)(u16EnergyMeterLs[0] << 16 | u16EnergyMeterLs[1]))));
         }
 
         private void ReadChargingCurrentSetpoint()
         {
             _setpointZeroCurrentManager.ReadChargingCurrentSetpoint(() =>
             {
-                ushort[] regValue = ReadHoldingRegisters(261, 1, HandleReadException);
+                ushort[] regValue = ReadHoldingRegisters(MODBUS_HOLDING_REGISTER_CURRENTMAX, 1, HandleReadException);
                 return regValue == null
                     ? null
                     : new MilliAmpere(regValue[0] * 100);
@@ -606,7 +602,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             // Inverse of the read scaling: 16 A = 16000 mA is written as 160. Convert.ToUInt16
             // rounds to the nearest unit and throws on negative or too large values.
             ushort newChargingCurrentSetpoint = Convert.ToUInt16(val.AsMilliAmpere / 100);
-            return WriteRegister(261, newChargingCurrentSetpoint);
+            return WriteRegister(MODBUS_HOLDING_REGISTER_CURRENTMAX, newChargingCurrentSetpoint);
         }
 
         #endregion
@@ -627,7 +623,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 if (setpoint.IsNaN || (!setpoint.IsZero && setpoint < CurrentSetpointRangeMin) || setpoint > CurrentSetpointRangeMax)
                 {
                     Logger.Error($"ChargingCurrent out of range (<{CurrentSetpointRangeMin.ToAmpereString()} or >{CurrentSetpointRangeMax.ToAmpereString()}): {setpoint.ToAmpereString()}");
-                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.ValueOutOfRange, 261);
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Write, FunctionSpecificErrors.ValueOutOfRange, MODBUS_HOLDING_REGISTER_CURRENTMAX);
                     return;
                 }
 

@@ -96,7 +96,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             var result = _multiChargePointRegisterProvider.ReadHoldingRegisters(
                 (byte)ClientId, 
                 registryAddress, 
-                (ushort)11,  
+                11,  
                 _multiChargePointRegisterProvider.HandleClientReadException
                 );
             if (result == null)
@@ -120,7 +120,7 @@ namespace HardwareComponents.ChargePoints.Implementations.ChargePointAlfen
             var result = _multiChargePointRegisterProvider.ReadHoldingRegisters(
                 (byte)ClientId, 
                 registryAddress,
-                (ushort)17,  
+                17,  
                 _multiChargePointRegisterProvider.HandleClientReadException
                 );
             if (result == null)
