@@ -1162,9 +1162,9 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
     /// <summary>
     /// Raises the charge point number of selectable phases changed event.
     /// </summary>
-    /// <param name="a"></param>
+    /// <param name="sender"></param>
     /// <param name="e"></param>
-    private void OnNumberOfPhasesChanged(object? a, NumberOfSelectablePhasesEventArgs e)
+    private void OnNumberOfPhasesChanged(object? sender, NumberOfSelectablePhasesEventArgs e)
     {
         NumberOfPhasesChanged?.Invoke(this, e);
     }

@@ -51,10 +51,10 @@ namespace HardwareComponents.ChargePoints.Implementations
         public ushort[] Delay(ushort[] value)
         {
             // A null input bypasses matching. It is returned as it is and resets the state.
-            var tmp = (_registerMaskToBeDelayed != null && value != null) ? value.Zip(_registerMaskToBeDelayed, (a, b) => (ushort)(a & b)).ToArray() : value;
+            var maskedValue = (_registerMaskToBeDelayed != null && value != null) ? value.Zip(_registerMaskToBeDelayed, (a, b) => (ushort)(a & b)).ToArray() : value;
             // Any reading that does not match the pattern is stored as the last value and restarts
             // the count.
-            if (tmp == null || !_registerValueToBeDelayed.SequenceEqual(tmp))
+            if (maskedValue == null || !_registerValueToBeDelayed.SequenceEqual(maskedValue))
             {
                 _lastRegisterValue = value;
                 _counter = 0;

@@ -700,8 +700,8 @@ namespace HardwareComponents.ChargePoints.Implementations
             // Fault word is assembled low register first: registerValue[1] supplies bits 16-31 and
             // registerValue[0] bits 0-15, the reverse of the energy and session time reads.
             // Example: [0x0001, 0x0002] gives 0x00020001.
-            int lower = registerValue[1] << 16 | registerValue[0];
-            OnFaultStateChanged(new FaultStateEventArgs(new FaultState((uint)lower)));
+            int faultWord = registerValue[1] << 16 | registerValue[0];
+            OnFaultStateChanged(new FaultStateEventArgs(new FaultState((uint)faultWord)));
         }
 
         private void ReadSerialNumber()
@@ -713,7 +713,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 return;
             }
 
-            string temp = "";
+            string rawSerial = "";
             foreach (var value in registerValue)
             {
                 // Reading stops at the first 0 or 0xFFFF word, which ends the serial number inside
@@ -727,11 +727,11 @@ namespace HardwareComponents.ChargePoints.Implementations
                 // "AB".
                 byte upper = (byte)(value >> 8);
                 byte lower = (byte)(value & 0xff);
-                temp += ((char)upper).ToString();
-                temp += ((char)lower).ToString();
+                rawSerial += ((char)upper).ToString();
+                rawSerial += ((char)lower).ToString();
             }
 
-            var serial = temp
+            var serial = rawSerial
                 .Replace("\0", ""); // remove any null characters that might have been left over from the charge point
             // An empty serial is reported as "-" so subscribers never receive an empty string.
             if (serial == "")

@@ -486,14 +486,14 @@ namespace HardwareComponents.ChargePoints.Implementations
                 }
             }
 
-            ushort[] resetResgiter = ReadInputRegisters(150, 1, HandleReadException);
+            ushort[] resetRegister = ReadInputRegisters(150, 1, HandleReadException);
             ushort[] carErrorsRegister = _statusCarErrorDelay.Delay(ReadInputRegisters(146, 2, HandleReadException));
 
-            if (resetResgiter != null &&
+            if (resetRegister != null &&
                 carErrorsRegister != null)
             {
                 // Register 146 forms the high word and 147 the low word of the car error mask.
-                var faultState = new FaultState(resetResgiter[0], (uint)carErrorsRegister[0] << 16 | carErrorsRegister[1]);
+                var faultState = new FaultState(resetRegister[0], (uint)carErrorsRegister[0] << 16 | carErrorsRegister[1]);
 
                 OnFaultStateChanged(new FaultStateEventArgs(faultState));
             }

@@ -244,9 +244,9 @@ namespace HardwareComponents.ChargePoints.Implementations
             }
 
             // Register value 23 becomes version "2.3"; only one digit is kept after the point.
-            int v1 = data[0] / 10;
-            int v2 = data[0] % 10;
-            string versionString = v1.ToString() + "." + v2.ToString();
+            int majorVersion = data[0] / 10;
+            int minorVersion = data[0] % 10;
+            string versionString = majorVersion.ToString() + "." + minorVersion.ToString();
 
             OnFirmwareVersionChanged(new HardwareComponentsShared.Events.FirmwareVersionEventArgs(
                     new HardwareComponentsShared.DataTypes.FirmwareVersion(versionString))
@@ -407,11 +407,11 @@ namespace HardwareComponents.ChargePoints.Implementations
         {
             // Uses the minimum load limit, or 6 A when none is set; the fractional part is
             // truncated by the cast.
-            ushort wd = LoadCurrentLimits.Min != null
+            ushort defaultChargeCurrent = LoadCurrentLimits.Min != null
                 ? (ushort)LoadCurrentLimits.Min.AsAmpere
                 : (ushort)6;
 
-            return WriteRegister(DefaultChargeCurrentRegister, wd, force);
+            return WriteRegister(DefaultChargeCurrentRegister, defaultChargeCurrent, force);
         }
 
         public override async Task SetChargingCurrentSetpoint(CurrentValue setpoint)

@@ -45,8 +45,8 @@ namespace HardwareComponents.ChargePoints.Implementations
                 return new ushort[] { ushort.MaxValue, ushort.MaxValue };
             }
 
-            double? tmp = multiplier == null ? value : value * multiplier;
-            var bytes = BitConverter.GetBytes(Convert.ToSingle(tmp));
+            double? scaledValue = multiplier == null ? value : value * multiplier;
+            var bytes = BitConverter.GetBytes(Convert.ToSingle(scaledValue));
 
             if (bytes.Length != 4)
             {
