@@ -703,8 +703,7 @@ public abstract class ChargePointMennekesAmtronBase : ChargePointCore, IElectric
             return null;
         }
 
-        var current = new Ampere(values.FromRegistryValueToFloat());
-        var currentValue = (CurrentValue) current;
+        CurrentValue currentValue = new Ampere(values.FromRegistryValueToFloat());
 
         // If the device holds a value outside LoadCurrentLimits, the clamped value is written
         // immediately and returned and reported in place of the device value.

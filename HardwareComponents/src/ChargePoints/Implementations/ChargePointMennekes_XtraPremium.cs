@@ -301,8 +301,7 @@ namespace HardwareComponents.ChargePoints.Implementations
             var serialNumberRegister = (ushort) 779;
             var retVal = ReadInputRegisters(serialNumberRegister, HandleReadException);
             if (retVal == null) return;
-            var retValSerialNoString = retVal.ToString();
-            OnSerialNumberChanged(new SerialNumberEventArgs(retValSerialNoString));
+            OnSerialNumberChanged(new SerialNumberEventArgs(retVal.ToString()));
         }
 
         private void ReadAutostartChargingState()
@@ -552,7 +551,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
             // The published interruption state comes from the switcher, not from the Interruption
             // property.
-            OnInterruptionStateChanged(new InterruptionStateEventArgs((InterruptionState) (_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued) ));
+            OnInterruptionStateChanged(new InterruptionStateEventArgs(_switcher.Interrupted ? InterruptionState.Interrupted : InterruptionState.Continued));
             OnStatusChanged(new StatusEventArgs(chargingState));
             OnChargingStateChanged(new OperatingStateEventArgs(chargingActive ? OperatingState.Started : OperatingState.Stopped));
         }

@@ -236,8 +236,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
         private void ReadFirmwareVersion()
         {
-            ushort register = HardwareVersionRegister;
-            ushort[] data = ReadRegisters(register, 1, HandleReadException);
+            ushort[] data = ReadRegisters(HardwareVersionRegister, 1, HandleReadException);
             if (data == null)
             {
                 return;
@@ -332,8 +331,7 @@ namespace HardwareComponents.ChargePoints.Implementations
                 return;
             }
 
-            ushort register = ChargingStateRegister;
-            ushort[] data = ReadRegisters(register, 1, HandleReadException);
+            ushort[] data = ReadRegisters(ChargingStateRegister, 1, HandleReadException);
             if (data == null)
             {
                 return;
@@ -357,8 +355,7 @@ namespace HardwareComponents.ChargePoints.Implementations
 
         private void ReadChargingCurrentSetpoint()
         {
-            ushort register = ChargingCurrentRegister;
-            ushort[] data = ReadRegisters(register, 1, HandleReadException);
+            ushort[] data = ReadRegisters(ChargingCurrentRegister, 1, HandleReadException);
             if (data == null)
             {
                 return;
