@@ -43,7 +43,7 @@ namespace EChargeIIApp
       _commManager = commManager;
 
       // Creation and initialization of charge points
-      for (uint slot = 0; slot < 5u; ++slot)
+      for (uint slot = 0; slot < EtsConfiguration.MAX_COUNT_CHARGEPOINT; ++slot)
       {
         ChargePointEntryCollection[slot] = null;
       }
@@ -223,8 +223,8 @@ namespace EChargeIIApp
             result = DoSerialSanityChecks(ComponentConfigException.Component.ChargePoint, index + 1, chargePointConfig.ModbusClientId);
             break;
           case TransportType.IP:
-            var modbusClientId = GetModbusIpDeviceConfig(chargePointConfig);
-            result = DoIpSanityChecks(ComponentConfigException.Component.ChargePoint, index + 1, modbusClientId);
+            var modbusIpDevice = GetModbusIpDeviceConfig(chargePointConfig);
+            result = DoIpSanityChecks(ComponentConfigException.Component.ChargePoint, index + 1, modbusIpDevice);
             break;
           case TransportType.Unknown:
             Logger.Info("   TransportType 'unknown' disables ChargePoint");
@@ -732,7 +732,7 @@ namespace EChargeIIApp
     {
       // Below 50, co / 50u - 1u would wrap to uint.MaxValue, so these numbers are rejected before
       // any index is computed.
-      if (co < 50u)
+      if (co < EtsConfiguration.ChargePointCommunicationObjectOffset)
       {
         Logger.Debug($"Communication object number {co} is out of assigned range.");
         // A null charge point with index 0 and value 0 means "no match". Callers must test Item1
@@ -851,13 +851,13 @@ namespace EChargeIIApp
           return new ChargePoint(chargePointCoreMennekes_AmtronXtra, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 
         case ChargePointType.mennekesAmtronPremium:
-          var temperatureWarning2 = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
-          var temperatureWarningLimits2 = new TemperatureWarningLimits(temperatureWarning2 - 1, temperatureWarning2);
+          var temperatureWarningAmtronPremium = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
+          var temperatureWarningLimitsAmtronPremium = new TemperatureWarningLimits(temperatureWarningAmtronPremium - 1, temperatureWarningAmtronPremium);
           IChargePointCore chargePointCoreMennekes_AmtronPremium = new ChargePointMennekes_XtraPremium(new ChargePointParameters(slot,
                                                                                                        etsCp.ChargePointModbusIpEndPoint,
                                                                                                        etsCp.ModbusClientId,
                                                                                                        currentLimits,
-                                                                                                       temperatureWarningLimits2,
+                                                                                                       temperatureWarningLimitsAmtronPremium,
                                                                                                        errorCallbackDelegates));
           return new ChargePoint(chargePointCoreMennekes_AmtronPremium, electricMeter, chargingCompletedMonitoring: chargingCompletedMonitoring);
 

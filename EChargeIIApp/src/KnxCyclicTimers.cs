@@ -70,23 +70,23 @@ namespace EChargeIIApp
             }
         }
 
-        private ITimer SetupTimerFromConfig(ETSConfiguration.SendingBehaviorType sendingType, ETSConfiguration.SendingBehavior sendingBehavior)
+        private ITimer SetupTimerFromConfig(ETSConfiguration.SendingBehaviorType sendingBehaviorType, ETSConfiguration.SendingBehavior sendingBehavior)
         {
             switch (sendingBehavior.SendingType)
             {
                 case CoSendingType.OnChange:
-                    Logger.Info($"   {sendingType}: cyclic sending disabled");
+                    Logger.Info($"   {sendingBehaviorType}: cyclic sending disabled");
                     return null;
                 case CoSendingType.OnChangeAndCyclic:
                 case CoSendingType.Cyclic:
-                    var timer = _createTimer(sendingType);
+                    var timer = _createTimer(sendingBehaviorType);
                     // The interval is configured in seconds and the timer takes milliseconds. For
                     // example, 60 s gives 60000.
                     timer.Interval = Convert.ToDouble(sendingBehavior.Interval * 1000);
                     // One-shot timer, so something else must restart it for every cycle.
                     timer.AutoReset = false;
                     timer.SynchronizingObject = new SyncInvoke(Logger);
-                    Logger.Info($"   {sendingType}: cyclic sending with {sendingBehavior.Interval} s interval");
+                    Logger.Info($"   {sendingBehaviorType}: cyclic sending with {sendingBehavior.Interval} s interval");
                     return timer;
                 default:
                     throw new ArgumentOutOfRangeException();

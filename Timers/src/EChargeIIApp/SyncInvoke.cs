@@ -49,8 +49,8 @@ namespace EChargeIIApp
                 else
                 {
                     // ReflectedType can be null, in which case the name starts with ".".
-                    string copyFailed = method.Method.ReflectedType?.FullName + "." + method.Method.Name;
-                    Logger.Error("CyclicTimer overrun. Can't Execute $" + copyFailed + ".");
+                    string methodName = method.Method.ReflectedType?.FullName + "." + method.Method.Name;
+                    Logger.Error("CyclicTimer overrun. Can't Execute $" + methodName + ".");
                     return null;
                 }
             }
