@@ -24,12 +24,12 @@ namespace CyvaBex
             // only if it exists.
             XmlConfigurator.Configure(
               new FileInfo(ConfigurationManager.AppSettings["log4net.Config"]));
-            var logFileName = new FileInfo(ConfigurationManager.AppSettings["log4netApp.Config"]);
+            var appLogConfigFile = new FileInfo(ConfigurationManager.AppSettings["log4netApp.Config"]);
 
-            if (logFileName.Exists)
+            if (appLogConfigFile.Exists)
             {
-                XmlConfigurator.Configure(logFileName);
-                Log.Debug("Main(): Load additional log4net configuration file: " + logFileName.FullName);
+                XmlConfigurator.Configure(appLogConfigFile);
+                Log.Debug("Main(): Load additional log4net configuration file: " + appLogConfigFile.FullName);
             }
 
             Log.Info("Main(): pelrivik Smart Connect .NET ConnectorHost");
