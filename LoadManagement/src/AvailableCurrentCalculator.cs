@@ -109,10 +109,10 @@ namespace LoadManagement
             // The worst phase includes the charge points' own draw. Removing their sum leaves the
             // load of everything else, e.g. 20 A worst phase minus 12 A charging gives 8 A of base
             // load.
-            var reducedByBaseLoad = _lastWorstPhase - _currentSum;
+            var baseLoad = _lastWorstPhase - _currentSum;
             // With a 30 A ceiling and 8 A of base load this gives 22 A. A negative base load could
             // raise the result above the ceiling, so Min caps it there.
-            return CurrentValue.Min(_maxCurrent - reducedByBaseLoad, _maxCurrent);
+            return CurrentValue.Min(_maxCurrent - baseLoad, _maxCurrent);
         }
     }
 }

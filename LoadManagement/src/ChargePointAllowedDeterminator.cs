@@ -161,15 +161,15 @@ namespace LoadManagement
             {
                 // The flag is true when the reading is valid. A valid reading is one of the
                 // conditions for Allowed.
-                var errorStateFlag = currentReadingState == CurrentReadingState.Valid;
+                var readingValidFlag = currentReadingState == CurrentReadingState.Valid;
 
-                if (_isReadingValid == errorStateFlag)
+                if (_isReadingValid == readingValidFlag)
                 {
                     return;
                 }
 
                 _logger.Debug($"Charge point reading changed to -> {currentReadingState:G}");
-                _isReadingValid = errorStateFlag;
+                _isReadingValid = readingValidFlag;
                 callback = Determine();
             }
 

@@ -46,7 +46,7 @@ namespace LoadManagement
             _errorActiveTimer.Interval = _delayedErrorInterval.TotalMilliseconds;
         }
 
-        public void ChargePointErrorChanged(ComponentSpecificErrorState errorActive)
+        public void ChargePointErrorChanged(ComponentSpecificErrorState errorState)
         {
             if (_slot == null)
             {
@@ -55,15 +55,15 @@ namespace LoadManagement
                 throw new InvalidOperationException();
             }
 
-            _logger.Debug($"Received error state -> {errorActive:G}");
+            _logger.Debug($"Received error state -> {errorState:G}");
 
             // Repeated Active reports do not restart the timer, so the delay counts from the
             // first report.
-            if (errorActive == ComponentSpecificErrorState.Active)
+            if (errorState == ComponentSpecificErrorState.Active)
             {
                 if (!_timerIsActive)
                 {
-                    _logger.Debug($"Error changed to -> {errorActive:G}, start Timer for {_delayedErrorInterval.TotalSeconds} seconds");
+                    _logger.Debug($"Error changed to -> {errorState:G}, start Timer for {_delayedErrorInterval.TotalSeconds} seconds");
                     _errorActiveTimer.Start();
                     _timerIsActive = true;
                 }

@@ -94,11 +94,11 @@ namespace LoadManagement
             // First thing: Set all not allowed to their min values, and update baseCurrent accordingly
             SetChargepointsToMinLimit(_chargepoints.Where(l => !l.Value.Allowed));
 
-            var t = _chargepoints.Where(l => l.Value.Allowed);
+            var allowedChargepoints = _chargepoints.Where(l => l.Value.Allowed);
             // For example, a 32 A base with allowed minimums of 6 A and 6 A leaves 20 A to
             // distribute above the minimums.
-            var cv = _baseCurrent - SumMinCurrentFromAllChargepoints(t);
-            var data = new DistributionData(t, cv);
+            var currentAfterSubtractingMin = _baseCurrent - SumMinCurrentFromAllChargepoints(allowedChargepoints);
+            var data = new DistributionData(allowedChargepoints, currentAfterSubtractingMin);
 
             // If the base does not even cover the minimums, every allowed point is held at its
             // minimum and nothing is shared.

@@ -250,17 +250,17 @@ namespace LoadManagement
             }
         }
 
-        public void InterruptionReadingChanged(uint slot, InterruptionState isInterrupted)
+        public void InterruptionReadingChanged(uint slot, InterruptionState state)
         {
-            if (_lastInterruptionReading[slot] != null && _lastInterruptionReading[slot].Equals(isInterrupted))
+            if (_lastInterruptionReading[slot] != null && _lastInterruptionReading[slot].Equals(state))
             {
                 return;
             }
-            _lastInterruptionReading[slot] = isInterrupted;
+            _lastInterruptionReading[slot] = state;
 
             try
             {
-                _chargePointAllowedDeterminators[slot].InterruptionStateChanged(isInterrupted);
+                _chargePointAllowedDeterminators[slot].InterruptionStateChanged(state);
             }
             catch (KeyNotFoundException e)
             {

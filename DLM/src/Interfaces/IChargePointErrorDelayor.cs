@@ -10,7 +10,7 @@ namespace DLM.Interfaces
     public interface IChargePointErrorDelayor : IDisposable
     {
         void Configure(uint slot, double timeScalingRatio);
-        void ChargePointErrorChanged(ComponentSpecificErrorState errorActive);
+        void ChargePointErrorChanged(ComponentSpecificErrorState errorState);
 
         event EventHandler<DelayedErrorStateEventArgs> DelayedErrorStateChanged;
     }

@@ -11,7 +11,7 @@ namespace LoadManagement.Interfaces
         /// </summary>
         void Configure(uint slot, double timeScalingRatio);
 
-        void ChargePointErrorChanged(ComponentSpecificErrorState errorActive);
+        void ChargePointErrorChanged(ComponentSpecificErrorState errorState);
 
         /// <summary>
         /// Raised only after the delay has passed.
