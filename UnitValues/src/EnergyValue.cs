@@ -69,72 +69,72 @@ namespace UnitValues
         /**
          * Gibt an, ob der erste Wert kleiner oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator <=(EnergyValue cv1, EnergyValue cv2)
+        public static bool operator <=(EnergyValue ev1, EnergyValue ev2)
         {
             // EnergyValue has no == overload, so this is a plain reference test. A null left
             // operand makes every comparison false. A null right operand makes >= and > true.
-            if (cv1 == null) return false;
-            return cv1.IsLessOrEqual(cv2);
+            if (ev1 == null) return false;
+            return ev1.IsLessOrEqual(ev2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator >=(EnergyValue cv1, EnergyValue cv2)
+        public static bool operator >=(EnergyValue ev1, EnergyValue ev2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLess(cv2);
+            if (ev1 == null) return false;
+            return !ev1.IsLess(ev2);
         }
 
         /**
          * Gibt an, ob der erste Wert kleiner als der zweite Wert ist.
          **/
-        public static bool operator <(EnergyValue cv1, EnergyValue cv2)
+        public static bool operator <(EnergyValue ev1, EnergyValue ev2)
         {
-            if (cv1 == null) return false;
-            return cv1.IsLess(cv2);
+            if (ev1 == null) return false;
+            return ev1.IsLess(ev2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer als der zweite Wert ist.
          **/
-        public static bool operator >(EnergyValue cv1, EnergyValue cv2)
+        public static bool operator >(EnergyValue ev1, EnergyValue ev2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLessOrEqual(cv2);
+            if (ev1 == null) return false;
+            return !ev1.IsLessOrEqual(ev2);
         }
 
         /**
          * Zwei EnergyValue-Werte subtrahieren.
          **/
-        public static EnergyValue operator -(EnergyValue cv1, EnergyValue cv2)
+        public static EnergyValue operator -(EnergyValue ev1, EnergyValue ev2)
         {
-            if (cv1 == null || cv2 == null) return null;
+            if (ev1 == null || ev2 == null) return null;
             // A shared unit is kept; mixed units give kWh: 2 kWh - 500 Wh = 1.5 kWh.
-            if (cv1.Unit == cv2.Unit)
+            if (ev1.Unit == ev2.Unit)
             {
-                return new EnergyValue(cv1.Value - cv2.Value, cv1.Unit);
+                return new EnergyValue(ev1.Value - ev2.Value, ev1.Unit);
             }
             else
             {
-                return new EnergyValue(cv1.AsKiloWattHour - cv2.AsKiloWattHour, EnergyUnit.KiloWattHour);
+                return new EnergyValue(ev1.AsKiloWattHour - ev2.AsKiloWattHour, EnergyUnit.KiloWattHour);
             }
         }
 
         /**
          * Zwei EnergyValue-Werte addieren..
          **/
-        public static EnergyValue operator +(EnergyValue cv1, EnergyValue cv2)
+        public static EnergyValue operator +(EnergyValue ev1, EnergyValue ev2)
         {
-            if (cv1 == null || cv2 == null) return null;
+            if (ev1 == null || ev2 == null) return null;
             // 500 Wh + 700 Wh stays 1200 Wh, but 500 Wh + 1 kWh gives 1.5 kWh.
-            if (cv1.Unit == cv2.Unit)
+            if (ev1.Unit == ev2.Unit)
             {
-                return new EnergyValue(cv1.Value + cv2.Value, cv1.Unit);
+                return new EnergyValue(ev1.Value + ev2.Value, ev1.Unit);
             }
             else
             {
-                return new EnergyValue(cv1.AsKiloWattHour + cv2.AsKiloWattHour, EnergyUnit.KiloWattHour);
+                return new EnergyValue(ev1.AsKiloWattHour + ev2.AsKiloWattHour, EnergyUnit.KiloWattHour);
             }
         }
 

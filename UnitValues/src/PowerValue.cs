@@ -92,72 +92,72 @@ namespace UnitValues
         /**
          * Gibt an, ob der erste Wert kleiner oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator <=(PowerValue cv1, PowerValue cv2)
+        public static bool operator <=(PowerValue pv1, PowerValue pv2)
         {
             // PowerValue has no == overload, so this is a plain reference test. A null left
             // operand makes every comparison false. A null right operand makes >= and > true.
-            if (cv1 == null) return false;
-            return cv1.IsLessOrEqual(cv2);
+            if (pv1 == null) return false;
+            return pv1.IsLessOrEqual(pv2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator >=(PowerValue cv1, PowerValue cv2)
+        public static bool operator >=(PowerValue pv1, PowerValue pv2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLess(cv2);
+            if (pv1 == null) return false;
+            return !pv1.IsLess(pv2);
         }
 
         /**
          * Gibt an, ob der erste Wert kleiner als der zweite Wert ist.
          **/
-        public static bool operator <(PowerValue cv1, PowerValue cv2)
+        public static bool operator <(PowerValue pv1, PowerValue pv2)
         {
-            if (cv1 == null) return false;
-            return cv1.IsLess(cv2);
+            if (pv1 == null) return false;
+            return pv1.IsLess(pv2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer als der zweite Wert ist.
          **/
-        public static bool operator >(PowerValue cv1, PowerValue cv2)
+        public static bool operator >(PowerValue pv1, PowerValue pv2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLessOrEqual(cv2);
+            if (pv1 == null) return false;
+            return !pv1.IsLessOrEqual(pv2);
         }
 
         /**
          * Zwei PowerValue-Werte subtrahieren.
          **/
-        public static PowerValue operator -(PowerValue cv1, PowerValue cv2)
+        public static PowerValue operator -(PowerValue pv1, PowerValue pv2)
         {
-            if (cv1 == null || cv2 == null) return null;
+            if (pv1 == null || pv2 == null) return null;
             // A shared unit is kept; mixed units give kW: 2 kW - 500 W = 1.5 kW.
-            if (cv1.Unit == cv2.Unit)
+            if (pv1.Unit == pv2.Unit)
             {
-                return new PowerValue(cv1.Value - cv2.Value, cv1.Unit);
+                return new PowerValue(pv1.Value - pv2.Value, pv1.Unit);
             }
             else
             {
-                return new PowerValue(cv1.AsKiloWatt - cv2.AsKiloWatt, PowerUnit.KiloWatt);
+                return new PowerValue(pv1.AsKiloWatt - pv2.AsKiloWatt, PowerUnit.KiloWatt);
             }
         }
 
         /**
          * Zwei PowerValue-Werte addieren..
          **/
-        public static PowerValue operator +(PowerValue cv1, PowerValue cv2)
+        public static PowerValue operator +(PowerValue pv1, PowerValue pv2)
         {
-            if (cv1 == null || cv2 == null) return null;
+            if (pv1 == null || pv2 == null) return null;
             // 500 W + 700 W stays 1200 W, but 500 W + 1 kW gives 1.5 kW.
-            if (cv1.Unit == cv2.Unit)
+            if (pv1.Unit == pv2.Unit)
             {
-                return new PowerValue(cv1.Value + cv2.Value, cv1.Unit);
+                return new PowerValue(pv1.Value + pv2.Value, pv1.Unit);
             }
             else
             {
-                return new PowerValue(cv1.AsKiloWatt + cv2.AsKiloWatt, PowerUnit.KiloWatt);
+                return new PowerValue(pv1.AsKiloWatt + pv2.AsKiloWatt, PowerUnit.KiloWatt);
             }
         }
 

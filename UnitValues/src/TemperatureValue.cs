@@ -37,39 +37,39 @@ namespace UnitValues
         /**
          * Gibt an, ob der erste Wert kleiner oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator <=(TemperatureValue cv1, TemperatureValue cv2)
+        public static bool operator <=(TemperatureValue tv1, TemperatureValue tv2)
         {
             // TemperatureValue has no == overload, so this is a plain reference test. A null left
             // operand makes every comparison false. A null right operand makes >= and > true.
-            if (cv1 == null) return false;
-            return cv1.IsLessOrEqual(cv2);
+            if (tv1 == null) return false;
+            return tv1.IsLessOrEqual(tv2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer oder gleich dem zweiten Wert ist.
          **/
-        public static bool operator >=(TemperatureValue cv1, TemperatureValue cv2)
+        public static bool operator >=(TemperatureValue tv1, TemperatureValue tv2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLess(cv2);
+            if (tv1 == null) return false;
+            return !tv1.IsLess(tv2);
         }
 
         /**
          * Gibt an, ob der erste Wert kleiner als der zweite Wert ist.
          **/
-        public static bool operator <(TemperatureValue cv1, TemperatureValue cv2)
+        public static bool operator <(TemperatureValue tv1, TemperatureValue tv2)
         {
-            if (cv1 == null) return false;
-            return cv1.IsLess(cv2);
+            if (tv1 == null) return false;
+            return tv1.IsLess(tv2);
         }
 
         /**
          * Gibt an, ob der erste Wert größer als der zweite Wert ist.
          **/
-        public static bool operator >(TemperatureValue cv1, TemperatureValue cv2)
+        public static bool operator >(TemperatureValue tv1, TemperatureValue tv2)
         {
-            if (cv1 == null) return false;
-            return !cv1.IsLessOrEqual(cv2);
+            if (tv1 == null) return false;
+            return !tv1.IsLessOrEqual(tv2);
         }
 
         /**
