@@ -52,11 +52,12 @@ namespace LoadManagement
                 // Every input change selects the target again from the full stored state, so the
                 // order in which the inputs arrive does not matter.
                 targetCurrentSetpoint = _currentSetpointSelector.Select(_currentSetpoint, _isPeakConsumerActive, _hasSmartMeterError, _isChargePointAllowed, _isOvercurrentWarningActive);
-            }
 
-            // Regulate is called outside this lock. The regulator takes its own lock and may raise
-            // events synchronously.
-            _currentRegulator.Regulate(targetCurrentSetpoint);
+                // Regulate is called inside this lock, so targets reach the regulator in the order
+                // they were selected. The regulator takes its own lock and may raise events
+                // synchronously.
+                _currentRegulator.Regulate(targetCurrentSetpoint);
+            }
         }
 
         public void PeakConsumerActiveChanged(bool isConsumerActive)
@@ -66,9 +67,8 @@ namespace LoadManagement
             {
                 _isPeakConsumerActive = isConsumerActive;
                 targetCurrentSetpoint = _currentSetpointSelector.Select(_currentSetpoint, _isPeakConsumerActive, _hasSmartMeterError, _isChargePointAllowed, _isOvercurrentWarningActive);
+                _currentRegulator.Regulate(targetCurrentSetpoint);
             }
-
-            _currentRegulator.Regulate(targetCurrentSetpoint);
         }
 
         public void SmartMeterErrorStateChanged(bool hasError)
@@ -78,9 +78,8 @@ namespace LoadManagement
             {
                 _hasSmartMeterError = hasError;
                 targetCurrentSetpoint = _currentSetpointSelector.Select(_currentSetpoint, _isPeakConsumerActive, _hasSmartMeterError, _isChargePointAllowed, _isOvercurrentWarningActive);
+                _currentRegulator.Regulate(targetCurrentSetpoint);
             }
-
-            _currentRegulator.Regulate(targetCurrentSetpoint);
         }
 
         public void ChargePointAllowanceChanged(Allowance allowance)
@@ -90,9 +89,8 @@ namespace LoadManagement
             {
                 _isChargePointAllowed = allowance == Allowance.Allowed;
                 targetCurrentSetpoint = _currentSetpointSelector.Select(_currentSetpoint, _isPeakConsumerActive, _hasSmartMeterError, _isChargePointAllowed, _isOvercurrentWarningActive);
+                _currentRegulator.Regulate(targetCurrentSetpoint);
             }
-
-            _currentRegulator.Regulate(targetCurrentSetpoint);
         }
 
         public void OvercurrentWarning(OvercurrentState overcurrentState)
@@ -102,9 +100,8 @@ namespace LoadManagement
             {
                 _isOvercurrentWarningActive = overcurrentState == OvercurrentState.Active;
                 targetCurrentSetpoint = _currentSetpointSelector.Select(_currentSetpoint, _isPeakConsumerActive, _hasSmartMeterError, _isChargePointAllowed, _isOvercurrentWarningActive);
+                _currentRegulator.Regulate(targetCurrentSetpoint);
             }
-
-            _currentRegulator.Regulate(targetCurrentSetpoint);
         }
 
         public void ErrorStateChanged(ComponentSpecificErrorState value)
