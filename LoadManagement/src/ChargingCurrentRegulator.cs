@@ -163,11 +163,11 @@ namespace LoadManagement
                     _regulationTimer.Stop();
                     _isRegulationActive = false;
                 }
-            }
 
-            // This value is read after the lock is released, so a concurrent Regulate may already
-            // have changed it.
-            OnChargingCurrentChanged(new CurrentEventArgs(_chargingCurrent));
+                // Raised inside the lock, so a concurrent Regulate's jump cannot be overtaken by
+                // this step's older, higher value.
+                OnChargingCurrentChanged(new CurrentEventArgs(_chargingCurrent));
+            }
         }
 
         protected virtual void OnChargingCurrentChanged(CurrentEventArgs chargingCurrentRegulationEventArgs)
