@@ -84,8 +84,11 @@ namespace EChargeIIApp
       // finished.
       lock (ChargePointEntryCollection)
       {
-        // Clearing drops the five null placeholders from the constructor. Afterwards only slots
-        // present in the configuration have keys, each added exactly once.
+        // Clearing drops the five null placeholders from the constructor, and the charge points of
+        // an earlier call once they are disposed. Afterwards only slots present in the
+        // configuration have keys, each added exactly once.
+        foreach (var entry in ChargePointEntryCollection.Values)
+          entry?.ChargePoint.Dispose();
         ChargePointEntryCollection.Clear();
 
         // First step: Create all of the charge points
@@ -279,8 +282,8 @@ namespace EChargeIIApp
       /// <summary>
       /// Runs one slot's creation step. A serial port defect is logged and rethrown, which aborts
       /// the whole run. Any other exception is logged and recorded under the 1-based slot number,
-      /// and the loop carries on with the next slot. Dictionary.Add throws if that slot is already
-      /// recorded.
+      /// and the loop carries on with the next slot. A slot already recorded (a faulty meter whose
+      /// charge point then fails as well) keeps the later component.
       /// </summary>
       public void DoActionAndHandleExceptionAsConfigurationError(uint index, ComponentConfigException.Component component, Action action)
       {
@@ -297,13 +300,13 @@ namespace EChargeIIApp
         {
           Logger.Fatal($"Create {ToDescriptionString(component)} {index + 1} failed: {nullException.Message}");
           // Do not stop other charge points from being created, but mark this one as undefined and raise an error later.
-          SlotsWithConfigError.Add(index + 1, component);
+          SlotsWithConfigError[index + 1] = component;
         }
         catch (Exception ex)
         {
           Logger.Fatal($"Create {ToDescriptionString(component)} {index + 1} failed.", ex);
           // Do not stop other charge points from being created, but mark this one as undefined and raise an error later.
-          SlotsWithConfigError.Add(index + 1, component);
+          SlotsWithConfigError[index + 1] = component;
         }
       }
 
@@ -472,9 +475,8 @@ namespace EChargeIIApp
       public override int GetHashCode()
       {
         var hashCode = -1704098291;
+        // Configs of different kinds on one address count as equal, so only the address is hashed.
         hashCode = hashCode * -1521134295 + EqualityComparer<IPAddress>.Default.GetHashCode(_address);
-        hashCode = hashCode * -1521134295 + _configType.GetHashCode();
-        hashCode = hashCode * -1521134295 + _additionalDiscriminator.GetHashCode();
         return hashCode;
       }
 

@@ -108,15 +108,25 @@ namespace EChargeIIApp.Tests
         [Fact]
         public void ASlotWhoseCreationThrew_DoesNotHideTheLaterSlots()
         {
-            using var manager = new ChargePointManager(_ => true, CommManager());
+            var comm = CommManager();
+            ((Fake<IModbusCommunicationManager>)(object)comm).Returns["GetModbusAscii"] = null;
+            using var manager = new ChargePointManager(_ => true, comm);
             var slots = new EtsChargePoint[5];
             slots[1] = Tcp(ChargePointType.mennekesAmedioProfessional_V_5_12, "127.0.0.1", port: 0);
+            // Slot 4: the meter reuses the charge point's Modbus id, then the serial line gives no master.
+            slots[3] = Serial(ChargePointType.ablEMH1_1W2201, 2);
+            var meter = TcpMeter("127.0.0.9");
+            meter.ConnectionType = EtsChargePoint.ModbusConnectionType.Rtu;
+            meter.ModbusClientId = 2;
+            slots[3].ExternalElectricMeter = meter;
             slots[4] = Tcp(ChargePointType.kebaKeContactP30CSeries_V3_10_16, "127.0.0.2");
 
             var error = Create(manager, slots);
 
             Assert.Equal(Component.ChargePoint, error.SlotsWithConfigError.Single(e => e.Key == 2).Value);
+            Assert.Equal(Component.ChargePoint, error.SlotsWithConfigError[4]);
             Assert.False(manager.ChargePointEntryCollection.ContainsKey(1));
+            Assert.False(manager.ChargePointEntryCollection.ContainsKey(3));
             Assert.Null(manager.GetChargePointForCo(110).Item1);
             Assert.Equal(4u, manager.GetChargePointForCo(260).Item2);
             Assert.NotNull(manager.GetChargePointForCo(260).Item1);
