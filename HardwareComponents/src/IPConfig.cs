@@ -33,9 +33,8 @@ namespace HardwareComponents
         public override int GetHashCode()
         {
             var hashCode = -1704098291;
+            // Equals skips the port when either side sets the flag, so only the address is hashed.
             hashCode = hashCode * -1521134295 + EqualityComparer<IPAddress>.Default.GetHashCode(Address);
-            if (!IgnorePortOnCompare)
-                hashCode = hashCode * -1521134295 + Port.GetHashCode();
             return hashCode;
         }
 
