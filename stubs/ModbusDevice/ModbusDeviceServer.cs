@@ -73,13 +73,13 @@ namespace ModbusDevice
                     TcpClient client;
                     try { client = await _listener.AcceptTcpClientAsync(); }
                     catch (Exception) { return; }
-                    _ = Task.Run(() => Serve(client));
+                    _ = Serve(client);
                 }
             });
             return this;
         }
 
-        private void Serve(TcpClient client)
+        private async Task Serve(TcpClient client)
         {
             using (client)
             {
@@ -89,13 +89,13 @@ namespace ModbusDevice
                     while (true)
                     {
                         var header = new byte[7];
-                        stream.ReadExactly(header);
+                        await stream.ReadExactlyAsync(header);
                         var pdu = new byte[(header[4] << 8 | header[5]) - 1];
-                        stream.ReadExactly(pdu);
+                        await stream.ReadExactlyAsync(pdu);
                         var reply = Answer(header[6], pdu);
                         header[4] = (byte)((reply.Length + 1) >> 8);
                         header[5] = (byte)(reply.Length + 1);
-                        stream.Write(header.Concat(reply).ToArray());
+                        await stream.WriteAsync(header.Concat(reply).ToArray());
                     }
                 }
                 catch (Exception e) when (e is IOException || e is EndOfStreamException || e is ObjectDisposedException)
